@@ -1,0 +1,10 @@
+namespace Tallelio.Shared
+{
+    public enum CallStatus
+    {
+        INCOMING,
+        OUTGOING,
+        MISSED,
+        CANCELED
+    }
+}

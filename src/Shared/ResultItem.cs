@@ -1,0 +1,7 @@
+namespace Tallelio.Shared
+{
+    public interface ResultItem
+    {
+        string ResultType();
+    }
+}

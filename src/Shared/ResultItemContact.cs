@@ -1,0 +1,7 @@
+namespace Tallelio.Shared
+{
+    public interface ResultItemContact
+    {
+        string ResultType();
+    }
+}

@@ -1,0 +1,9 @@
+using Android.Util;
+
+namespace Tallelio.Shared
+{
+	public class UsernameValidator
+	{
+		private static readonly string regex = @"^[a-zA-Z0-9\*\#]+$";
+	}
+}
