@@ -22,7 +22,7 @@ using Android.Util;
 using Java.Lang;
 using Java.Util;
 using Java.Util.Concurrent;
-using Tallelio.Droid.Sevices;
+using Tallelio.Droid.Services;
 using Tallelio.Shared;
 using Plugin.Settings.Abstractions;
 using System;

@@ -19,11 +19,11 @@ namespace Tallelio.Droid
 			base.OnCreate(savedInstanceState);
 			SetContentView(Resource.Layout.pabx_dialer);
 
-			Android.Support.V7.Widget.Toolbar toolbar = FindViewById<Android.Support.V7.Widget.Toolbar>(Tallelio.Skeleton.Droid.Resource.Id.toolbar);
+			Android.Support.V7.Widget.Toolbar toolbar = FindViewById<Android.Support.V7.Widget.Toolbar>(Resource.Id.toolbar);
 			SetSupportActionBar(toolbar);
 
 			SupportActionBar.SetDisplayHomeAsUpEnabled(true);
-			SupportActionBar.Title = Resources.GetString(Tallelio.Skeleton.Droid.Resource.String.action_discador);
+			SupportActionBar.Title = Resources.GetString(Resource.String.action_discador);
 
 			Ramal ramal = PABXCommunicationManager.Instance.Ramal;
 

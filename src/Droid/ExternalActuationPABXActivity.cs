@@ -17,7 +17,7 @@ namespace Tallelio.Droid
             base.OnCreate(savedInstanceState);
             SetContentView(Resource.Layout.pabx_external_actuation);
 
-            Android.Support.V7.Widget.Toolbar toolbar = FindViewById<Android.Support.V7.Widget.Toolbar>(Tallelio.Skeleton.Droid.Resource.Id.toolbar);
+            Android.Support.V7.Widget.Toolbar toolbar = FindViewById<Android.Support.V7.Widget.Toolbar>(Resource.Id.toolbar);
             SetSupportActionBar(toolbar);
 
             SupportActionBar.SetDisplayHomeAsUpEnabled(true);

@@ -32,7 +32,7 @@ namespace Tallelio.Droid
 
 			SetContentView(Resource.Layout.pabx_send_message);
 
-			Android.Support.V7.Widget.Toolbar toolbar = FindViewById<Android.Support.V7.Widget.Toolbar>(Tallelio.Skeleton.Droid.Resource.Id.toolbar);
+			Android.Support.V7.Widget.Toolbar toolbar = FindViewById<Android.Support.V7.Widget.Toolbar>(Resource.Id.toolbar);
 			SetSupportActionBar(toolbar);
 
 			SupportActionBar.SetDisplayHomeAsUpEnabled(true);

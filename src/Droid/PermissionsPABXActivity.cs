@@ -11,7 +11,6 @@ using Android.Support.V7.Widget;
 using Android.Util;
 using Android.Views;
 using Android.Widget;
-using Tallelio.Droid.Libraries;
 using Tallelio.Shared;
 
 namespace Tallelio.Droid

@@ -23,7 +23,7 @@ namespace Tallelio.Droid
             base.OnCreate(savedInstanceState);
             SetContentView(Resource.Layout.pabx_settings);
 
-            Android.Support.V7.Widget.Toolbar toolbar = FindViewById<Android.Support.V7.Widget.Toolbar>(Tallelio.Skeleton.Droid.Resource.Id.toolbar);
+            Android.Support.V7.Widget.Toolbar toolbar = FindViewById<Android.Support.V7.Widget.Toolbar>(Resource.Id.toolbar);
             SetSupportActionBar(toolbar);
 
             SupportActionBar.SetDisplayHomeAsUpEnabled(true);

@@ -18,7 +18,7 @@ namespace Tallelio.Shared
 
         public static readonly int TAM_MAX_NOME_USUARIO = 16;
 
-        public static readonly int ZZ_BYTE_SINCRONISMO = 85;
+        public const int ZZ_BYTE_SINCRONISMO = 85;
 
         public static readonly int TT_NR_BYTES_LOGIN = 10;
 

@@ -1,9 +1,14 @@
-using Android.Util;
+using System.Text.RegularExpressions;
 
 namespace Tallelio.Shared
 {
 	public class UsernameValidator
 	{
 		private static readonly string regex = @"^[a-zA-Z0-9\*\#]+$";
+
+		public static bool ValidateUsername(string username)
+		{
+			return username != null && Regex.IsMatch(username, regex);
+		}
 	}
 }

@@ -1,0 +1,172 @@
+// Stand-in for Mono.Android's Android.Content.Context and shared preferences, which are not
+// served here. Preferences are kept in JSON files in the stand-in device's data folder.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text.Json;
+
+namespace Android.Content
+{
+    public enum FileCreationMode
+    {
+        Private = 0
+    }
+
+    public class Context
+    {
+        public virtual string PackageName => "com.tallelio.droid";
+
+        public virtual ISharedPreferences GetSharedPreferences(string name, FileCreationMode mode)
+        {
+            return SharedPreferences.Get(name);
+        }
+    }
+
+    public class ContextWrapper : Context
+    {
+    }
+
+    public interface ISharedPreferences
+    {
+        IDictionary<string, object> All { get; }
+        bool Contains(string key);
+        string GetString(string key, string defValue);
+        int GetInt(string key, int defValue);
+        long GetLong(string key, long defValue);
+        bool GetBoolean(string key, bool defValue);
+        ISharedPreferencesEditor Edit();
+    }
+
+    public interface ISharedPreferencesEditor
+    {
+        ISharedPreferencesEditor PutString(string key, string value);
+        ISharedPreferencesEditor PutInt(string key, int value);
+        ISharedPreferencesEditor PutLong(string key, long value);
+        ISharedPreferencesEditor PutBoolean(string key, bool value);
+        ISharedPreferencesEditor Remove(string key);
+        ISharedPreferencesEditor Clear();
+        bool Commit();
+        void Apply();
+    }
+
+    /// <summary>One preferences file, kept in memory and written on each commit.</summary>
+    public class SharedPreferences : ISharedPreferences
+    {
+        private static readonly Dictionary<string, SharedPreferences> files = new Dictionary<string, SharedPreferences>();
+        private readonly Dictionary<string, object> values = new Dictionary<string, object>();
+        private readonly string path;
+
+        private SharedPreferences(string name)
+        {
+            path = Path.Combine(Host.Device.DataDir, "shared_prefs", name + ".json");
+            if (!File.Exists(path))
+                return;
+            foreach (var item in JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(path)))
+            {
+                JsonElement v = item.Value;
+                values[item.Key] = v.ValueKind == JsonValueKind.String ? v.GetString()
+                    : v.ValueKind == JsonValueKind.True || v.ValueKind == JsonValueKind.False ? v.GetBoolean()
+                    : v.TryGetInt32(out int i) ? i : (object)v.GetInt64();
+            }
+        }
+
+        public static SharedPreferences Get(string name)
+        {
+            lock (files)
+            {
+                if (!files.TryGetValue(name, out SharedPreferences prefs))
+                    files[name] = prefs = new SharedPreferences(name);
+                return prefs;
+            }
+        }
+
+        internal static void Reset()
+        {
+            lock (files)
+                files.Clear();
+        }
+
+        public IDictionary<string, object> All
+        {
+            get { lock (values) return new Dictionary<string, object>(values); }
+        }
+
+        public bool Contains(string key)
+        {
+            lock (values) return values.ContainsKey(key);
+        }
+
+        private T Read<T>(string key, T defValue)
+        {
+            lock (values)
+            {
+                if (!values.TryGetValue(key, out object v))
+                    return defValue;
+                if (v is T t)
+                    return t;
+                throw new InvalidCastException(key + " is not a " + typeof(T).Name);
+            }
+        }
+
+        public string GetString(string key, string defValue) => Read(key, defValue);
+        public int GetInt(string key, int defValue) => Read(key, defValue);
+        public long GetLong(string key, long defValue) => Read(key, defValue);
+        public bool GetBoolean(string key, bool defValue) => Read(key, defValue);
+
+        public ISharedPreferencesEditor Edit() => new Editor(this);
+
+        private class Editor : ISharedPreferencesEditor
+        {
+            private readonly SharedPreferences prefs;
+            private readonly Dictionary<string, object> changes = new Dictionary<string, object>();
+            private bool clear;
+
+            public Editor(SharedPreferences prefs)
+            {
+                this.prefs = prefs;
+            }
+
+            private ISharedPreferencesEditor Put(string key, object value)
+            {
+                changes[key] = value;
+                return this;
+            }
+
+            public ISharedPreferencesEditor PutString(string key, string value) => Put(key, value);
+            public ISharedPreferencesEditor PutInt(string key, int value) => Put(key, value);
+            public ISharedPreferencesEditor PutLong(string key, long value) => Put(key, value);
+            public ISharedPreferencesEditor PutBoolean(string key, bool value) => Put(key, value);
+            public ISharedPreferencesEditor Remove(string key) => Put(key, null);
+
+            public ISharedPreferencesEditor Clear()
+            {
+                clear = true;
+                return this;
+            }
+
+            public bool Commit()
+            {
+                lock (prefs.values)
+                {
+                    if (clear)
+                        prefs.values.Clear();
+                    foreach (var change in changes)
+                    {
+                        if (change.Value == null)
+                            prefs.values.Remove(change.Key);
+                        else
+                            prefs.values[change.Key] = change.Value;
+                    }
+                    Directory.CreateDirectory(Path.GetDirectoryName(prefs.path));
+                    File.WriteAllText(prefs.path, JsonSerializer.Serialize(prefs.values));
+                }
+                return true;
+            }
+
+            public void Apply()
+            {
+                Commit();
+            }
+        }
+    }
+}
