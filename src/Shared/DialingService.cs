@@ -113,6 +113,11 @@ namespace Tallelio.Shared
                                         success();
                                     }
                                 }
+                                else
+                                {
+                                    PABXCommunicationManager.Instance.Message = PABXMessages.Timeout;
+                                    failure();
+                                }
                             }
                             catch (Exception e)
                             {

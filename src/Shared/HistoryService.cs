@@ -58,6 +58,11 @@ namespace Tallelio.Shared
                                 {
                                     rxXmlHistorico(txPacket);
                                 }
+                                else
+                                {
+                                    PABXCommunicationManager.Instance.Message = PABXMessages.Timeout;
+                                    failure();
+                                }
                             }
                             catch (Exception e)
                             {

@@ -31,6 +31,7 @@ namespace Tallelio.Shared
         private TIMsgService TIMsgService = null;
         private DialingService dialingService = null;
         private ChangeUserNameService changeUserNameService = null;
+        private ExternalActuationService externalActuationService = null;
 
         private bool _setupCorrect = false;
 
@@ -584,6 +585,45 @@ namespace Tallelio.Shared
                                 changeUserNameService = new ChangeUserNameService(() => { success(); }, () => { failure(); }, newUsername);
                                 changeUserNameService.Execute(socket);
                             }
+                        }
+                        else
+                        {
+                            failure();
+                        }
+                    }
+                    else
+                    {
+                        Message = "Sem conexão com a central";
+                        failure();
+                    }
+
+                    PabxAccess.Release();
+
+                }
+                else
+                {
+                    Message = "Configurações Inválidas";
+                    failure();
+                }
+            }).Start();
+        }
+
+        public void ExternalActuation(Action success, Action failure, string tipoAcionamentoExterno, int numeroAcionamentoExterno)
+        {
+            new System.Threading.Thread(() =>
+            {
+                if (SetupCorrect)
+                {
+                    PabxAccess.WaitOne();
+                    Login();
+                    if (bLoginSucesso)
+                    {
+                        DNSRamal();
+                        GetProgrammingRamal();
+                        if (Ramal.ValidatePassword(Password))
+                        {
+                            externalActuationService = new ExternalActuationService(() => { success(); }, () => { failure(); }, tipoAcionamentoExterno, numeroAcionamentoExterno);
+                            externalActuationService.Execute(socket);
                         }
                         else
                         {

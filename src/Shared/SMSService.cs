@@ -65,6 +65,8 @@ namespace Tallelio.Shared
                     socket, RxTxConsts.OO_IOCTR_MENSAGEM_SMS_FROM_CTI, 10000, out origem, out statusIoctrRsp);
                 if (respostaBytes.Length == 0)
                 {
+                    PABXCommunicationManager.Instance.Message = PABXMessages.Timeout;
+                    this.failure();
                     return;
                 }
                 if (origem == PABXCommunicationManager.Instance.indiceDNSRamal)

@@ -126,6 +126,11 @@ namespace Tallelio.Shared
 						}
 					}
 				}
+				else
+				{
+					PABXCommunicationManager.Instance.Message = PABXMessages.Timeout;
+					failure();
+				}
 			}
 			catch (Exception)
 			{

@@ -20,6 +20,7 @@ namespace Tallelio.Shared
 			string num_chamadas = doc.GetElementsByTagName("numerochamadas").Item(0).InnerText;
 			for (int i = 0; i < int.Parse(num_chamadas); i++)
 			{
+				result.Add(doc.GetElementsByTagName("chamada").Item(i).InnerText);
 			}
 			return result;
 		}

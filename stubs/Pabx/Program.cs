@@ -1,0 +1,65 @@
+// The PBX replacement: a console program on 127.0.0.1 standing in for the exchange the app talks to.
+// It serves the data file's exchange over ICTI (TCP); the console takes commands on stdin.
+using System;
+using System.IO;
+using System.Threading;
+
+namespace Pabx
+{
+    public static class Program
+    {
+        public static void Main(string[] args)
+        {
+            string file = Path.Combine(AppContext.BaseDirectory, "pabx.json");
+            int icti = 51001, sip = 5060;
+            for (int i = 0; i < args.Length; i += 2)
+            {
+                string value = i + 1 < args.Length ? args[i + 1] : null;
+                if (args[i] == "--data" && value != null)
+                    file = value;
+                else if (args[i] == "--icti" && int.TryParse(value, out int p))
+                    icti = p;
+                else if (args[i] == "--sip" && int.TryParse(value, out int q))
+                    sip = q;
+                else
+                {
+                    Console.Error.WriteLine("uso: Pabx [--data ARQUIVO] [--icti PORTA] [--sip PORTA]");
+                    Environment.Exit(2);
+                }
+            }
+
+            var data = PabxData.Load(file);
+            var server = new IctiServer(data);
+            server.Start(icti);
+            Console.WriteLine($"PABX: {data.Extensions.Count} portas de {file}; ICTI em 127.0.0.1:{server.Port}");
+            // The SIP side (UDP on 'sip') starts here.
+
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                string[] w = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                if (w.Length == 0)
+                    continue;
+                lock (data)
+                {
+                    switch (w[0])
+                    {
+                        case "status":
+                            foreach (var e in data.Extensions)
+                                Console.WriteLine($"{e.Number} {e.User} {e.TypeName}" + (e.Type == 2 ? (e.Connected ? " conectado" : " desconectado")
+                                    : e.Type == 45 ? (e.Registered ? " registrado" : " nao registrado") + (e.Busy ? " ocupado" : " livre") : ""));
+                            break;
+                        case "quit":
+                            server.Stop();
+                            return;
+                        default:
+                            Console.WriteLine("comandos: status, quit");
+                            break;
+                    }
+                }
+            }
+            // stdin closed (started in the background): keep serving.
+            Thread.Sleep(Timeout.Infinite);
+        }
+    }
+}
