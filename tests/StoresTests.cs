@@ -67,7 +67,7 @@ namespace Tallelio.Tests
         [Fact]
         public void EngineGetsTheEnabledCodecsInOrder()
         {
-            var engine = new PortSipLib();
+            var engine = new PortSipLib(null, null);
             var audio = AudioCodecsManager.Instance;
             audio.ClearBuffer();
             audio.CreateCodecs();

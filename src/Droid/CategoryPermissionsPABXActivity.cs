@@ -2,6 +2,7 @@ using Android.App;
 using Android.Content;
 using Android.OS;
 using Android.Support.V7.App;
+using AlertDialog = Android.Support.V7.App.AlertDialog;
 using Android.Support.V7.Widget;
 using Android.Util;
 using Android.Views;

@@ -67,7 +67,7 @@ namespace Tallelio.Droid
 
         void Sv_QueryTextSubmit(object sender, SearchView.QueryTextSubmitEventArgs e)
         {
-            List<ContactShared> newContacts = contactList.Where(c => GrammarUtil.RemoveDiacritics(c.Name).IndexOf(GrammarUtil.RemoveDiacritics(e.NewText), StringComparison.CurrentCultureIgnoreCase) >= 0).ToList();
+            List<ContactShared> newContacts = contactList.Where(c => GrammarUtil.RemoveDiacritics(c.Name).IndexOf(GrammarUtil.RemoveDiacritics(e.Query), StringComparison.CurrentCultureIgnoreCase) >= 0).ToList();
             recyclerView.SetAdapter(new SimpleStringRecyclerViewAdapter(Activity, newContacts, false, this));
         }
         public override void OnResume()

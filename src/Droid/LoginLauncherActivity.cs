@@ -202,7 +202,7 @@ namespace Tallelio.Droid
                 var portNAT = etPortNAT.Text; 
                 RunOnUiThread(() =>
                 {
-                    PortSipManager.Instance.RegisterToServer(user: user, pass: pass, server: server, port: port, serverNAT: serverNAT, portNAT: portNAT);
+                    PortSipManager.Instance.RegisterToServer(username: user, pass: pass, server: server, port: port, serverNat: serverNAT, portNat: portNAT);
                 });
             }
 

@@ -1,15 +1,177 @@
 // Stand-in for the PortSIP VoIP SDK's engine class (PortSipLib), which is not served here.
-// It keeps the settings the app gives it and answers as the SDK does.
+// It keeps the settings, sessions and subscriptions the app gives it and answers as the SDK does
+// (0, or a session/subscription id, on success; a negative error code otherwise). No SIP is sent
+// yet; the engine's events go to the listener given at construction.
+using System;
 using System.Collections.Generic;
+using System.IO;
+using Android.Content;
 using PortSIP;
 
 namespace PortSip.AndroidSample
 {
     public class PortSipLib
     {
+        // Error codes as the SDK gives them.
+        public const int ECoreNotInitialized = -60001;
+        public const int ECoreCallIdNotFound = -60024;
+        public const int ECoreCalleeEmpty = -60026;
+        public const int ECoreNotFoundSubscribeId = -60068;
+        public const int ECoreWrongDTMFTone = -60085;
+        public const int ECoreWrongLicenseKey = -60086;
+
+        public class CallSession
+        {
+            public string Remote;
+            public bool Video, SendingVideo, Answered, Held, InConference;
+            public bool MuteIncomingAudio, MuteOutgoingAudio, MuteIncomingVideo, MuteOutgoingVideo;
+            public string ReferTo;
+            public readonly List<int> DtmfSent = new List<int>();
+            public string RecordFile;
+            public DateTime RecordStart;
+        }
+
+        protected readonly Context context;
+        protected readonly IPortSIPEvents events;
+        protected long lastId;
+
         public readonly List<AUDIOCODEC_TYPE> AudioCodecs = new List<AUDIOCODEC_TYPE>();
         public readonly List<VIDEOCODEC_TYPE> VideoCodecs = new List<VIDEOCODEC_TYPE>();
         public readonly Dictionary<VIDEOCODEC_TYPE, int> VideoPayloadTypes = new Dictionary<VIDEOCODEC_TYPE, int>();
+        public readonly Dictionary<long, CallSession> Sessions = new Dictionary<long, CallSession>();
+        public readonly Dictionary<long, string[]> Subscriptions = new Dictionary<long, string[]>();
+
+        public bool Initialized;
+        public TRANSPORT_TYPE Transport;
+        public string LocalIP, UserAgent;
+        public int LocalSipPort, MaxCallLines;
+
+        public string UserName, DisplayName, AuthName, Password, UserDomain, SipServer, StunServer, OutboundServer;
+        public int SipServerPort, StunServerPort, OutboundServerPort;
+        public int RegisterExpires, RegisterRetryTimes;
+
+        public SRTP_POLICY SrtpPolicy;
+        public bool AEC, AGC, VAD, CNG, AudioQos, ThreeGppTags, EarlyMedia, Loudspeaker, Conference;
+        public bool CallbackSendingSignaling, CallbackReceivedSignaling;
+        public int AudioRtpPortMin, AudioRtpPortMax, VideoRtpPortMin, VideoRtpPortMax;
+        public int VideoDeviceId, SubscriptionTime = 3600;
+
+        public PortSipLib(Context context, IPortSIPEvents events)
+        {
+            this.context = context;
+            this.events = events;
+        }
+
+        public int initialize(TRANSPORT_TYPE transport, string localIP, int localSIPPort, PORTSIP_LOG_LEVEL logLevel,
+            string logFilePath, int maxCallLines, string sipAgent, int audioDeviceLayer, int videoDeviceLayer,
+            string tlsCertificatesRootPath, string tlsCipherList, bool verifyTLSCertificate)
+        {
+            Transport = transport;
+            LocalIP = localIP;
+            LocalSipPort = localSIPPort;
+            MaxCallLines = maxCallLines;
+            UserAgent = sipAgent;
+            Initialized = true;
+            return 0;
+        }
+
+        public void unInitialize()
+        {
+            foreach (long sessionId in new List<long>(Sessions.Keys))
+                Close(sessionId);
+            Subscriptions.Clear();
+            removeUser();
+            Conference = false;
+            Initialized = false;
+        }
+
+        public int setLicenseKey(string key)
+        {
+            return ECoreWrongLicenseKey;
+        }
+
+        public int setUser(string userName, string displayName, string authName, string password, string userDomain,
+            string sipServer, int sipServerPort, string stunServer, int stunServerPort, string outboundServer, int outboundServerPort)
+        {
+            if (!Initialized)
+                return ECoreNotInitialized;
+            UserName = userName;
+            DisplayName = displayName;
+            AuthName = authName;
+            Password = password;
+            UserDomain = userDomain;
+            SipServer = sipServer;
+            SipServerPort = sipServerPort;
+            StunServer = stunServer;
+            StunServerPort = stunServerPort;
+            OutboundServer = outboundServer;
+            OutboundServerPort = outboundServerPort;
+            return 0;
+        }
+
+        public void removeUser()
+        {
+            UserName = DisplayName = AuthName = Password = UserDomain = SipServer = null;
+        }
+
+        public int registerServer(int expires, int retryTimes)
+        {
+            if (!Initialized)
+                return ECoreNotInitialized;
+            RegisterExpires = expires;
+            RegisterRetryTimes = retryTimes;
+            return 0;
+        }
+
+        public int unRegisterServer()
+        {
+            if (!Initialized)
+                return ECoreNotInitialized;
+            RegisterExpires = 0;
+            return 0;
+        }
+
+        public int setSrtpPolicy(SRTP_POLICY srtpPolicy)
+        {
+            SrtpPolicy = srtpPolicy;
+            return 0;
+        }
+
+        public int enableAEC(bool enable) { AEC = enable; return 0; }
+
+        public int enableAGC(bool enable) { AGC = enable; return 0; }
+
+        public int enableVAD(bool enable) { VAD = enable; return 0; }
+
+        public int enableCNG(bool enable) { CNG = enable; return 0; }
+
+        public int enableAudioQos(bool enable) { AudioQos = enable; return 0; }
+
+        public int enable3GppTags(bool enable) { ThreeGppTags = enable; return 0; }
+
+        public int enableEarlyMedia(bool enable) { EarlyMedia = enable; return 0; }
+
+        public int setLoudspeakerStatus(bool enable) { Loudspeaker = enable; return 0; }
+
+        public int setVideoDeviceId(int deviceId) { VideoDeviceId = deviceId; return 0; }
+
+        public int setDefaultSubscriptionTime(int secs) { SubscriptionTime = secs; return 0; }
+
+        public int enableCallbackSignaling(bool enableSending, bool enableReceived)
+        {
+            CallbackSendingSignaling = enableSending;
+            CallbackReceivedSignaling = enableReceived;
+            return 0;
+        }
+
+        public int setRtpPortRange(int minimumRtpAudioPort, int maximumRtpAudioPort, int minimumRtpVideoPort, int maximumRtpVideoPort)
+        {
+            AudioRtpPortMin = minimumRtpAudioPort;
+            AudioRtpPortMax = maximumRtpAudioPort;
+            VideoRtpPortMin = minimumRtpVideoPort;
+            VideoRtpPortMax = maximumRtpVideoPort;
+            return 0;
+        }
 
         public void clearAudioCodec()
         {
@@ -36,6 +198,162 @@ namespace PortSip.AndroidSample
         public int setVideoCodecPayloadType(VIDEOCODEC_TYPE codecType, int payloadType)
         {
             VideoPayloadTypes[codecType] = payloadType;
+            return 0;
+        }
+
+        public long call(string callee, bool sendSdp, bool videoCall)
+        {
+            if (!Initialized)
+                return ECoreNotInitialized;
+            if (string.IsNullOrEmpty(callee))
+                return ECoreCalleeEmpty;
+            Sessions[++lastId] = new CallSession { Remote = callee, Video = videoCall };
+            return lastId;
+        }
+
+        public int answerCall(long sessionId, bool videoCall)
+        {
+            if (!Sessions.TryGetValue(sessionId, out CallSession session))
+                return ECoreCallIdNotFound;
+            session.Answered = true;
+            session.Video = videoCall;
+            return 0;
+        }
+
+        public int rejectCall(long sessionId, int code)
+        {
+            return Close(sessionId);
+        }
+
+        public int hangUp(long sessionId)
+        {
+            return Close(sessionId);
+        }
+
+        public int hold(long sessionId)
+        {
+            if (!Sessions.TryGetValue(sessionId, out CallSession session))
+                return ECoreCallIdNotFound;
+            session.Held = true;
+            return 0;
+        }
+
+        public int unHold(long sessionId)
+        {
+            if (!Sessions.TryGetValue(sessionId, out CallSession session))
+                return ECoreCallIdNotFound;
+            session.Held = false;
+            return 0;
+        }
+
+        public int sendDtmf(long sessionId, DTMF_METHOD dtmfMethod, int code, int dtmfDuration, bool playDtmfTone)
+        {
+            if (!Sessions.TryGetValue(sessionId, out CallSession session))
+                return ECoreCallIdNotFound;
+            if (code < 0 || code > 15)
+                return ECoreWrongDTMFTone;
+            session.DtmfSent.Add(code);
+            return 0;
+        }
+
+        public int sendVideo(long sessionId, bool sendState)
+        {
+            if (!Sessions.TryGetValue(sessionId, out CallSession session))
+                return ECoreCallIdNotFound;
+            session.SendingVideo = sendState;
+            return 0;
+        }
+
+        public int refer(long sessionId, string referTo)
+        {
+            if (!Sessions.TryGetValue(sessionId, out CallSession session))
+                return ECoreCallIdNotFound;
+            session.ReferTo = referTo;
+            return 0;
+        }
+
+        public int muteSession(long sessionId, bool muteIncomingAudio, bool muteOutgoingAudio, bool muteIncomingVideo, bool muteOutgoingVideo)
+        {
+            if (!Sessions.TryGetValue(sessionId, out CallSession session))
+                return ECoreCallIdNotFound;
+            session.MuteIncomingAudio = muteIncomingAudio;
+            session.MuteOutgoingAudio = muteOutgoingAudio;
+            session.MuteIncomingVideo = muteIncomingVideo;
+            session.MuteOutgoingVideo = muteOutgoingVideo;
+            return 0;
+        }
+
+        public int startRecord(long sessionId, string recordFilePath, string recordFileName, bool appendTimeStamp,
+            AUDIO_RECORDING_FILEFORMAT audioFileFormat, RECORD_MODE audioRecordMode, VIDEOCODEC_TYPE videoFileCodecType, RECORD_MODE videoRecordMode)
+        {
+            if (!Sessions.TryGetValue(sessionId, out CallSession session))
+                return ECoreCallIdNotFound;
+            string name = recordFileName + (appendTimeStamp ? DateTime.Now.ToString("_yyyyMMdd_HHmmss") : "") + ".wav";
+            session.RecordFile = Path.Combine(recordFilePath, name);
+            session.RecordStart = DateTime.Now;
+            return 0;
+        }
+
+        /// <summary>Media is not rebuilt: the recording is as much silence as the time it ran.</summary>
+        public int stopRecord(long sessionId)
+        {
+            if (!Sessions.TryGetValue(sessionId, out CallSession session))
+                return ECoreCallIdNotFound;
+            if (session.RecordFile == null)
+                return 0;
+            int dataBytes = (int)(DateTime.Now - session.RecordStart).TotalSeconds * 16000; // 8 kHz, 16-bit mono
+            Directory.CreateDirectory(Path.GetDirectoryName(session.RecordFile));
+            using (var w = new BinaryWriter(File.Create(session.RecordFile)))
+            {
+                w.Write("RIFF"u8); w.Write(36 + dataBytes); w.Write("WAVEfmt "u8); w.Write(16);
+                w.Write((short)1); w.Write((short)1); w.Write(8000); w.Write(16000); w.Write((short)2); w.Write((short)16);
+                w.Write("data"u8); w.Write(dataBytes); w.Write(new byte[dataBytes]);
+            }
+            session.RecordFile = null;
+            return 0;
+        }
+
+        public int createAudioConference()
+        {
+            Conference = true;
+            return 0;
+        }
+
+        public int joinToConference(long sessionId)
+        {
+            if (!Sessions.TryGetValue(sessionId, out CallSession session))
+                return ECoreCallIdNotFound;
+            session.InConference = true;
+            return 0;
+        }
+
+        public void destroyConference()
+        {
+            foreach (CallSession session in Sessions.Values)
+                session.InConference = false;
+            Conference = false;
+        }
+
+        public long sendSubscription(string to, string eventName)
+        {
+            if (!Initialized)
+                return ECoreNotInitialized;
+            Subscriptions[++lastId] = new[] { to, eventName };
+            return lastId;
+        }
+
+        public int terminateSubscription(long subscribeId)
+        {
+            return Subscriptions.Remove(subscribeId) ? 0 : ECoreNotFoundSubscribeId;
+        }
+
+        /// <summary>Ends a session as the SDK does on hang-up or rejection, closing its recording.</summary>
+        protected int Close(long sessionId)
+        {
+            if (!Sessions.ContainsKey(sessionId))
+                return ECoreCallIdNotFound;
+            stopRecord(sessionId);
+            Sessions.Remove(sessionId);
             return 0;
         }
     }

@@ -12,13 +12,67 @@ namespace Android.Content
         Private = 0
     }
 
-    public class Context
+    public class Context : Java.Lang.Object
     {
-        public virtual string PackageName => "com.tallelio.droid";
+        public const string ActivityService = "activity";
+        public const string AudioService = "audio";
+        public const string ConnectivityService = "connectivity";
+        public const string NotificationService = "notification";
+        public const string PowerService = "power";
+
+        private static readonly Dictionary<string, Java.Lang.Object> services = new Dictionary<string, Java.Lang.Object>();
+
+        /// <summary>Makes the system service of a name (one for the whole device), null for one the device lacks.</summary>
+        public static Func<string, Java.Lang.Object> ServiceFactory = name => name switch
+        {
+            ActivityService => new App.ActivityManager(),
+            AudioService => new Media.AudioManager(),
+            ConnectivityService => new Net.ConnectivityManager(),
+            NotificationService => new App.NotificationManager(),
+            PowerService => new OS.PowerManager(),
+            _ => null
+        };
+
+        public virtual string PackageName => PM.PackageManager.Manifest.PackageName;
+        public virtual Context ApplicationContext => App.Application.Context;
+        public virtual Context BaseContext => this;
+        public virtual Res.Resources Resources => Res.Resources.System;
+        public virtual Res.Resources.Theme Theme => Resources.NewTheme();
+        public virtual PM.PackageManager PackageManager => PM.PackageManager.Instance;
+        public virtual ContentResolver ContentResolver => ContentResolver.Instance;
 
         public virtual ISharedPreferences GetSharedPreferences(string name, FileCreationMode mode)
         {
             return SharedPreferences.Get(name);
+        }
+
+        public string GetString(int resId) => Resources.GetString(resId);
+        public Res.TypedArray ObtainStyledAttributes(int[] attrs) => new Res.TypedArray(attrs);
+
+        public virtual Java.Lang.Object GetSystemService(string name)
+        {
+            lock (services)
+            {
+                if (!services.TryGetValue(name, out Java.Lang.Object service) && (service = ServiceFactory(name)) != null)
+                    services[name] = service;
+                return service;
+            }
+        }
+
+        public virtual PM.Permission CheckSelfPermission(string permission) => PM.PackageManager.Instance.CheckPermission(permission, PackageName);
+
+        public virtual void StartActivity(Intent intent) => Send(intent)?.StartActivity(this, intent, -1);
+        public void StartActivity(Type type) => StartActivity(new Intent(this, type));
+        public virtual ComponentName StartService(Intent service) => Send(service) == null ? service.Component : Host.Shell.System.StartService(this, service);
+        public virtual bool StopService(Intent name) => Send(name)?.StopService(this, name) ?? false;
+        public virtual void SendBroadcast(Intent intent) => Send(intent)?.SendBroadcast(this, intent);
+
+        protected static Host.ISystem Send(Intent intent)
+        {
+            if (Host.Shell.System == null)
+                lock (Host.Shell.Sent)
+                    Host.Shell.Sent.Add(intent);
+            return Host.Shell.System;
         }
     }
 

@@ -25,6 +25,8 @@ namespace Android.Host
                 Directory.CreateDirectory(value);
                 dataDir = Path.GetFullPath(value);
                 Environment.SetEnvironmentVariable("HOME", dataDir);
+                // .NET on Linux gives $HOME/Documents as the Personal folder, and only once it exists.
+                Directory.CreateDirectory(Path.Combine(dataDir, "Documents"));
                 Content.SharedPreferences.Reset();
             }
         }

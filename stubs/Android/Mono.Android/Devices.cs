@@ -1,0 +1,72 @@
+// Stand-in for Mono.Android's Android.Bluetooth, Android.Telecom and Android.Views.InputMethods,
+// which are not served here. The stand-in device has a Bluetooth adapter with no bonded devices.
+using System.Collections.Generic;
+using Android.Content;
+using Android.Runtime;
+
+namespace Android.Bluetooth
+{
+    public enum ProfileType
+    {
+        A2dp = 2
+    }
+
+    public interface IBluetoothProfile : IJavaObject
+    {
+    }
+
+    public interface IBluetoothProfileServiceListener : IJavaObject
+    {
+        void OnServiceConnected([GeneratedEnum] ProfileType profile, IBluetoothProfile proxy);
+        void OnServiceDisconnected([GeneratedEnum] ProfileType profile);
+    }
+
+    public sealed class BluetoothDevice : Java.Lang.Object
+    {
+        public string Name { get; set; }
+    }
+
+    public sealed class BluetoothA2dp : Java.Lang.Object, IBluetoothProfile
+    {
+        public readonly List<BluetoothDevice> ConnectedDevices = new List<BluetoothDevice>();
+
+        /// <summary>The hidden connect(BluetoothDevice) that apps reach by reflection.</summary>
+        public bool Connect(BluetoothDevice device)
+        {
+            if (device == null)
+                return false;
+            ConnectedDevices.Add(device);
+            return true;
+        }
+    }
+
+    public sealed class BluetoothAdapter : Java.Lang.Object
+    {
+        public static BluetoothAdapter DefaultAdapter { get; } = new BluetoothAdapter();
+
+        public ICollection<BluetoothDevice> BondedDevices { get; } = new List<BluetoothDevice>();
+
+        /// <summary>Connects the listener to the profile's proxy later on the UI thread, as the system does.</summary>
+        public bool GetProfileProxy(Context context, IBluetoothProfileServiceListener listener, [GeneratedEnum] ProfileType profile)
+        {
+            if (profile != ProfileType.A2dp)
+                return false;
+            Host.MainThread.Post(() => listener.OnServiceConnected(profile, new BluetoothA2dp()));
+            return true;
+        }
+    }
+}
+
+namespace Android.Telecom
+{
+    public class TelecomManager : Java.Lang.Object
+    {
+    }
+}
+
+namespace Android.Views.InputMethods
+{
+    public class InputMethodManager : Java.Lang.Object
+    {
+    }
+}

@@ -1,0 +1,67 @@
+// Stand-in for the Xamarin Connectivity plug-in (Plugin.Connectivity), which is not served here:
+// as on Android, it reports the network the ConnectivityManager reports.
+using System;
+using System.Collections.Generic;
+using Android.Net;
+using Plugin.Connectivity.Abstractions;
+
+namespace Plugin.Connectivity.Abstractions
+{
+    public enum ConnectionType
+    {
+        Cellular,
+        WiFi,
+        Desktop
+    }
+
+    public class ConnectivityTypeChangedEventArgs : EventArgs
+    {
+        public bool IsConnected { get; set; }
+        public IEnumerable<ConnectionType> ConnectionTypes { get; set; }
+    }
+
+    public delegate void ConnectivityTypeChangedEventHandler(object sender, ConnectivityTypeChangedEventArgs e);
+
+    public interface IConnectivity
+    {
+        IEnumerable<ConnectionType> ConnectionTypes { get; }
+        event ConnectivityTypeChangedEventHandler ConnectivityTypeChanged;
+    }
+}
+
+namespace Plugin.Connectivity
+{
+    public static class CrossConnectivity
+    {
+        public static IConnectivity Current { get; } = new ConnectivityImplementation();
+    }
+
+    public class ConnectivityImplementation : IConnectivity
+    {
+        public IEnumerable<ConnectionType> ConnectionTypes
+        {
+            get
+            {
+                switch (ConnectivityManager.Network)
+                {
+                    case null: return new ConnectionType[0];
+                    case ConnectivityType.Wifi: return new[] { ConnectionType.WiFi };
+                    case ConnectivityType.Mobile: return new[] { ConnectionType.Cellular };
+                    default: return new[] { ConnectionType.Desktop };
+                }
+            }
+        }
+
+        public event ConnectivityTypeChangedEventHandler ConnectivityTypeChanged;
+
+        /// <summary>What the plug-in's receiver does on a connectivity broadcast: tells its listeners the network now.</summary>
+        public void OnConnectivityChanged()
+        {
+            ConnectivityTypeChanged?.Invoke(this, new ConnectivityTypeChangedEventArgs
+            {
+                IsConnected = ConnectivityManager.Network != null,
+                ConnectionTypes = ConnectionTypes
+            });
+        }
+    }
+}
