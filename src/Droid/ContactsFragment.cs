@@ -334,6 +334,9 @@ namespace Tallelio.Droid
                     vHolder.Favorite.Visibility = ViewStates.Invisible;
 
 
+                vHolder.Avatar.Tag = position;
+                vHolder.Avatar.Click -= Avatar_Click;
+                vHolder.Avatar.Click += Avatar_Click;
                 vHolder.View.Tag = position;
                 vHolder.View.Click -= View_Click;
                 vHolder.View.Click += View_Click;
@@ -389,6 +392,12 @@ namespace Tallelio.Droid
                     });
                 }
                 alert.Create().Show();
+            }
+
+            void Avatar_Click(object sender, EventArgs e)
+            {
+                ContactManager.Instance.SelectedContact = values[(int)((View)sender).Tag];
+                _parent.StartActivity(typeof(ContactActivity));
             }
 
             void View_Click(object sender, EventArgs e)

@@ -39,6 +39,7 @@ namespace Tallelio.Droid
             btnCall.Visibility = ViewStates.Gone;
 
             actvNumber = FindViewById<AutoCompleteTextView>(Resource.Id.ACTVNumber);
+            DTMFMethod = (PortSIP.DTMF_METHOD)Android.Preferences.PreferenceManager.GetDefaultSharedPreferences(this).GetInt("dtmfMode", 1);
 
             var clickDelete = FindViewById<ImageView>(Resource.Id.buttondelete);
             clickDelete.Click += BtnDelete_Click;

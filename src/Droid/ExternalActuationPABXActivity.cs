@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using Android.App;
 using Android.OS;
 using Android.Widget;
@@ -11,6 +13,7 @@ namespace Tallelio.Droid
     public class ExternalActuationPABXActivity : AppCompatActivity
     {
         ProgressBar pb;
+        Spinner spAcionamento;
 
         protected override void OnCreate(Bundle savedInstanceState)
         {
@@ -23,6 +26,28 @@ namespace Tallelio.Droid
             SupportActionBar.SetDisplayHomeAsUpEnabled(true);
 
             pb = FindViewById<ProgressBar>(Resource.Id.PbCommand);
+
+            spAcionamento = FindViewById<Spinner>(Resource.Id.SpAcionamento);
+            spAcionamento.Adapter = new ArrayAdapter<string>(this, Android.Resource.Layout.SimpleSpinnerItem,
+                Enumerable.Range(1, 8).Select(n => "Porteiro " + n).Concat(Enumerable.Range(1, 4).Select(n => "Atuação " + n)).ToArray());
+
+            FindViewById<Button>(Resource.Id.BtAcionar).Click += BtAcionar_Click;
+        }
+
+        void BtAcionar_Click(object sender, EventArgs e)
+        {
+            int pos = spAcionamento.SelectedItemPosition;
+            pb.Visibility = Android.Views.ViewStates.Visible;
+
+            Action done = () =>
+            {
+                RunOnUiThread(() =>
+                {
+                    pb.Visibility = Android.Views.ViewStates.Gone;
+                    Toast.MakeText(this, PABXCommunicationManager.Instance.Message, ToastLength.Long).Show();
+                });
+            };
+            PABXCommunicationManager.Instance.ExternalActuation(done, done, pos < 8 ? "Porteiro" : "Atuação", pos < 8 ? pos + 1 : pos - 7);
         }
 
         public override bool OnOptionsItemSelected(Android.Views.IMenuItem item)

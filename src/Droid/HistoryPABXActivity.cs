@@ -38,6 +38,7 @@ namespace Tallelio.Droid
                 RunOnUiThread(() =>
                 {
                     pb.Visibility = ViewStates.Gone;
+                    recyclerView.SetAdapter(new SimpleStringRecyclerViewAdapter(this, new List<string>(PABXCommunicationManager.Instance.History)));
                     Toast.MakeText(this, "Historico lido com sucesso", ToastLength.Short).Show();
                 });
             }, () =>
@@ -54,16 +55,16 @@ namespace Tallelio.Droid
         {
             private TypedValue typedValue = new TypedValue();
             private int background;
-            List<AgendaItem> values;
+            List<string> values;
             Activity _parent;
 
             public string GetValueAt(int position)
             {
-                return values[position].NameRamal;
+                return values[position];
             }
 
 
-            public SimpleStringRecyclerViewAdapter(Activity context, List<AgendaItem> items)
+            public SimpleStringRecyclerViewAdapter(Activity context, List<string> items)
             {
                 _parent = context;
                 context.Theme.ResolveAttribute(
@@ -83,8 +84,7 @@ namespace Tallelio.Droid
             {
                 var simpleHolder = holder as ViewHolder;
 
-                simpleHolder.TvRamalName.Text = "Nome do ramal: " + values[position].NameRamal;
-                simpleHolder.TvUsername.Text = " Nome do usuário: " + values[position].UsernameRamal;
+                simpleHolder.TvRamalName.Text = values[position];
             }
 
             public override int ItemCount

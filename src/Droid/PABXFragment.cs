@@ -33,7 +33,7 @@ namespace Tallelio.Droid
 
             if (isDalreRa || (PortSipManager.Instance.SIPRegistered == false))
             {
-                menus = new string[] { "Configurações ICTI", "Permissões do ramal", "Mensagem SMS" };
+                menus = new string[] { "Configurações ICTI", "Permissões do ramal", "Mensagem SMS", "Agenda da central", "Histórico do ramal", "Discador", "Acionamento externo" };
             }
 
             recyclerView = v.FindViewById<RecyclerView>(Resource.Id.products_recyclerview);
@@ -102,6 +102,18 @@ namespace Tallelio.Droid
                         break;
                     case 2:
                         _parent.StartActivity(typeof(MessagePABXActivity));
+                        break;
+                    case 3:
+                        _parent.StartActivity(typeof(AgendaPABXActivity));
+                        break;
+                    case 4:
+                        _parent.StartActivity(typeof(HistoryPABXActivity));
+                        break;
+                    case 5:
+                        _parent.StartActivity(typeof(DialerPABXActivity));
+                        break;
+                    case 6:
+                        _parent.StartActivity(typeof(ExternalActuationPABXActivity));
                         break;
                 }
             }

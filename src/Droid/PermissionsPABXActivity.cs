@@ -40,11 +40,11 @@ namespace Tallelio.Droid
             recyclerView.SetLayoutManager(new LinearLayoutManager(recyclerView.Context));
             recyclerView.HasFixedSize = true;
 
-            var options = new string[] { "Geral", "Correio", "Desvios", "Chamadas múltiplas" };
+            var options = new string[] { "Geral", "Correio", "Desvios", "Categoria", "Chamadas múltiplas" };
 
 			if (!PreferenceManager.GetDefaultSharedPreferences(this).GetBoolean("isUnniTI", false) && PortSipManager.Instance.SIPRegistered)
 			{
-				options = new string[] { "Geral", "Correio", "Desvios" };
+				options = new string[] { "Geral", "Correio", "Desvios", "Categoria" };
 			}
 
             pb = FindViewById<ProgressBar>(Resource.Id.pb);
@@ -144,6 +144,9 @@ namespace Tallelio.Droid
                         _parent.StartActivity(typeof(DeviationPermissionsPABXActivity));
                         break;
                     case 3:
+                        _parent.StartActivity(typeof(CategoryPermissionsPABXActivity));
+                        break;
+                    case 4:
                         _parent.StartActivity(typeof(MultCallPermissionsPABXActivity));
                         break;
                     default:
