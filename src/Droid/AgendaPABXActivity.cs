@@ -93,7 +93,7 @@ namespace Tallelio.Droid
                 var simpleHolder = holder as ViewHolder;
 
                 simpleHolder.TvRamalName.Text = "Nome do ramal: " + values[position].NameRamal;
-                simpleHolder.TvUsername.Text = " Nome do usu??rio: " + values[position].UsernameRamal;
+                simpleHolder.TvUsername.Text = " Nome do usuário: " + values[position].UsernameRamal;
             }
 
             public override int ItemCount
