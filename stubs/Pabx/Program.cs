@@ -1,5 +1,5 @@
 // The PBX replacement: a console program on 127.0.0.1 standing in for the exchange the app talks to.
-// It serves the data file's exchange over ICTI (TCP); the console takes commands on stdin.
+// It serves the data file's exchange over ICTI (TCP) and SIP (UDP); the console takes commands on stdin.
 using System;
 using System.IO;
 using System.Threading;
@@ -31,8 +31,9 @@ namespace Pabx
             var data = PabxData.Load(file);
             var server = new IctiServer(data);
             server.Start(icti);
-            Console.WriteLine($"PABX: {data.Extensions.Count} portas de {file}; ICTI em 127.0.0.1:{server.Port}");
-            // The SIP side (UDP on 'sip') starts here.
+            var phones = new SipServer(data);
+            phones.Start(sip);
+            Console.WriteLine($"PABX: {data.Extensions.Count} portas de {file}; ICTI em 127.0.0.1:{server.Port}; SIP em 127.0.0.1:{phones.Port}");
 
             string line;
             while ((line = Console.ReadLine()) != null)
@@ -42,18 +43,36 @@ namespace Pabx
                     continue;
                 lock (data)
                 {
+                    var x = w.Length > 1 ? data.Find(w[1]) : null;
+                    string[] counts = w.Length > 2 ? w[2].Split('/') : null;
                     switch (w[0])
                     {
                         case "status":
                             foreach (var e in data.Extensions)
                                 Console.WriteLine($"{e.Number} {e.User} {e.TypeName}" + (e.Type == 2 ? (e.Connected ? " conectado" : " desconectado")
-                                    : e.Type == 45 ? (e.Registered ? " registrado" : " nao registrado") + (e.Busy ? " ocupado" : " livre") : ""));
+                                    : e.Type == 45 ? (e.Registered ? " registrado" + (e.Contact != null ? $" em {e.Contact}" : "") : " nao registrado")
+                                    + (e.Busy ? " ocupado" : " livre") + $" correio {e.NewMessages}/{e.OldMessages}" : ""));
+                            break;
+                        case "busy":
+                        case "free":
+                            if (x == null)
+                                goto default;
+                            phones.SetBusy(x, w[0] == "busy");
+                            break;
+                        case "mwi":
+                            if (x == null || counts?.Length != 2 || !int.TryParse(counts[0], out int fresh) || !int.TryParse(counts[1], out int old))
+                                goto default;
+                            phones.SetMessages(x, fresh, old);
+                            break;
+                        case "provision":
+                            Console.WriteLine($"provisionamento enviado a {phones.Provision()} telefones");
                             break;
                         case "quit":
                             server.Stop();
+                            phones.Stop();
                             return;
                         default:
-                            Console.WriteLine("comandos: status, quit");
+                            Console.WriteLine("comandos: status, busy RAMAL, free RAMAL, mwi RAMAL NOVAS/OUVIDAS, provision, quit");
                             break;
                     }
                 }

@@ -1,10 +1,14 @@
 // Stand-in for the PortSIP VoIP SDK's engine class (PortSipLib), which is not served here.
 // It keeps the settings, sessions and subscriptions the app gives it and answers as the SDK does
-// (0, or a session/subscription id, on success; a negative error code otherwise). No SIP is sent
-// yet; the engine's events go to the listener given at construction.
+// (0, or a session/subscription id, on success; a negative error code otherwise). Registration and
+// subscriptions are real SIP over UDP (Sip.cs) with the server setUser names; calls are not sent yet.
+// The engine's events go to the listener given at construction, on the UI thread.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
 using Android.Content;
 using PortSIP;
 
@@ -56,6 +60,12 @@ namespace PortSip.AndroidSample
         public int AudioRtpPortMin, AudioRtpPortMax, VideoRtpPortMin, VideoRtpPortMax;
         public int VideoDeviceId, SubscriptionTime = 3600;
 
+        protected SipTransport sip;
+        protected SipDialog reg;
+        protected readonly Dictionary<string, SipDialog> dialogs = new Dictionary<string, SipDialog>();
+
+        protected string Domain => string.IsNullOrEmpty(UserDomain) ? SipServer : UserDomain;
+
         public PortSipLib(Context context, IPortSIPEvents events)
         {
             this.context = context;
@@ -68,7 +78,11 @@ namespace PortSip.AndroidSample
         {
             Transport = transport;
             LocalIP = localIP;
-            LocalSipPort = localSIPPort;
+            sip?.Dispose();
+            sip = new SipTransport(localIP, localSIPPort) { OnRequest = OnRequest };
+            sip.OnReceived = m => { if (CallbackReceivedSignaling) Raise(e => e.onReceivedSignaling(IdOf(m), m.Text)); };
+            sip.OnSent = m => { if (CallbackSendingSignaling) Raise(e => e.onSendingSignaling(IdOf(m), m.Text)); };
+            LocalSipPort = sip.Port;
             MaxCallLines = maxCallLines;
             UserAgent = sipAgent;
             Initialized = true;
@@ -81,6 +95,10 @@ namespace PortSip.AndroidSample
                 Close(sessionId);
             Subscriptions.Clear();
             removeUser();
+            sip?.Dispose();
+            sip = null;
+            reg = null;
+            dialogs.Clear();
             Conference = false;
             Initialized = false;
         }
@@ -120,15 +138,131 @@ namespace PortSip.AndroidSample
                 return ECoreNotInitialized;
             RegisterExpires = expires;
             RegisterRetryTimes = retryTimes;
+            lock (sip)
+            {
+                reg?.Refresh?.Dispose();
+                reg = null;
+                try
+                {
+                    sip.SetServer(string.IsNullOrEmpty(OutboundServer) ? SipServer : OutboundServer,
+                        string.IsNullOrEmpty(OutboundServer) ? SipServerPort : OutboundServerPort);
+                }
+                catch (Exception)
+                {
+                    Raise(e => e.onRegisterFailure("Service Unavailable", 503, ""));
+                    return 0;
+                }
+                string aor = "<sip:" + UserName + "@" + Domain + ">";
+                reg = new SipDialog { CallId = SipMessage.NewId(), LocalTag = SipMessage.NewId(), LocalUri = aor, RemoteUri = aor, Target = "sip:" + Domain };
+                Register(reg, expires);
+            }
             return 0;
         }
 
+        /// <summary>Sends Expires: 0 for a registration the server took, waiting up to a second for its answer.</summary>
         public int unRegisterServer()
         {
             if (!Initialized)
                 return ECoreNotInitialized;
             RegisterExpires = 0;
+            var done = new ManualResetEventSlim();
+            lock (sip)
+            {
+                SipDialog d = reg;
+                reg = null;
+                if (d == null || !d.Confirmed)
+                    return 0;
+                d.Refresh?.Dispose();
+                SipMessage req = NewRequest(d, "REGISTER");
+                req["Expires"] = "0";
+                Send(d, req, res => { if (res.Status >= 200) done.Set(); });
+            }
+            done.Wait(1000);
             return 0;
+        }
+
+        /// <summary>
+        /// REGISTER with the digest answer; the first 2xx raises onRegisterSuccess, and the registration
+        /// is refreshed at 80% of the granted time; a final failure (refresh too) raises onRegisterFailure.
+        /// </summary>
+        protected void Register(SipDialog d, int expires)
+        {
+            SipMessage req = NewRequest(d, "REGISTER");
+            req["Expires"] = expires.ToString();
+            Send(d, req, res =>
+            {
+                if (res.Status < 200 || d != reg)
+                    return;
+                if (res.Status >= 300)
+                {
+                    d.Confirmed = false;
+                    Raise(e => e.onRegisterFailure(res.Reason, res.Status, res.Text));
+                    return;
+                }
+                int granted = int.TryParse(res["Expires"], out int g) && g > 0 ? g : expires;
+                d.Refresh = sip.After(granted * 800, () => { if (d == reg) Register(d, expires); });
+                if (!d.Confirmed)
+                    Raise(e => e.onRegisterSuccess(res.Reason, res.Status, res.Text));
+                d.Confirmed = true;
+            });
+        }
+
+        protected SipMessage NewRequest(SipDialog d, string method)
+        {
+            var m = new SipMessage { Method = method, Uri = d.Target };
+            m["Max-Forwards"] = "70";
+            m["From"] = d.LocalUri + ";tag=" + d.LocalTag;
+            m["To"] = d.RemoteUri + (d.RemoteTag != null ? ";tag=" + d.RemoteTag : "");
+            m["Call-ID"] = d.CallId;
+            m["CSeq"] = ++d.CSeq + " " + method;
+            m["Contact"] = "<sip:" + UserName + "@" + sip.Host + ":" + sip.Port + ">";
+            m["User-Agent"] = UserAgent;
+            return m;
+        }
+
+        /// <summary>Sends a request in the dialog, answering one 401/407 challenge with the account's digest.</summary>
+        protected void Send(SipDialog d, SipMessage req, Action<SipMessage> done)
+        {
+            sip.Request(req, res =>
+            {
+                string header = res.Status == 401 ? "Authorization" : "Proxy-Authorization";
+                if ((res.Status == 401 || res.Status == 407) && req[header] == null)
+                {
+                    req[header] = SipMessage.Digest(res[res.Status == 401 ? "WWW-Authenticate" : "Proxy-Authenticate"],
+                        string.IsNullOrEmpty(AuthName) ? UserName : AuthName, Password, req.Method, req.Uri);
+                    req["CSeq"] = ++d.CSeq + " " + req.Method;
+                    Send(d, req, done);
+                }
+                else
+                    done(res);
+            });
+        }
+
+        /// <summary>Requests from the server, by method: NOTIFY and OPTIONS are answered 200, others 501 (calls come later).</summary>
+        protected void OnRequest(SipMessage req, IPEndPoint from)
+        {
+            switch (req.Method)
+            {
+                case "ACK":
+                    break;
+                case "NOTIFY":
+                case "OPTIONS":
+                    sip.Send(req.Reply(200, "OK"), from);
+                    break;
+                default:
+                    sip.Send(req.Reply(501, "Not Implemented"), from);
+                    break;
+            }
+        }
+
+        protected long IdOf(SipMessage m)
+        {
+            return dialogs.TryGetValue(m["Call-ID"] ?? "", out SipDialog d) ? d.Id : 0;
+        }
+
+        protected void Raise(Action<IPortSIPEvents> e)
+        {
+            Android.Host.MainThread.Post(() => e(events));
         }
 
         public int setSrtpPolicy(SRTP_POLICY srtpPolicy)
@@ -338,13 +472,54 @@ namespace PortSip.AndroidSample
         {
             if (!Initialized)
                 return ECoreNotInitialized;
-            Subscriptions[++lastId] = new[] { to, eventName };
-            return lastId;
+            lock (sip)
+            {
+                Subscriptions[++lastId] = new[] { to, eventName };
+                string uri = "sip:" + to + "@" + Domain;
+                var d = new SipDialog { Id = lastId, CallId = SipMessage.NewId(), LocalTag = SipMessage.NewId(), Event = eventName,
+                    LocalUri = "<sip:" + UserName + "@" + Domain + ">", RemoteUri = "<" + uri + ">", Target = uri };
+                dialogs[d.CallId] = d;
+                Subscribe(d, SubscriptionTime);
+                return lastId;
+            }
         }
 
         public int terminateSubscription(long subscribeId)
         {
-            return Subscriptions.Remove(subscribeId) ? 0 : ECoreNotFoundSubscribeId;
+            if (!Subscriptions.Remove(subscribeId))
+                return ECoreNotFoundSubscribeId;
+            lock (sip)
+            {
+                SipDialog d = dialogs.Values.FirstOrDefault(x => x.Id == subscribeId);
+                dialogs.Remove(d.CallId);
+                d.Refresh?.Dispose();
+                Subscribe(d, 0);
+            }
+            return 0;
+        }
+
+        /// <summary>SUBSCRIBE (Expires 0 ends it); refreshed at 80% of the granted time; a failure raises onSubscriptionFailure.</summary>
+        protected void Subscribe(SipDialog d, int expires)
+        {
+            SipMessage req = NewRequest(d, "SUBSCRIBE");
+            req["Event"] = d.Event;
+            req["Accept"] = d.Event == "dialog" ? "application/dialog-info+xml" : "application/simple-message-summary";
+            req["Expires"] = expires.ToString();
+            Send(d, req, res =>
+            {
+                if (res.Status < 200 || expires == 0 || !Subscriptions.ContainsKey(d.Id))
+                    return;
+                if (res.Status >= 300)
+                {
+                    Subscriptions.Remove(d.Id);
+                    dialogs.Remove(d.CallId);
+                    Raise(e => e.onSubscriptionFailure(d.Id, res.Status));
+                    return;
+                }
+                d.RemoteTag ??= SipMessage.Param(res["To"], "tag");
+                int granted = int.TryParse(res["Expires"], out int g) && g > 0 ? g : expires;
+                d.Refresh = sip.After(granted * 800, () => { if (Subscriptions.ContainsKey(d.Id)) Subscribe(d, expires); });
+            });
         }
 
         /// <summary>Ends a session as the SDK does on hang-up or rejection, closing its recording.</summary>

@@ -8,10 +8,11 @@ using Android.Util;
 namespace Tallelio.Droid.Services
 {
     /// <summary>
-    /// No intent filter is declared, so this receiver gets only broadcasts addressed to it
-    /// explicitly. Unlike StartReceiver, the restart is not gated by any preference.
+    /// Receives the broadcast that CallReceiverService sends from OnDestroy. Unlike StartReceiver,
+    /// the restart is not gated by any preference.
     /// </summary>
     [BroadcastReceiver(Enabled = true)]
+    [IntentFilter(new string[] { "Tallelio.Droid.Services.RestartServiceReceiver" })]
     public class RestartServiceReceiver : BroadcastReceiver
     {
         public override void OnReceive(Context context, Intent intent)
