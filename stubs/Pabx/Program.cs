@@ -64,6 +64,14 @@ namespace Pabx
                                 goto default;
                             phones.SetMessages(x, fresh, old);
                             break;
+                        case "answer":
+                        case "reject":
+                        case "hangup":
+                        case "call":
+                            if (x == null || !(w[0] == "answer" ? phones.Answer(x) : w[0] == "hangup" ? phones.Hangup(x)
+                                : w[0] == "call" ? w.Length > 2 && phones.Call(x, w[2]) : phones.Reject(x, w.Length > 2 && int.TryParse(w[2], out int code) ? code : 486)))
+                                Console.WriteLine(line + ": nada a fazer (ramal sem chamada no console, ou com telefone registrado)");
+                            break;
                         case "provision":
                             Console.WriteLine($"provisionamento enviado a {phones.Provision()} telefones");
                             break;
@@ -72,7 +80,7 @@ namespace Pabx
                             phones.Stop();
                             return;
                         default:
-                            Console.WriteLine("comandos: status, busy RAMAL, free RAMAL, mwi RAMAL NOVAS/OUVIDAS, provision, quit");
+                            Console.WriteLine("comandos: status, busy RAMAL, free RAMAL, answer RAMAL, reject RAMAL [CODIGO], hangup RAMAL, call RAMAL DESTINO, mwi RAMAL NOVAS/OUVIDAS, provision, quit");
                             break;
                     }
                 }

@@ -12,7 +12,7 @@ using System.Threading;
 
 namespace Pabx
 {
-    public class SipServer
+    public partial class SipServer
     {
         const string Realm = "pabx";
         const int DefaultExpires = 3600;
@@ -51,21 +51,31 @@ namespace Pabx
                 while (true)
                 {
                     var m = SipMessage.Parse(Encoding.UTF8.GetString(socket.Receive(ref from)));
-                    if (m.IsRequest)
-                        lock (data)
+                    lock (data)
+                        if (m.IsRequest)
                             Handle(m, from);
+                        else
+                            Response(m);
                 }
             }
             catch (SocketException) { }
             catch (ObjectDisposedException) { }
         }
 
-        // Requests by method; responses (to the server's NOTIFYs) need nothing. Calls between
-        // extensions (INVITE, ACK, CANCEL, BYE, REFER, INFO) are routed here in a later step.
+        // Requests by method; those within a call (BYE, CANCEL, re-INVITE, INFO, REFER...) go to its leg.
         void Handle(SipMessage m, IPEndPoint from)
         {
+            var leg = LegOf(m);
+            if (leg != null && m.Method != "ACK")
+            {
+                InCall(leg, m, from);
+                return;
+            }
             switch (m.Method)
             {
+                case "INVITE":
+                    NewCall(m, from);
+                    break;
                 case "REGISTER":
                     Register(m, from);
                     break;
@@ -73,6 +83,12 @@ namespace Pabx
                     Subscribe(m, from);
                     break;
                 case "ACK":
+                    break;
+                case "BYE":
+                case "CANCEL":
+                case "INFO":
+                case "REFER":
+                    Send(Reply(m, 481, "Call/Transaction Does Not Exist"), from);
                     break;
                 default:
                     Send(Reply(m, 501, "Not Implemented"), from);
@@ -170,7 +186,7 @@ namespace Pabx
             Send(n, s.Contact);
         }
 
-        // The console's phones going off or on hook (and, later, routed calls): dialog subscribers of the extension are told.
+        // The console's phones going off or on hook, and routed calls: dialog subscribers of the extension are told.
         public void SetBusy(Extension e, bool busy)
         {
             lock (data)

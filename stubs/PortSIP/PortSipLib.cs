@@ -1,13 +1,15 @@
 // Stand-in for the PortSIP VoIP SDK's engine class (PortSipLib), which is not served here.
 // It keeps the settings, sessions and subscriptions the app gives it and answers as the SDK does
 // (0, or a session/subscription id, on success; a negative error code otherwise). Registration and
-// subscriptions are real SIP over UDP (Sip.cs) with the server setUser names; calls are not sent yet.
+// subscriptions and calls are real SIP over UDP (Sip.cs) with the server setUser names; media is not
+// rebuilt (SDP is offered, no RTP is sent).
 // The engine's events go to the listener given at construction, on the UI thread.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Android.Content;
 using PortSIP;
@@ -27,10 +29,11 @@ namespace PortSip.AndroidSample
         public class CallSession
         {
             public string Remote;
-            public bool Video, SendingVideo, Answered, Held, InConference;
+            public bool Video, SendingVideo, Answered, Connected, Held, InConference, Incoming;
             public bool MuteIncomingAudio, MuteOutgoingAudio, MuteIncomingVideo, MuteOutgoingVideo;
-            public string ReferTo;
-            public readonly List<int> DtmfSent = new List<int>();
+            public SipDialog Dialog;
+            public SipMessage Invite; // the INVITE sent, or the one received (its To then carries our tag)
+            public IPEndPoint From;
             public string RecordFile;
             public DateTime RecordStart;
         }
@@ -215,10 +218,12 @@ namespace PortSip.AndroidSample
             m["To"] = d.RemoteUri + (d.RemoteTag != null ? ";tag=" + d.RemoteTag : "");
             m["Call-ID"] = d.CallId;
             m["CSeq"] = ++d.CSeq + " " + method;
-            m["Contact"] = "<sip:" + UserName + "@" + sip.Host + ":" + sip.Port + ">";
+            m["Contact"] = Contact;
             m["User-Agent"] = UserAgent;
             return m;
         }
+
+        protected string Contact => "<sip:" + UserName + "@" + sip.Host + ":" + sip.Port + ">";
 
         /// <summary>Sends a request in the dialog, answering one 401/407 challenge with the account's digest.</summary>
         protected void Send(SipDialog d, SipMessage req, Action<SipMessage> done)
@@ -238,12 +243,61 @@ namespace PortSip.AndroidSample
             });
         }
 
-        /// <summary>Requests from the server, by method: NOTIFY and OPTIONS are answered 200, others 501 (calls come later).</summary>
+        /// <summary>
+        /// Requests from the server, by method: a new INVITE rings (100, 180, onInviteIncoming), one in a
+        /// call is a hold or unhold; ACK, CANCEL, BYE and INFO end or update the call they name.
+        /// </summary>
         protected void OnRequest(SipMessage req, IPEndPoint from)
         {
+            SipDialog d = dialogs.GetValueOrDefault(req["Call-ID"] ?? "");
+            CallSession s = d != null ? Sessions.GetValueOrDefault(d.Id) : null;
             switch (req.Method)
             {
+                case "INVITE" when d == null:
+                    Incoming(req, from);
+                    break;
+                case "INVITE" when s == null:
+                    sip.Send(req.Reply(481, "Call/Transaction Does Not Exist"), from);
+                    break;
+                case "INVITE" when s.Incoming && req["CSeq"] == s.Invite["CSeq"]:
+                    if (!s.Answered)
+                        sip.Send(s.Invite.Reply(180, "Ringing"), from);
+                    break;
+                case "INVITE":
+                    bool held = Regex.IsMatch(req.Body, "a=(sendonly|inactive)");
+                    SipMessage ok = req.Reply(200, "OK");
+                    ok["Contact"] = Contact;
+                    Sdp(ok, s, held ? "recvonly" : "sendrecv");
+                    sip.Send(ok, from);
+                    if (held)
+                        Raise(e => e.onRemoteHold(d.Id));
+                    else
+                        Raise(e => e.onRemoteUnHold(d.Id, Codecs(req.Body, "audio"), Codecs(req.Body, "video"), Has(req.Body, "audio"), Has(req.Body, "video")));
+                    break;
                 case "ACK":
+                    if (s != null && s.Answered && !s.Connected)
+                    {
+                        s.Connected = true;
+                        Raise(e => e.onInviteConnected(d.Id));
+                    }
+                    break;
+                case "CANCEL":
+                case "BYE":
+                    sip.Send(req.Reply(s != null ? 200 : 481, s != null ? "OK" : "Call/Transaction Does Not Exist"), from);
+                    if (s == null || (req.Method == "CANCEL" && s.Answered))
+                        break;
+                    if (req.Method == "CANCEL")
+                        sip.Send(s.Invite.Reply(487, "Request Terminated"), from);
+                    Close(d.Id);
+                    Raise(e => e.onInviteClosed(d.Id));
+                    break;
+                case "INFO":
+                    sip.Send(req.Reply(200, "OK"), from);
+                    Match signal = Regex.Match(req.Body, "Signal=\\s*(\\w|\\*|#)");
+                    if (signal.Success && s != null)
+                        Raise(e => e.onRecvDtmfTone(d.Id, int.TryParse(signal.Groups[1].Value, out int t) ? t : "*#ABCD".IndexOf(signal.Groups[1].Value) + 10));
+                    else
+                        Raise(e => e.onRecvInfo(req.Text));
                     break;
                 case "NOTIFY":
                 case "OPTIONS":
@@ -253,6 +307,112 @@ namespace PortSip.AndroidSample
                     sip.Send(req.Reply(501, "Not Implemented"), from);
                     break;
             }
+        }
+
+        /// <summary>A new call from the server: our dialog answers 100 and 180 with its tag, then the app hears of it.</summary>
+        protected void Incoming(SipMessage req, IPEndPoint from)
+        {
+            var d = new SipDialog { Id = ++lastId, CallId = req["Call-ID"], LocalTag = SipMessage.NewId(), RemoteTag = SipMessage.Param(req["From"], "tag"),
+                LocalUri = req["To"], RemoteUri = Regex.Replace(req["From"], ";tag=[^;]*", ""), Target = UriOf(req["Contact"] ?? req["From"]) };
+            req["To"] += ";tag=" + d.LocalTag;
+            dialogs[d.CallId] = d;
+            Sessions[d.Id] = new CallSession { Remote = UriOf(req["From"]), Video = Has(req.Body, "video"), Incoming = true, Dialog = d, Invite = req, From = from };
+            sip.Send(req.Reply(100, "Trying"), from);
+            sip.Send(req.Reply(180, "Ringing"), from);
+            Raise(e => e.onInviteIncoming(d.Id, NameOf(req["From"]), UriOf(req["From"]), NameOf(req["To"]), UriOf(req["To"]),
+                Codecs(req.Body, "audio"), Codecs(req.Body, "video"), Has(req.Body, "audio"), Has(req.Body, "video"), req.Text));
+        }
+
+        /// <summary>Our INVITE's responses as the SDK reports them; each final one is ACKed, a 2xx for a call hung up meanwhile is ended by BYE.</summary>
+        protected void Invited(CallSession s, SipMessage res)
+        {
+            SipDialog d = s.Dialog;
+            bool live = Sessions.ContainsKey(d.Id);
+            if (res.Status >= 200 && res.Status < 300)
+            {
+                d.RemoteTag = SipMessage.Param(res["To"], "tag");
+                d.Target = res["Contact"] != null ? UriOf(res["Contact"]) : d.Target;
+            }
+            if (res.Status >= 200 && res.Status != 408)
+                Ack(d, s.Invite, res);
+            if (!live)
+            {
+                if (res.Status >= 200 && res.Status < 300)
+                    Send(d, NewRequest(d, "BYE"), _ => { });
+                return;
+            }
+            if (res.Status == 100)
+                Raise(e => e.onInviteTrying(d.Id));
+            else if (res.Status < 200 && res.Body == "")
+                Raise(e => e.onInviteRinging(d.Id, res.Reason, res.Status, res.Text));
+            else if (res.Status < 200)
+                Raise(e => e.onInviteSessionProgress(d.Id, Codecs(res.Body, "audio"), Codecs(res.Body, "video"), true, Has(res.Body, "audio"), Has(res.Body, "video"), res.Text));
+            else if (res.Status < 300)
+            {
+                s.Answered = s.Connected = true;
+                s.Video &= Has(res.Body, "video");
+                Raise(e => e.onInviteAnswered(d.Id, NameOf(res["From"]), UriOf(res["From"]), NameOf(res["To"]), UriOf(res["To"]),
+                    Codecs(res.Body, "audio"), Codecs(res.Body, "video"), Has(res.Body, "audio"), Has(res.Body, "video"), res.Text));
+                Raise(e => e.onInviteConnected(d.Id));
+            }
+            else
+            {
+                Close(d.Id);
+                Raise(e => e.onInviteFailure(d.Id, res.Reason, res.Status, res.Text));
+            }
+        }
+
+        /// <summary>ACK for an INVITE's final response: a new transaction for a 2xx, the INVITE's own Via otherwise.</summary>
+        protected void Ack(SipDialog d, SipMessage invite, SipMessage res)
+        {
+            SipMessage ack = NewRequest(d, "ACK");
+            d.CSeq--;
+            ack["CSeq"] = res["CSeq"].Split(' ')[0] + " ACK";
+            ack["To"] = res["To"];
+            ack.Headers.Insert(0, new[] { "Via", res.Status >= 300 ? invite["Via"] : "SIP/2.0/UDP " + sip.Host + ":" + sip.Port + ";branch=z9hG4bK" + SipMessage.NewId() });
+            sip.Send(ack, sip.Server);
+        }
+
+        /// <summary>A minimal SDP offer or answer: the enabled codecs' payload types, video when the call has it, and the direction.</summary>
+        protected void Sdp(SipMessage m, CallSession s, string direction)
+        {
+            string audio = string.Join(" ", AudioCodecs.Select(c => (int)c).DefaultIfEmpty(0)) + " 101";
+            string video = string.Join(" ", VideoCodecs.Select(c => VideoPayloadTypes.TryGetValue(c, out int pt) ? pt : (int)c).DefaultIfEmpty(125));
+            m["Content-Type"] = "application/sdp";
+            m.Body = "v=0\r\no=- " + s.Dialog.Id + " " + s.Dialog.CSeq + " IN IP4 " + sip.Host + "\r\ns=-\r\nc=IN IP4 " + sip.Host + "\r\nt=0 0\r\n"
+                + "m=audio " + (AudioRtpPortMin > 0 ? AudioRtpPortMin : 10000) + " RTP/AVP " + audio + "\r\na=" + direction + "\r\n"
+                + (s.Video ? "m=video " + (VideoRtpPortMin > 0 ? VideoRtpPortMin : 10002) + " RTP/AVP " + video + "\r\na=" + direction + "\r\n" : "");
+        }
+
+        protected static bool Has(string sdp, string media)
+        {
+            return Regex.IsMatch(sdp, "m=" + media + " [1-9]");
+        }
+
+        /// <summary>The names of the known codecs an SDP offers for the media, comma separated.</summary>
+        protected string Codecs(string sdp, string media)
+        {
+            Match m = Regex.Match(sdp, "m=" + media + " [1-9]\\d* \\S+ ([\\d ]+)");
+            return string.Join(",", m.Groups[1].Value.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(int.Parse)
+                .Select(pt => media == "audio" ? (Enum)(AUDIOCODEC_TYPE)pt : VideoPayloadTypes.ContainsValue(pt) ? VideoPayloadTypes.First(p => p.Value == pt).Key : (VIDEOCODEC_TYPE)pt)
+                .Where(c => Enum.IsDefined(c.GetType(), c)).Select(c => c.ToString().Split('_')[1]));
+        }
+
+        protected static string UriOf(string value)
+        {
+            Match m = Regex.Match(value ?? "", "<([^>]*)>");
+            return m.Success ? m.Groups[1].Value : (value ?? "").Split(';')[0].Trim();
+        }
+
+        protected static string NameOf(string value)
+        {
+            int i = (value ?? "").IndexOf('<');
+            return i > 0 ? value.Substring(0, i).Trim().Trim('"') : "";
+        }
+
+        protected string SipUri(string target)
+        {
+            return target.StartsWith("sip:") ? target : "sip:" + target + "@" + Domain;
         }
 
         protected long IdOf(SipMessage m)
@@ -341,52 +501,115 @@ namespace PortSip.AndroidSample
                 return ECoreNotInitialized;
             if (string.IsNullOrEmpty(callee))
                 return ECoreCalleeEmpty;
-            Sessions[++lastId] = new CallSession { Remote = callee, Video = videoCall };
-            return lastId;
+            lock (sip)
+            {
+                string uri = SipUri(callee);
+                var d = new SipDialog { Id = ++lastId, CallId = SipMessage.NewId(), LocalTag = SipMessage.NewId(), Target = uri, RemoteUri = "<" + uri + ">",
+                    LocalUri = (string.IsNullOrEmpty(DisplayName) ? "" : "\"" + DisplayName + "\" ") + "<sip:" + UserName + "@" + Domain + ">" };
+                var s = Sessions[d.Id] = new CallSession { Remote = callee, Video = videoCall, Dialog = d };
+                dialogs[d.CallId] = d;
+                s.Invite = NewRequest(d, "INVITE");
+                Sdp(s.Invite, s, "sendrecv");
+                Send(d, s.Invite, res => Invited(s, res));
+                return d.Id;
+            }
         }
 
+        /// <summary>200 OK with our SDP to a ringing call; its ACK raises onInviteConnected.</summary>
         public int answerCall(long sessionId, bool videoCall)
         {
-            if (!Sessions.TryGetValue(sessionId, out CallSession session))
+            if (!Sessions.TryGetValue(sessionId, out CallSession s) || !s.Incoming || s.Answered)
                 return ECoreCallIdNotFound;
-            session.Answered = true;
-            session.Video = videoCall;
+            lock (sip)
+            {
+                s.Answered = true;
+                s.Video &= videoCall;
+                SipMessage ok = s.Invite.Reply(200, "OK");
+                ok["Contact"] = Contact;
+                Sdp(ok, s, "sendrecv");
+                sip.Send(ok, s.From);
+            }
             return 0;
         }
 
         public int rejectCall(long sessionId, int code)
         {
-            return Close(sessionId);
+            return End(sessionId, code);
         }
 
         public int hangUp(long sessionId)
         {
-            return Close(sessionId);
+            return End(sessionId, 486);
+        }
+
+        /// <summary>A ringing incoming call is answered with the code, our unanswered INVITE is CANCELled, a call in progress gets BYE.</summary>
+        protected int End(long sessionId, int code)
+        {
+            if (!Sessions.TryGetValue(sessionId, out CallSession s))
+                return ECoreCallIdNotFound;
+            lock (sip)
+            {
+                if (s.Incoming && !s.Answered)
+                    sip.Send(s.Invite.Reply(code, code == 486 ? "Busy Here" : code == 480 ? "Temporarily Unavailable" : code == 603 ? "Decline" : "Rejected"), s.From);
+                else if (!s.Answered)
+                {
+                    var cancel = new SipMessage { Method = "CANCEL", Uri = s.Invite.Uri };
+                    foreach (string h in new[] { "Max-Forwards", "From", "To", "Call-ID" })
+                        cancel[h] = s.Invite[h];
+                    cancel["CSeq"] = s.Invite["CSeq"].Split(' ')[0] + " CANCEL";
+                    sip.Request(cancel, _ => { }, SipMessage.Param(s.Invite["Via"], "branch"));
+                }
+                else
+                    Send(s.Dialog, NewRequest(s.Dialog, "BYE"), _ => { });
+                return Close(sessionId);
+            }
         }
 
         public int hold(long sessionId)
         {
-            if (!Sessions.TryGetValue(sessionId, out CallSession session))
-                return ECoreCallIdNotFound;
-            session.Held = true;
-            return 0;
+            return ReInvite(sessionId, true);
         }
 
         public int unHold(long sessionId)
         {
-            if (!Sessions.TryGetValue(sessionId, out CallSession session))
+            return ReInvite(sessionId, false);
+        }
+
+        /// <summary>re-INVITE offering a=sendonly (hold) or a=sendrecv (unhold); the 2xx is ACKed.</summary>
+        protected int ReInvite(long sessionId, bool held)
+        {
+            if (!Sessions.TryGetValue(sessionId, out CallSession s) || !s.Answered)
                 return ECoreCallIdNotFound;
-            session.Held = false;
+            lock (sip)
+            {
+                s.Held = held;
+                SipMessage req = NewRequest(s.Dialog, "INVITE");
+                Sdp(req, s, held ? "sendonly" : "sendrecv");
+                Send(s.Dialog, req, res => { if (res.Status >= 200 && res.Status != 408) Ack(s.Dialog, req, res); });
+            }
             return 0;
         }
 
+        /// <summary>DTMF_INFO sends INFO application/dtmf-relay; RFC 2833 would go in the media, which is not rebuilt.</summary>
         public int sendDtmf(long sessionId, DTMF_METHOD dtmfMethod, int code, int dtmfDuration, bool playDtmfTone)
         {
-            if (!Sessions.TryGetValue(sessionId, out CallSession session))
+            if (!Sessions.TryGetValue(sessionId, out CallSession s))
                 return ECoreCallIdNotFound;
             if (code < 0 || code > 15)
                 return ECoreWrongDTMFTone;
-            session.DtmfSent.Add(code);
+            char tone = "0123456789*#ABCD"[code];
+            if (dtmfMethod != DTMF_METHOD.DTMF_INFO)
+            {
+                Console.WriteLine("DTMF RFC 2833 " + tone + " (no media)");
+                return 0;
+            }
+            lock (sip)
+            {
+                SipMessage req = NewRequest(s.Dialog, "INFO");
+                req["Content-Type"] = "application/dtmf-relay";
+                req.Body = "Signal=" + tone + "\r\nDuration=" + dtmfDuration + "\r\n";
+                Send(s.Dialog, req, _ => { });
+            }
             return 0;
         }
 
@@ -398,11 +621,24 @@ namespace PortSip.AndroidSample
             return 0;
         }
 
+        /// <summary>REFER with Refer-To the number (or URI): 202 raises onReferAccepted, a failure onReferRejected.</summary>
         public int refer(long sessionId, string referTo)
         {
-            if (!Sessions.TryGetValue(sessionId, out CallSession session))
+            if (!Sessions.TryGetValue(sessionId, out CallSession s))
                 return ECoreCallIdNotFound;
-            session.ReferTo = referTo;
+            lock (sip)
+            {
+                SipMessage req = NewRequest(s.Dialog, "REFER");
+                req["Refer-To"] = "<" + SipUri(referTo) + ">";
+                req["Referred-By"] = "<sip:" + UserName + "@" + Domain + ">";
+                Send(s.Dialog, req, res =>
+                {
+                    if (res.Status >= 300)
+                        Raise(e => e.onReferRejected(sessionId, res.Reason, res.Status));
+                    else if (res.Status >= 200)
+                        Raise(e => e.onReferAccepted(sessionId));
+                });
+            }
             return 0;
         }
 

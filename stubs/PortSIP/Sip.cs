@@ -107,7 +107,7 @@ namespace PortSip.AndroidSample
         }
     }
 
-    /// <summary>A registration, subscription (later: call) with the server: its identifiers and CSeq.</summary>
+    /// <summary>A registration, subscription or call with the server: its identifiers and CSeq.</summary>
     public class SipDialog
     {
         public long Id;
@@ -198,13 +198,13 @@ namespace PortSip.AndroidSample
             OnSent?.Invoke(m);
         }
 
-        /// <summary>Sends a request to the server with a new Via branch; done gets each response (1xx too) or a 408.</summary>
-        public void Request(SipMessage req, Action<SipMessage> done)
+        /// <summary>Sends a request to the server with a new Via branch (or the one given, for CANCEL); done gets each response (1xx too) or a 408.</summary>
+        public void Request(SipMessage req, Action<SipMessage> done, string branch = null)
         {
             lock (this)
             {
                 req.Headers.RemoveAll(h => h[0] == "Via");
-                req.Headers.Insert(0, new[] { "Via", "SIP/2.0/UDP " + Host + ":" + Port + ";branch=z9hG4bK" + SipMessage.NewId() });
+                req.Headers.Insert(0, new[] { "Via", "SIP/2.0/UDP " + Host + ":" + Port + ";branch=" + (branch ?? "z9hG4bK" + SipMessage.NewId()) });
                 var t = new Transaction { Request = req, Done = done };
                 pending[Key(req)] = t;
                 t.Timer = new Timer(_ => Tick(t));
