@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using Android.Host;
 using Pabx;
 using Tallelio.Shared;
@@ -18,6 +20,7 @@ namespace Tallelio.Tests
         public static readonly string Root = FindRoot();
         protected Emulator App;
         protected IctiServer Server;
+        protected SipServer Sip;
         protected PabxData Pbx;
         protected readonly string Data = Path.Combine(Path.GetTempPath(), "app-" + Guid.NewGuid().ToString("N"));
 
@@ -32,10 +35,61 @@ namespace Tallelio.Tests
         // Starts the app on the calling thread (its UI thread), the user having granted the permissions it asks for.
         protected void Boot()
         {
+            EndProcess();
             Device.DataDir = Data;
             File.WriteAllLines(Path.Combine(Data, "granted_permissions.txt"), new[] { "READ_CONTACTS", "WRITE_CONTACTS", "WRITE_EXTERNAL_STORAGE", "CAMERA", "RECORD_AUDIO" }.Select(p => "android.permission." + p));
-            FavoritesManager.Instance.ClearBuffer();
             App = Emulator.Start(Data, typeof(Tallelio.Droid.Resource).Assembly);
+        }
+
+        // A new process has none of what the last one left: the engine (its socket and timers), the service's timer,
+        // the singletons, activities and flags in the app's static fields. The ICTI client stays, as its threads may
+        // still use the semaphore that its constructor makes anew: its request under way ends and its connection goes.
+        static void EndProcess()
+        {
+            var pabx = PABXCommunicationManager.Instance;
+            var pabxAccess = (Semaphore)typeof(PABXCommunicationManager).GetField("PabxAccess", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            if (pabxAccess.WaitOne(10000))
+                pabxAccess.Release();
+            if (typeof(PABXCommunicationManager).GetField("socket", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(pabx) != null)
+                pabx.OnSocketDisconnected();
+            Tallelio.Droid.PortSipManager.Instance.engine?.unInitialize();
+            Tallelio.Droid.CallReceiverService.timer?.Dispose();
+            foreach (Type t in typeof(Tallelio.Droid.Resource).Assembly.GetTypes().Concat(typeof(AuthManagerSingleton).Assembly.GetTypes()))
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+                    if (!f.IsLiteral && !f.IsInitOnly && (f.FieldType == typeof(bool) || f.FieldType == typeof(System.Timers.Timer) || f.FieldType.Assembly == t.Assembly)
+                        && f.FieldType != typeof(PABXCommunicationManager))
+                        f.SetValue(null, f.FieldType == typeof(bool) ? false : null);
+            Tallelio.Droid.ContactTabsFragment.FragmentsToReload.Clear();
+        }
+
+        // The exchange (sample data, or Pbx as the test changed it) with ICTI and SIP on free ports.
+        protected void StartPbx()
+        {
+            Pbx ??= PabxData.Load(Path.Combine(Root, "stubs", "Pabx", "pabx.json"));
+            (Server = new IctiServer(Pbx)).Start(0);
+            (Sip = new SipServer(Pbx)).Start(0);
+        }
+
+        // Types extension 2001's account in the login screen, server and NAT pair 127.0.0.1 on the port, and taps Entrar.
+        protected string Login(string senha, int porta)
+        {
+            if (Screen.Contains("etServerNAT EditText hint"))
+                Do("tap cbServerNAT");
+            foreach (string f in new[] { "etUser", "etPass", "etServer", "etPort", "etServerNAT", "etPortNAT" })
+                Do("clear " + f);
+            foreach (string t in new[] { "etUser 2001", "etPass " + senha, "etServer 127.0.0.1", "etPort " + porta, "etServerNAT 127.0.0.1", "etPortNAT " + porta })
+                Do("type " + t);
+            return Do("tap btnReg");
+        }
+
+        // Starts the exchange and the app, and signs in through the login screen.
+        protected void SignIn()
+        {
+            StartPbx();
+            Boot();
+            Login("sip2001", Sip.Port);
+            See("TOAST Registrado com sucesso");
+            On("MainActivity");
         }
 
         // Runs a user's command; the stand-in prints ERROR when the command cannot be done on this screen.
@@ -54,6 +108,15 @@ namespace Tallelio.Tests
             for (int i = 0; i < 200 && App.Activity?.GetType().Name != activity; i++)
                 App.Pump(50);
             Assert.True(App.Activity?.GetType().Name == activity, "não abriu " + activity + "\n" + Tail);
+        }
+
+        // Pumps the UI queue until the app has done what a background thread of it finishes.
+        protected void Until(Func<bool> done)
+        {
+            bool ok = false;
+            for (int i = 0; i < 100 && !(ok = done()); i++)
+                App.Pump(50);
+            Assert.True(ok, Tail);
         }
 
         protected string Tail => App.Output.Substring(Math.Max(0, App.Output.Length - 3000));
@@ -84,7 +147,9 @@ namespace Tallelio.Tests
         public void Dispose()
         {
             App?.Stop();
+            EndProcess();
             Server?.Stop();
+            Sip?.Stop();
         }
     }
 }

@@ -81,7 +81,7 @@ namespace Tallelio.Tests
             // Fechar kills the process, so the app runs in the stand-in's console host here.
             var p = Process.Start(new ProcessStartInfo("dotnet", "run --project \"" + Path.Combine(Root, "stubs", "AndroidHost") + "\" -- --data " + Data)
             { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true });
-            p.StandardInput.Write("grant CAMERA\ngrant RECORD_AUDIO\ngrant WRITE_EXTERNAL_STORAGE\ntap tvSkip\nback\nmenu menu_close\nscreen\nquit\n");
+            p.StandardInput.Write("grant CAMERA\ngrant RECORD_AUDIO\ngrant WRITE_EXTERNAL_STORAGE\ngrant READ_CONTACTS\ntap tvSkip\nback\nmenu menu_close\nscreen\nquit\n");
             p.StandardInput.Close();
             string output = p.StandardOutput.ReadToEnd();
             Assert.True(p.WaitForExit(120000));
@@ -175,6 +175,7 @@ namespace Tallelio.Tests
             Do("tap BtnProvision");
             See("TOAST Provisionamento efetuado com sucesso");
             var prefs = PreferenceManager.GetDefaultSharedPreferences(Application.Context);
+            Until(() => prefs.GetString("flashCommand", null) != null);
             Assert.Equal("#700", prefs.GetString("conferenceCommand", null));
             Assert.Equal("*16", prefs.GetString("voiceMailCommand", null));
             Assert.Equal("*39", prefs.GetString("rentationCommand", null));

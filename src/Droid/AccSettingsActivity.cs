@@ -210,9 +210,9 @@ namespace Tallelio.Droid
 
 			Tallelio.Shared.CallHistoryManager.Instance.Clear();
 
-			Tallelio.Shared.MonitorBlfManager.Instance.Items.Clear();
+			Tallelio.Shared.MonitorBlfManager.Instance.Clear();
 
-			Tallelio.Shared.FavoritesManager.Instance.Items.Clear();
+			Tallelio.Shared.FavoritesManager.Instance.Clear();
 
 
 			var intent = Intent.MakeRestartActivityTask(this.PackageManager.GetLaunchIntentForPackage(this.PackageName).Component);

@@ -67,6 +67,7 @@ namespace Tallelio.Droid
         int dialerMode = -1;
         bool conferencePending;
         bool conference;
+        bool logged;
 
         protected abstract string WaitingText { get; }
 
@@ -298,6 +299,17 @@ namespace Tallelio.Droid
                 HistoryStatus(answeredAt != null), contactImg);
         }
 
+        // The call is logged as the screen finishes, before the screen below resumes and reads the log.
+        protected override void OnPause()
+        {
+            if (IsFinishing && !logged)
+            {
+                logged = true;
+                AddToHistory();
+            }
+            base.OnPause();
+        }
+
         protected override void OnDestroy()
         {
             if (!CallEnded)
@@ -311,7 +323,10 @@ namespace Tallelio.Droid
             }
             actions1.SetLoudspeakerOff();
             audioManager.SpeakerphoneOn = false;
-            AddToHistory();
+            if (!logged)
+            {
+                AddToHistory();
+            }
             base.OnDestroy();
         }
     }

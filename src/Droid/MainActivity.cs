@@ -122,7 +122,6 @@ namespace Tallelio.Droid
                 {
                     tvNotRegistered.Visibility = ViewStates.Gone;
                 }
-                PortSipManager.Instance.StartBipThread();
             };
 
             CrossConnectivity.Current.ConnectivityTypeChanged +=(sender, args) => {
@@ -239,11 +238,13 @@ namespace Tallelio.Droid
         void RequestPermissions() {
             if (ContextCompat.CheckSelfPermission(this, Manifest.Permission.WriteExternalStorage) != (int)Android.Content.PM.Permission.Granted
                 || ContextCompat.CheckSelfPermission(this, Manifest.Permission.Camera) != (int)Android.Content.PM.Permission.Granted
-                 || ContextCompat.CheckSelfPermission(this, Manifest.Permission.RecordAudio) != (int)Android.Content.PM.Permission.Granted) {
+                 || ContextCompat.CheckSelfPermission(this, Manifest.Permission.RecordAudio) != (int)Android.Content.PM.Permission.Granted
+                 || ContextCompat.CheckSelfPermission(this, Manifest.Permission.ReadContacts) != (int)Android.Content.PM.Permission.Granted) {
                 ActivityCompat.RequestPermissions(this, new string[]{
                     Manifest.Permission.WriteExternalStorage,
                     Manifest.Permission.Camera,
-                    Manifest.Permission.RecordAudio
+                    Manifest.Permission.RecordAudio,
+                    Manifest.Permission.ReadContacts
                 }, REQ_DANGERS_PERMISSION);
             }
         }

@@ -555,6 +555,11 @@ namespace Tallelio.Droid
 
             Console.WriteLine("Subscription Time Set: " + ret);
 
+            if (LoginLauncherActivity.Reference != null)
+            {
+                LoginLauncherActivity.Reference.RegisterSuccess();
+            }
+
             bool mwiSubscribe = preferences.GetBoolean("mwiFlag", true);
 
             try
@@ -602,11 +607,6 @@ namespace Tallelio.Droid
             if (LauncherActivity.Reference != null)
             {
                 LauncherActivity.Reference.RegisterSuccess();
-            }
-
-            if (LoginLauncherActivity.Reference != null)
-            {
-                LoginLauncherActivity.Reference.RegisterSuccess();
             }
 
             if (MainActivity.Reference != null)

@@ -127,6 +127,7 @@ namespace Tallelio.Droid
             engineListeners = new PortSipEventsListener(ActivityContext);
             engine = new PortSipLib(ApplicationContext, engineListeners);
             context = ActivityContext;
+            StartBipThread();
         }
 
         /// <summary>
@@ -372,7 +373,7 @@ namespace Tallelio.Droid
                                                         displayName,
                                                         authName,
                                                         Pass,
-                                                        null,
+                                                        settings.GetString("userDomain", null),
                                                         ServerLocal,
                                                         localPort,
                                                         stunServer, stunPort,
@@ -392,7 +393,7 @@ namespace Tallelio.Droid
                                                         displayName,
                                                         authName,
                                                         Pass,
-                                                        null,
+                                                        settings.GetString("userDomain", null),
                                                         ServerNat,
                                                         localPortNat,
                                                         stunServer, stunPort,
@@ -412,7 +413,7 @@ namespace Tallelio.Droid
                                             displayName,
                                             authName,
                                             Pass,
-                                            null,
+                                            settings.GetString("userDomain", null),
                                             ServerNat,
                                             localPortNat,
                                             stunServer, stunPort,

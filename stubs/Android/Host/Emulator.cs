@@ -72,6 +72,7 @@ namespace Android.Host
             if (app != null)
                 PackageManager.App = app;
             var emulator = new Emulator { ExitOnCrash = exitOnCrash };
+            ActivityManager.Resumed = 0;
             Current = emulator;
             Shell.System = emulator;
             MainThread.Thread = Thread.CurrentThread;

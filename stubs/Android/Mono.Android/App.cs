@@ -171,6 +171,7 @@ namespace Android.App
     public abstract class Service : ContextWrapper
     {
         public Notification ForegroundNotification { get; private set; }
+        private int foregroundId;
 
         public virtual void OnCreate()
         {
@@ -188,6 +189,7 @@ namespace Android.App
         public void StartForeground(int id, Notification notification)
         {
             ForegroundNotification = notification;
+            foregroundId = id;
             NotificationManager.FromContext(this).Notify(id, notification);
         }
 
@@ -195,6 +197,8 @@ namespace Android.App
 
         public void StopForeground(StopForegroundFlags flags)
         {
+            if (ForegroundNotification != null && flags == StopForegroundFlags.Remove)
+                NotificationManager.FromContext(this).Cancel(foregroundId);
             ForegroundNotification = null;
         }
 

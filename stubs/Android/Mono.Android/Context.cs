@@ -158,6 +158,9 @@ namespace Android.Content
                     return defValue;
                 if (v is T t)
                     return t;
+                // JSON keeps no type: a long that fits an int comes back from the file as an int.
+                if (v is int n && typeof(T) == typeof(long))
+                    return (T)(object)(long)n;
                 throw new InvalidCastException(key + " is not a " + typeof(T).Name);
             }
         }

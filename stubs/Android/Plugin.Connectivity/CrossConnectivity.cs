@@ -38,6 +38,12 @@ namespace Plugin.Connectivity
 
     public class ConnectivityImplementation : IConnectivity
     {
+        // The plug-in listens to the sticky connectivity broadcast, which reaches it once as soon as it starts.
+        public ConnectivityImplementation()
+        {
+            Android.Host.MainThread.Post(OnConnectivityChanged);
+        }
+
         public IEnumerable<ConnectionType> ConnectionTypes
         {
             get
