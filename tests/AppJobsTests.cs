@@ -203,19 +203,36 @@ namespace Tallelio.Tests
             On("PermissionsPABXActivity");
             Assert.Equal("sim", Pbx.Find("2001").Programming["naoperturbe"]);
             Assert.Equal("AnaM", Pbx.Find("2001").User);
-            // mail: the voicemail counts
+            // mail: the voicemail counts, as the screen's refresh reads them
+            Pbx.Find("2001").NewMessages = 7;
+            Pbx.Find("2001").OldMessages = 3;
             Do("tap recyclerView#1");
             On("MailPermissionsPABXActivity");
             string s = Screen;
             Assert.Contains("ana@empresa.com.br", s);
+            Until(() => Screen.Contains("tvMsgNovas TextView \"7\""));
+            Assert.Contains("tvMsgOuvidas TextView \"3\"", Screen);
             Do("up");
             // deviations: a target that is no extension is refused by the exchange
             Do("tap recyclerView#2");
+            Do("tap llChamExt");
+            Do("tap llChamInt");
+            s = Screen;
+            Assert.Contains("cbChamExt CheckBox \"Desvio externo de chamada externa\" unchecked", s);
+            Assert.Contains("cbChamInt CheckBox \"Desvio externo de chamada interna\" unchecked", s);
             Do("clear etSeOcupado");
             Do("type etSeOcupado 2999");
             Do("tap btn_send");
             See("TOAST Desvio \"ocupado\" inválido.");
             Assert.Equal("2002", Pbx.Find("2001").Programming["desvioocupado"]);
+            // ... and the corrected one, sent after it, is kept and read back
+            Do("clear etSeOcupado");
+            Do("type etSeOcupado 2003");
+            Do("tap btn_send");
+            See("TOAST Configurações enviadas com sucesso.");
+            Assert.Equal("2003", Pbx.Find("2001").Programming["desvioocupado"]);
+            Do("tap recyclerView#2");
+            Assert.Contains("etSeOcupado EditText \"2003\"", Screen);
             Do("up");
             // category: the shift and what the extension may do
             Do("tap recyclerView#3");
@@ -226,6 +243,10 @@ namespace Tallelio.Tests
             Do("up");
             // multiple calls
             Do("tap recyclerView#4");
+            Do("clear etNumeroInterno");
+            Do("type etNumeroInterno 2099");
+            Do("tap btSend");
+            See("TOAST Número interno inválido.");
             Do("clear etNumeroInterno");
             Do("type etNumeroInterno 2003");
             Do("tap btSend");
@@ -240,6 +261,9 @@ namespace Tallelio.Tests
             Do("tap products_recyclerview#2");
             On("MessagePABXActivity");
             Do("tap RbSMS");
+            Do("type EtDestino 1234567890123456789012345");
+            Assert.Contains("EtDestino EditText \"123456789012345678901234\"", Screen);
+            Do("clear EtDestino");
             Do("type EtDestino 33221100");
             Do("type EtMensagem Oi");
             Do("tap BtnSend");
@@ -289,6 +313,13 @@ namespace Tallelio.Tests
             Do("type EtDestino 2002");
             Do("tap BtDial");
             See("TOAST Realizada discagem interna.");
+            Do("clear EtOrigem");
+            Do("type EtOrigem 11987654321");
+            Do("clear EtDestino");
+            Do("type EtDestino 1234567890123456789012");
+            Assert.Contains("EtDestino EditText \"12345678901234567890\"", Screen);
+            Do("tap BtDial");
+            See("Discagem 11987654321 -> 12345678901234567890");
         }
 
         [Fact]

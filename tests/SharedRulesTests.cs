@@ -38,6 +38,8 @@ namespace Tallelio.Tests
             Assert.False(UsernameValidator.ValidateUsername("João"));
             Assert.False(UsernameValidator.ValidateUsername("joao silva"));
             Assert.False(UsernameValidator.ValidateUsername(""));
+            Assert.True(UsernameValidator.ValidateUsername("AnaMariaSouza201"));
+            Assert.False(UsernameValidator.ValidateUsername("AnaMariaSouza2001"));
         }
 
         [Fact]

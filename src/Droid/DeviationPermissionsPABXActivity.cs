@@ -49,7 +49,9 @@ namespace Tallelio.Droid
             cbSeNaoAtende = FindViewById<CheckBox>(Resource.Id.cbSeNaoAtende);
             cbSeOcupado = FindViewById<CheckBox>(Resource.Id.cbSeOcupado);
             llChamExt = FindViewById<LinearLayout>(Resource.Id.llChamExt);
+            llChamExt.Click += LlChamExt_Click;
             llChamInt = FindViewById<LinearLayout>(Resource.Id.llChamInt);
+            llChamInt.Click += LlChamInt_Click;
             llSigaMe = FindViewById<LinearLayout>(Resource.Id.llSigaMe);
             llSigaMe.Click += LlSigaMe_Click;
             llSeNaoAtender = FindViewById<LinearLayout>(Resource.Id.llSeNaoAtende);
@@ -110,6 +112,7 @@ namespace Tallelio.Droid
 
         void BtnSend_Click(object sender, EventArgs e)
         {
+            ramal = PABXCommunicationManager.Instance.Ramal;
             int tempoDesvio = 0;
             Int32.TryParse(etTempoDesvio.Text, out tempoDesvio);
             

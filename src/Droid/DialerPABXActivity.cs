@@ -33,8 +33,8 @@ namespace Tallelio.Droid
 			etSource = FindViewById<EditText>(Resource.Id.EtOrigem);
 			etSource.Text = ramal.nomeramal;
 
-			etDest.SetFilters(new IInputFilter[] { new InputFilterLengthFilter(TIMsgService.TAM_MAX_MSG_TEXTO) });
-			etSource.SetFilters(new IInputFilter[] { new InputFilterLengthFilter(TIMsgService.TAM_MAX_DESTINO_MSG) });
+			etDest.SetFilters(new IInputFilter[] { new InputFilterLengthFilter(DialingService.TAM_MAX_NOME_EXTERNO) });
+			etSource.SetFilters(new IInputFilter[] { new InputFilterLengthFilter(DialingService.TAM_MAX_NOME_EXTERNO) });
 
 			FindViewById<Button>(Resource.Id.BtDial).Click += BtDial_Click;
 		}

@@ -62,6 +62,7 @@ namespace Tallelio.Droid
                 RunOnUiThread(()=>{
 					try
 					{
+						ramal = PABXCommunicationManager.Instance.Ramal;
 						tvMsgOuvidas.Text = ramal.mensagensouvidas.ToString();
 						tvMsgNovas.Text = ramal.mensagensnovas.ToString();
 					}

@@ -108,6 +108,7 @@ namespace Tallelio.Droid
 
         private void BtnSend_Click(object sender, EventArgs e)
         {
+            ramal = PABXCommunicationManager.Instance.Ramal;
             if (string.IsNullOrWhiteSpace(etNumeroExt1.Text) && !string.IsNullOrWhiteSpace(etNumeroExt2.Text))
             {
                 Toast.MakeText(this, "Para usar o número externo 2 o campo número externo 1 deve ser diferente de vazio", ToastLength.Long).Show();

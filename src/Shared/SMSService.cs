@@ -7,7 +7,7 @@ namespace Tallelio.Shared
     {
         public static readonly int TAM_MAX_SMS = 161;
 
-        public static readonly int TAM_MAX_DESTINO_SMS = 25;
+        public static readonly int TAM_MAX_DESTINO_SMS = 24;
 
         private Action success;
 
@@ -117,7 +117,7 @@ namespace Tallelio.Shared
             }
 
             string destinoSms = receiver + "F";
-            byte[] destinoBytes = new byte[TAM_MAX_DESTINO_SMS];
+            byte[] destinoBytes = new byte[TAM_MAX_DESTINO_SMS + 1];
             byte[] destinoSmsBytes = System.Text.Encoding.ASCII.GetBytes(destinoSms);
             int tam2 = destinoSmsBytes.Length;
             destinoSmsBytes[tam2 - 1] = 0x00;

@@ -8,7 +8,7 @@ namespace Tallelio.Shared
 
 		public static bool ValidateUsername(string username)
 		{
-			return username != null && Regex.IsMatch(username, regex);
+			return username != null && username.Length <= RxTxConsts.TAM_MAX_NOME_USUARIO && Regex.IsMatch(username, regex);
 		}
 	}
 }
