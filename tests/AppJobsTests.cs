@@ -81,7 +81,7 @@ namespace Tallelio.Tests
             // Fechar kills the process, so the app runs in the stand-in's console host here.
             var p = Process.Start(new ProcessStartInfo("dotnet", "run --project \"" + Path.Combine(Root, "stubs", "AndroidHost") + "\" -- --data " + Data)
             { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true });
-            p.StandardInput.Write("grant CAMERA\ngrant RECORD_AUDIO\ngrant WRITE_EXTERNAL_STORAGE\ngrant READ_CONTACTS\ntap tvSkip\nback\nmenu menu_close\nscreen\nquit\n");
+            p.StandardInput.Write("grant CAMERA\ngrant RECORD_AUDIO\ngrant WRITE_EXTERNAL_STORAGE\ngrant READ_CONTACTS\ngrant WRITE_CONTACTS\ntap tvSkip\nback\nmenu menu_close\nscreen\nquit\n");
             p.StandardInput.Close();
             string output = p.StandardOutput.ReadToEnd();
             Assert.True(p.WaitForExit(120000));
@@ -97,8 +97,12 @@ namespace Tallelio.Tests
             Directory.CreateDirectory(Data);
             File.WriteAllText(Path.Combine(Data, "contacts.json"), "[{\"name\":\"Ana Souza\",\"numbers\":[\"2001\"]},{\"name\":\"Bruno Lima\",\"numbers\":[\"33221100\",\"991234567\"]},{\"name\":\"Clara\",\"numbers\":[\"2003\"]}]");
             Boot();
+            // READ_CONTACTS alone granted: the app asks for WRITE_CONTACTS too, and Permitir lists the contacts
+            Android.Content.PM.PackageManager.Grant("android.permission.WRITE_CONTACTS", false);
             Do("tap tvSkip");
             On("SettingsPABXActivity");
+            See("android.permission.READ_CONTACTS, android.permission.WRITE_CONTACTS");
+            Do("dialog positive");
             Do("back");
             Do("tab 2");
             string s = Screen;
@@ -127,6 +131,7 @@ namespace Tallelio.Tests
             Do("tap rvContatosList#1/ivContatoAvatar");
             On("ContactActivity");
             s = Screen;
+            Assert.Contains("collapse_toolbar CollapsingToolbarLayout \"Bruno Lima\"", s);
             Assert.Contains("numbers_recyclerview RecyclerView 2 items", s);
             Assert.Contains("\"991234567\"", s);
         }
@@ -165,6 +170,10 @@ namespace Tallelio.Tests
             Assert.Contains("EtIp EditText \"127.0.0.1\"", s);
             Assert.Contains("EtIpNat EditText \"127.0.0.1\"", s);
             Assert.Contains("EtRamal EditText \"2001\"", s);
+            // without NAT address no NAT port is needed
+            Do("clear EtIpNat");
+            Do("clear EtPortaNat");
+            Assert.Contains("TOAST Configurações salvas com sucesso", Do("menu action_save"));
         }
 
         [Fact]
@@ -307,20 +316,13 @@ namespace Tallelio.Tests
         [Fact]
         public void Job35_BluetoothA2dpHookOnResume()
         {
-            var fone = new BluetoothDevice { Name = "Fone" };
-            BluetoothAdapter.DefaultAdapter.BondedDevices.Add(fone);
-            try
-            {
-                Boot();
-                Do("tap tvSkip");
-                See("Devices Bluetooth: Fone");
-                Do("back");
-                See("Devices Bluetooth: Fone");
-            }
-            finally
-            {
-                BluetoothAdapter.DefaultAdapter.BondedDevices.Remove(fone);
-            }
+            Directory.CreateDirectory(Data);
+            File.WriteAllText(Path.Combine(Data, "bluetooth.json"), "[\"Fone\",\"Carro\"]");
+            Boot();
+            Do("tap tvSkip");
+            See("Devices Bluetooth: FoneCarro");
+            Do("back");
+            See("Devices Bluetooth: FoneCarro");
         }
     }
 }

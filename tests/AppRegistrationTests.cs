@@ -109,6 +109,8 @@ namespace Tallelio.Tests
             Boot();
             On("MainActivity");
             Assert.Contains("NOTIFICATION 1337", App.Output);
+            // the open app registers, and the service it starts does not register again
+            Assert.DoesNotContain("Trying to register in back service", App.Output);
             See("tvNotRegistered TextView \"Não registrado\"", 20000);
             // 6: expires, DTMF mode and flash command; 7: the ringtone from the system's picker
             Do("menu menu_settings");
@@ -126,6 +128,8 @@ namespace Tallelio.Tests
             Do("menu action_save");
             Do("menu menu_accept");
             On("MainActivity");
+            // the open app registers again at once, and fails while the exchange is down
+            See("onRegisterFailure", 30000);
             // 5: the exchange comes back; the service's next try (every 20 s) registers, with the account's expires
             (Sip = new SipServer(Pbx)).Start(port);
             See("SIP: 2001 registrado em", 25000);
@@ -133,6 +137,8 @@ namespace Tallelio.Tests
             App.Stop();
             Boot();
             On("MainActivity");
+            // 12: with background off, the open app registers itself
+            Until(() => App.Output.Contains("TOAST Registrado com sucesso"));
             Do("menu menu_settings");
             string s = Screen;
             foreach (string v in new[] { "etExpires EditText \"30\"", "\"RFC 2833\" selected", "etFlash EditText \"*9\"" })
@@ -142,12 +148,15 @@ namespace Tallelio.Tests
             Do("home");
             Assert.DoesNotContain("NOTIFICATION 1337", App.Output);
             Assert.Contains("NOTIFICATION 1337", Do("boot"));
-            See("TOAST Registrado com sucesso");
+            Assert.DoesNotContain("Trying to register in back service", App.Output);
         }
 
         [Fact]
         public void Job05_08_09_10_11_CodecsPreferencesAndFacilitiesReachTheEngineAtTheNextRegistration()
         {
+            // 8: the codecs saved before any registration in the process wait for the engine
+            Boot();
+            AudioCodecsManager.Instance.InitCodecs();
             SignIn();
             var engine = PortSipManager.Instance.engine;
             Do("menu menu_settings");
@@ -220,6 +229,9 @@ namespace Tallelio.Tests
             Do("tab 2");
             Do("page viewpager 2");
             See("\"Recepcao\"");
+            // 26: an extension's picture leaves its number (no device contact to show)
+            Do("tap rvContatosList#1/ivContatoAvatar");
+            On("MainActivity");
             for (int i = 0; i < 10; i++)
             {
                 Do("tap rvContatosList#" + i + "/cbBlfSetting");

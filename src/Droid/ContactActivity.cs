@@ -83,6 +83,7 @@ namespace Tallelio.Droid
             if (cursor.Count == 0)
             {
                 this.Finish();
+                return;
             }
 
             while (cursor.MoveToNext())

@@ -199,6 +199,10 @@ namespace Tallelio.Droid
                     string port = AuthManagerSingleton.Instance.GetAuth(AuthManagerSingleton.Instance.ACCOUNT_PORT_KEY);
                     string ipNat = AuthManagerSingleton.Instance.GetAuth(AuthManagerSingleton.Instance.ACCOUNT_IP_NAT);
                     string portNat = AuthManagerSingleton.Instance.GetAuth(AuthManagerSingleton.Instance.ACCOUNT_PORT_NAT);
+                    PortSipManager.Registering = true;
+                    (new Thread(() => {
+                        PortSipManager.Instance.RegisterToServer(user, pass, ip, port, ipNat, portNat);
+                    })).Start();
                 }
                 else {
                     tvNotRegistered.Visibility = ViewStates.Gone;
@@ -239,12 +243,14 @@ namespace Tallelio.Droid
             if (ContextCompat.CheckSelfPermission(this, Manifest.Permission.WriteExternalStorage) != (int)Android.Content.PM.Permission.Granted
                 || ContextCompat.CheckSelfPermission(this, Manifest.Permission.Camera) != (int)Android.Content.PM.Permission.Granted
                  || ContextCompat.CheckSelfPermission(this, Manifest.Permission.RecordAudio) != (int)Android.Content.PM.Permission.Granted
-                 || ContextCompat.CheckSelfPermission(this, Manifest.Permission.ReadContacts) != (int)Android.Content.PM.Permission.Granted) {
+                 || ContextCompat.CheckSelfPermission(this, Manifest.Permission.ReadContacts) != (int)Android.Content.PM.Permission.Granted
+                 || ContextCompat.CheckSelfPermission(this, Manifest.Permission.WriteContacts) != (int)Android.Content.PM.Permission.Granted) {
                 ActivityCompat.RequestPermissions(this, new string[]{
                     Manifest.Permission.WriteExternalStorage,
                     Manifest.Permission.Camera,
                     Manifest.Permission.RecordAudio,
-                    Manifest.Permission.ReadContacts
+                    Manifest.Permission.ReadContacts,
+                    Manifest.Permission.WriteContacts
                 }, REQ_DANGERS_PERMISSION);
             }
         }

@@ -137,7 +137,7 @@ namespace Tallelio.Droid
                             }
                             else
                             {
-                                PABXCommunicationManager.Instance.SaveSettings(etIp.Text, etIpNat.Text, int.Parse(etPorta.Text), int.Parse(etPortaNat.Text), etRamal.Text, etPass.Text);
+                                PABXCommunicationManager.Instance.SaveSettings(etIp.Text, etIpNat.Text, int.Parse(etPorta.Text), PABXCommunicationManager.Instance.PortNAT, etRamal.Text, etPass.Text);
                                 Toast.MakeText(this, "Configurações salvas com sucesso", ToastLength.Long).Show();
                                 return true;
                             }

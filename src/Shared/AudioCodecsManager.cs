@@ -36,6 +36,11 @@ namespace Tallelio.Shared
 
         public void InitCodecs()
         {
+            if (engine == null)
+            {
+                return;
+            }
+
             engine.clearAudioCodec();
 
             foreach (AudioCodecItem codecItem in Items)

@@ -237,6 +237,9 @@ namespace Android.Host
                 case Toolbar toolbar:
                     s.Append(' ').Append(Quote(toolbar.Title));
                     break;
+                case CollapsingToolbarLayout collapsing:
+                    s.Append(' ').Append(Quote(collapsing.Title));
+                    break;
                 case TabLayout tabs:
                     for (int i = 0; tabs.GetTabAt(i) != null; i++)
                         s.Append(i == 0 ? " tabs " : " | ").Append(Quote(tabs.GetTabAt(i).Text));

@@ -1,6 +1,10 @@
 // Stand-in for Mono.Android's Android.Bluetooth, Android.Telecom and Android.Views.InputMethods,
-// which are not served here. The stand-in device has a Bluetooth adapter with no bonded devices.
+// which are not served here. The stand-in device's Bluetooth adapter has the bonded devices named in
+// bluetooth.json in the data folder (["Fone","Carro"]), none without it.
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
 using Android.Content;
 using Android.Runtime;
 
@@ -44,7 +48,14 @@ namespace Android.Bluetooth
     {
         public static BluetoothAdapter DefaultAdapter { get; } = new BluetoothAdapter();
 
-        public ICollection<BluetoothDevice> BondedDevices { get; } = new List<BluetoothDevice>();
+        public ICollection<BluetoothDevice> BondedDevices
+        {
+            get
+            {
+                string file = Path.Combine(Host.Device.DataDir, "bluetooth.json");
+                return File.Exists(file) ? JsonSerializer.Deserialize<string[]>(File.ReadAllText(file)).Select(n => new BluetoothDevice { Name = n }).ToList() : new List<BluetoothDevice>();
+            }
+        }
 
         /// <summary>Connects the listener to the profile's proxy later on the UI thread, as the system does.</summary>
         public bool GetProfileProxy(Context context, IBluetoothProfileServiceListener listener, [GeneratedEnum] ProfileType profile)
