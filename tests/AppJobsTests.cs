@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using Android.App;
-using Android.Bluetooth;
 using Android.Preferences;
 using Tallelio.Shared;
 using Xunit;

@@ -154,9 +154,6 @@ namespace Tallelio.Tests
         [Fact]
         public void Job05_08_09_10_11_CodecsPreferencesAndFacilitiesReachTheEngineAtTheNextRegistration()
         {
-            // 8: the codecs saved before any registration in the process wait for the engine
-            Boot();
-            AudioCodecsManager.Instance.InitCodecs();
             SignIn();
             var engine = PortSipManager.Instance.engine;
             Do("menu menu_settings");

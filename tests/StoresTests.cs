@@ -71,6 +71,9 @@ namespace Tallelio.Tests
             var audio = AudioCodecsManager.Instance;
             audio.ClearBuffer();
             audio.CreateCodecs();
+            // saved before any registration: no engine yet, nothing to set
+            audio.SetEngine(null);
+            audio.InitCodecs();
             audio.SetEngine(engine);
             audio.InitCodecs();
             Assert.Equal(new[] { AUDIOCODEC_TYPE.AUDIOCODEC_G729, AUDIOCODEC_TYPE.AUDIOCODEC_PCMA, AUDIOCODEC_TYPE.AUDIOCODEC_PCMU },
