@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Tallelio.Droid;
 using Tallelio.Shared;
 using Xunit;
@@ -23,9 +24,26 @@ namespace Tallelio.Tests
             Do("tab 1");
             Assert.Contains("recyclerView#0/ivStatus ImageView @ic_outgoing_call", Screen);
             Do("tab 0");
-            // 17: the voicemail key calls the voicemail command, which the exchange does not route
+            // 17: after "Provisionar" (ICTI port and password in the PBX settings), the voicemail key calls the
+            // provisioned voicemail command, which the exchange's voicemail answers
+            Do("tab 3");
+            Do("tap products_recyclerview#0");
+            foreach (string f in new[] { "EtPorta " + Server.Port, "EtPortaNat " + Server.Port, "EtPass 1234" })
+            {
+                Do("clear " + f.Split(' ')[0]);
+                Do("type " + f);
+            }
+            Do("menu action_save");
+            Do("tap products_recyclerview#0");
+            Do("tap BtnProvision");
+            See("TOAST Provisionamento efetuado com sucesso");
+            Do("up");
+            Do("tab 0");
             Do("tap btnVoice");
-            See("REJECTED #87 404 Not Found (call from 2001)");
+            See("VOICEMAIL 2001");
+            See("tvCallStatus TextView \"Em chamada");
+            Do("tap btnHangUp");
+            See("HANGUP 2001 (call with *16)");
             On("MainActivity");
             // 18: answered, then ended by the caller; rejected
             Assert.True(Sip.Call(Ext("2002"), "2001"));
@@ -52,18 +70,32 @@ namespace Tallelio.Tests
             See("NOTIFICATION 1331");
             Do("notification 1331 Ignorar");
             See("REJECTED 2001 486 Busy Here (call from 2002)");
+            // given up as it rings: its notification goes; Atender tapped as it is given up does nothing
+            Sip.Call(Ext("2002"), "2001");
+            See("NOTIFICATION 1331 \"TalleLio");
+            Sip.Hangup(Ext("2002"));
+            See("NOTIFICATION 1331 cancelled");
+            Sip.Call(Ext("2002"), "2001");
+            See("NOTIFICATION 1331 \"TalleLio");
+            long gone = PortSipManager.Instance.CurrentSession.SessionID;
+            Sip.Hangup(Ext("2002"));
+            SpinWait.SpinUntil(() => !Engine.Sessions.ContainsKey(gone), 5000);
+            Thread.Sleep(200);
+            Do("notification 1331 Atender");
+            See("NOTIFICATION 1331 cancelled");
+            Assert.Null(PortSipManager.Instance.CurrentSession);
             // 21: each call logged; the missed tab; tap to dial; select one and another, remove; select all, remove
             Do("open");
             On("MainActivity");
-            Assert.Equal(new[] { CallStatus.MISSED, CallStatus.INCOMING, CallStatus.MISSED, CallStatus.INCOMING, CallStatus.CANCELED, CallStatus.OUTGOING },
+            Assert.Equal(new[] { CallStatus.MISSED, CallStatus.MISSED, CallStatus.MISSED, CallStatus.INCOMING, CallStatus.MISSED, CallStatus.INCOMING, CallStatus.OUTGOING, CallStatus.OUTGOING },
                 CallHistoryManager.Instance.ItemsOrderedByDate.Select(i => i.CallStatus));
             Do("tab 1");
             string log = Screen;
             Assert.Contains("recyclerView#0/ivStatus ImageView @ic_miss", log);
-            Assert.Contains("recyclerView#4/ivStatus ImageView @ic_ic_cancel_call", log);
-            Assert.Contains("recyclerView#5/ivStatus ImageView @ic_outgoing_call", log);
+            Assert.Contains("recyclerView#6/ivStatus ImageView @ic_outgoing_call", log);
+            Assert.Contains("recyclerView#7/ivStatus ImageView @ic_outgoing_call", log);
             Do("page viewpager 1");
-            Assert.Contains("recyclerView RecyclerView 2 items", Screen);
+            Assert.Contains("recyclerView RecyclerView 4 items", Screen);
             Do("tap recyclerView#0");
             Assert.Contains("tvNumber EditText \"2002\"", Screen);
             Do("tab 1");
@@ -71,7 +103,7 @@ namespace Tallelio.Tests
             Do("longtap recyclerView#0");
             Do("tap recyclerView#1");
             Do("menu menu_remove_log");
-            Assert.Equal(4, CallHistoryManager.Instance.Items.Count);
+            Assert.Equal(6, CallHistoryManager.Instance.Items.Count);
             Do("tap cbAllCall");
             Do("menu menu_remove_log");
             See("tvNoCallHistory TextView \"Nenhuma chamada\"");
@@ -92,6 +124,8 @@ namespace Tallelio.Tests
             Do("network mobile");
             Assert.Contains("TOAST Chamada de vídeo habilitada somente conectado a Wifi.", Do("tap btnVideoCall"));
             Assert.IsType<MainActivity>(App.Activity);
+            // the change of network registers again 5 s later: here, not in the test after this one
+            See("TOAST Registrado com sucesso");
         }
 
         [Fact]
@@ -108,6 +142,13 @@ namespace Tallelio.Tests
             Sip.Call(Ext("2003"), "2001");
             See("TONE CdmaAlertCallGuard");
             Assert.Single(PortSipManager.Instance.Queue);
+            // given up while it waits: missed, with its caller
+            Sip.Hangup(Ext("2003"));
+            Until(() => PortSipManager.Instance.Queue.Count == 0);
+            var missed = CallHistoryManager.Instance.ItemsMissedOrderedByDate.Single();
+            Assert.Equal(("2003", "Carla"), (missed.Number, missed.ContactName));
+            Sip.Call(Ext("2003"), "2001");
+            Until(() => PortSipManager.Instance.Queue.Count == 1);
             Sip.Hangup(Ext("2002"));
             See("tvCallName TextView \"Carla\"");
             See("tvCallStatus TextView \"Recebendo chamada...\"");
@@ -160,21 +201,50 @@ namespace Tallelio.Tests
             See("HOLD 2001");
             Do("tap btnPausePlay");
             See("RESUME 2001");
+            int start = App.Output.Length;
             Do("tap btnAdd");
             Keys("2003");
             Do("tap btnDialerAction");
             Answer("2003");
             Until(() => Engine.Conference && Engine.Sessions.Values.All(s => s.InConference));
+            // no waiting beep for the first call; Desligar ends both calls, one log entry each
+            App.Pump(2500);
+            Assert.DoesNotContain("CdmaAlertCallGuard", App.Output.Substring(start));
             Do("tap btnHangUp");
-            See("HANGUP 2001 (call with 2003)");
+            See("HANGUP 2001 (call with 2002)");
+            Assert.Contains("HANGUP 2001 (call with 2003)", App.Output.Substring(start));
             Assert.False(Engine.Conference);
-            On("CallIncomingActivity");
-            Do("tap btnAnswer");
+            On("MainActivity");
+            Assert.Equal(new[] { "2003", "2002" }, CallHistoryManager.Instance.ItemsOrderedByDate.Select(i => i.Number));
+            // closed by back while an added call rings: both calls end
+            CallAndAdd();
+            Do("back");
+            See("HANGUP 2001 (call with 2002)");
+            On("MainActivity");
+            // an added call refused: the first call stays current on the call screen, connected
+            CallAndAdd();
+            Until(() => Sip.Reject(Ext("2003"), 486));
+            See("TOAST Ramal Ocupado");
+            Assert.Equal("2002", Current.Remote);
+            Assert.IsType<CallActivity>(App.Activity);
+            See("tvCallStatus TextView \"Em chamada");
+            Do("page vpCallActions 0");
             Do("tap btnTransferCall");
             Keys("2003");
             Do("tap btnDialerAction");
             See("TRANSFER 2001: 2002 to 2003");
             On("MainActivity");
+
+            // a call with 2002, answered, and 2003 added to it
+            void CallAndAdd()
+            {
+                Dial("2002");
+                Answer("2002");
+                Do("page vpCallActions 1");
+                Do("tap btnAdd");
+                Keys("2003");
+                Do("tap btnDialerAction");
+            }
         }
     }
 }

@@ -5,6 +5,8 @@
  * when the screen closes. A screen closed before its call ended hangs the call up.
  */
 using System;
+using System.Linq;
+using Android.App;
 using Android.Content;
 using Android.Media;
 using Android.OS;
@@ -67,7 +69,15 @@ namespace Tallelio.Droid
         int dialerMode = -1;
         bool conferencePending;
         bool conference;
-        bool logged;
+        protected bool logged;
+        /// <summary>
+        /// A conference's first call, kept here (not in the queue of waiting calls) while the added
+        /// call rings or is joined to it; the added call's number and when it was made and answered.
+        /// </summary>
+        SessionItem firstCall;
+        string addedNumber;
+        DateTime addedAt;
+        DateTime joinedAt;
 
         protected abstract string WaitingText { get; }
 
@@ -171,7 +181,10 @@ namespace Tallelio.Droid
             {
                 conferencePending = false;
                 conference = true;
-                PortSipManager.Instance.SIPCreateConference();
+                joinedAt = DateTime.Now;
+                PortSipManager.Instance.engine.createAudioConference();
+                PortSipManager.Instance.engine.joinToConference(firstCall.SessionID);
+                PortSipManager.Instance.engine.joinToConference(PortSipManager.Instance.CurrentSession.SessionID);
                 return;
             }
 
@@ -285,11 +298,68 @@ namespace Tallelio.Droid
                 long sessionId = manager.engine.call(number, true, false);
                 if (sessionId > 0)
                 {
-                    manager.SIPAddSession(new SessionItem(sessionId, "", number));
+                    firstCall = manager.CurrentSession;
+                    manager.CurrentSession = new SessionItem(sessionId, "", number);
+                    addedNumber = number;
+                    addedAt = DateTime.Now;
                     conferencePending = true;
                 }
             }
             CloseDialer();
+        }
+
+        /// <summary>
+        /// Called by PortSipManager.TerminateSession when the current call ends: a conference's added
+        /// call (refused, failed or hung up) is logged and gives this screen back to the first call,
+        /// still connected. False when there is none.
+        /// </summary>
+        public bool AddedCallEnded()
+        {
+            if (firstCall == null)
+            {
+                return false;
+            }
+            AddToHistory(null, addedNumber, addedAt, conference ? DateTime.Now - joinedAt : TimeSpan.Zero,
+                conference ? CallStatus.OUTGOING : CallStatus.CANCELED);
+            if (conference)
+            {
+                PortSipManager.Instance.SIPEndConference();
+            }
+            conferencePending = conference = false;
+            PortSipManager.Instance.CurrentSession = firstCall;
+            firstCall = null;
+            return true;
+        }
+
+        /// <summary>
+        /// Called when the other end gives a call up. One that rang with no screen (only notification
+        /// 1331, which goes with it) or waited in the queue is logged as missed, with its caller.
+        /// </summary>
+        public static void CallGivenUp(long sessionId)
+        {
+            PortSipManager manager = PortSipManager.Instance;
+            SessionItem item = manager.Queue.FirstOrDefault(i => i.SessionID == sessionId);
+            if (item == null && CallActivity.Reference == null && CallIncomingActivity.Reference == null
+                && manager.CurrentSession?.SessionID == sessionId)
+            {
+                item = manager.CurrentSession;
+                NotificationManager.FromContext(manager.context).Cancel(1331);
+            }
+            if (item != null)
+            {
+                AddToHistory(item.caller, item.callerNumber, DateTime.Now, TimeSpan.Zero, CallStatus.MISSED);
+            }
+        }
+
+        /// <summary>
+        /// Logs a call that has no screen of its own, under the device or PBX contact of its number,
+        /// else the given name, else the number.
+        /// </summary>
+        static void AddToHistory(string displayName, string number, DateTime date, TimeSpan duration, CallStatus status)
+        {
+            ContactShared contact = ContactManager.Instance.GetContactByNumber(number);
+            CallHistoryManager.Instance.AddToHistory(number, date, duration,
+                contact != null ? contact.Name : (string.IsNullOrWhiteSpace(displayName) ? number : displayName), status, contact?.Image);
         }
 
         protected void AddToHistory()
@@ -317,9 +387,10 @@ namespace Tallelio.Droid
                 CallEnded = true;
                 PortSipManager.Instance.HangUp();
             }
-            if (conference)
+            if (firstCall != null)
             {
                 PortSipManager.Instance.SIPEndConference();
+                PortSipManager.Instance.engine.hangUp(firstCall.SessionID);
             }
             actions1.SetLoudspeakerOff();
             audioManager.SpeakerphoneOn = false;

@@ -85,6 +85,7 @@ namespace Tallelio.Droid
             Log.Debug("TalleLio", "Event: Invite Closed");
             Log.Debug("TalleLio", "Session Id: " + sessionId);
 
+            CallScreenActivity.CallGivenUp(sessionId);
             PortSipManager.Instance.TerminateSession(sessionId);
 
         }
@@ -201,7 +202,7 @@ namespace Tallelio.Droid
             if (PortSipManager.Instance.CurrentSession == null)
             {
 
-                SessionItem tempSession = new SessionItem(sessionId, callerDisplayName, caller);
+                SessionItem tempSession = new SessionItem(sessionId, callerDisplayName, callerNumber);
                 PortSipManager.Instance.CurrentSession = tempSession;
 
                 Intent active = new Intent(context, typeof(CallIncomingActivity));

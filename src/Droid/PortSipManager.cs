@@ -521,13 +521,18 @@ namespace Tallelio.Droid
         /// <summary>
         /// When the ended session is the current one, or none is current, it closes both call
         /// screens and promotes the front of the queue. That call is shown on the incoming-call
-        /// screen with caller and callerNumber extras. Otherwise it only removes the matching
-        /// waiting session from the queue.
+        /// screen with caller and callerNumber extras. A conference's added call instead gives its
+        /// screen back to the first call. Otherwise it only removes the matching waiting session
+        /// from the queue.
         /// </summary>
         public void TerminateSession(Int64 sessionId)
         {
             if (CurrentSession == null || (CurrentSession != null && CurrentSession.SessionID == sessionId))
             {
+                if (((CallScreenActivity)CallActivity.Reference ?? CallIncomingActivity.Reference)?.AddedCallEnded() == true)
+                {
+                    return;
+                }
                 CurrentSession = null;
                 
                 if (CallActivity.Reference != null)

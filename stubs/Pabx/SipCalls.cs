@@ -1,6 +1,7 @@
 // The PBX replacement, SIP calls: a small B2BUA routing calls between extensions. Each side of a call
 // is a leg (a registered phone's dialog with the server, or a console phone's); requests within a
 // call are relayed to the other leg; the console answers, rejects, hangs up and calls as its phones.
+// The provisioned voicemail number (the command of code 16) is answered by the exchange's voicemail.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -60,6 +61,15 @@ namespace Pabx
         {
             a.Other = number;
             legs[a.CallId] = a;
+            // The voicemail: the call is answered and lasts until the caller hangs up.
+            if (number == data.Commands.GetValueOrDefault("16"))
+            {
+                SetBusy(a.Ext, true);
+                a.Answered = DateTime.Now;
+                Say($"VOICEMAIL {a.Ext.Number}");
+                Respond(a, 200, "OK", ConsoleSdp);
+                return;
+            }
             a.Peer = Ring(a, number, sdp, out int code);
             if (a.Peer == null)
                 Respond(a, code, Reason(code));
