@@ -216,11 +216,12 @@ namespace Tallelio.Tests
             Assert.False(Engine.Conference);
             On("MainActivity");
             Assert.Equal(new[] { "2003", "2002" }, CallHistoryManager.Instance.ItemsOrderedByDate.Select(i => i.Number));
-            // closed by back while an added call rings: both calls end
+            // closed by back while an added call rings: both calls end, each logged
             CallAndAdd();
             Do("back");
             See("HANGUP 2001 (call with 2002)");
             On("MainActivity");
+            Assert.Equal(new[] { "2003", "2002" }, CallHistoryManager.Instance.ItemsOrderedByDate.Take(2).Select(i => i.Number));
             // an added call refused: the first call stays current on the call screen, connected
             CallAndAdd();
             Until(() => Sip.Reject(Ext("2003"), 486));

@@ -389,8 +389,8 @@ namespace Tallelio.Droid
             }
             if (firstCall != null)
             {
-                PortSipManager.Instance.SIPEndConference();
-                PortSipManager.Instance.engine.hangUp(firstCall.SessionID);
+                AddedCallEnded();
+                PortSipManager.Instance.HangUp();
             }
             actions1.SetLoudspeakerOff();
             audioManager.SpeakerphoneOn = false;
