@@ -235,6 +235,26 @@ namespace Tallelio.Tests
             Do("tap btnDialerAction");
             See("TRANSFER 2001: 2002 to 2003");
             On("MainActivity");
+            // added to an answered incoming call: joined, and logged as outgoing with its time
+            Sip.Hangup(Ext("2002"));
+            Sip.Call(Ext("2002"), "2001");
+            On("CallIncomingActivity");
+            Do("tap btnAnswer");
+            See("ANSWERED 2001 from 2002");
+            Do("page vpCallActions 1");
+            Do("tap btnAdd");
+            Keys("2003");
+            Do("tap btnDialerAction");
+            Answer("2003");
+            Until(() => Engine.Conference && Engine.Sessions.Values.All(s => s.InConference));
+            App.Pump(1100);
+            Sip.Hangup(Ext("2003"));
+            Until(() => !Engine.Conference);
+            Do("tap btnHangUp");
+            On("MainActivity");
+            var added = CallHistoryManager.Instance.ItemsOrderedByDate.First(i => i.Number == "2003");
+            Assert.Equal(CallStatus.OUTGOING, added.CallStatus);
+            Assert.True(added.Duration.TotalSeconds >= 1);
 
             // a call with 2002, answered, and 2003 added to it
             void CallAndAdd()

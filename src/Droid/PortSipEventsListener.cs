@@ -68,10 +68,7 @@ namespace Tallelio.Droid
             PortSipManager.Instance.CurrentSession = tempSession;
 
 
-            if (CallActivity.Reference != null)
-            {
-                CallActivity.Reference.ChangeStatusText();
-            }
+            ((CallScreenActivity)CallActivity.Reference ?? CallIncomingActivity.Reference)?.ChangeStatusText();
 
         }
 
