@@ -79,6 +79,11 @@ namespace Tallelio.Droid
         DateTime addedAt;
         DateTime joinedAt;
 
+        /// <summary>
+        /// Whichever call screen is open, the outgoing one first; null when none is.
+        /// </summary>
+        public static CallScreenActivity Open => (CallScreenActivity)CallActivity.Reference ?? CallIncomingActivity.Reference;
+
         protected abstract string WaitingText { get; }
 
         protected abstract CallStatus HistoryStatus(bool answered);
@@ -339,8 +344,7 @@ namespace Tallelio.Droid
         {
             PortSipManager manager = PortSipManager.Instance;
             SessionItem item = manager.Queue.FirstOrDefault(i => i.SessionID == sessionId);
-            if (item == null && CallActivity.Reference == null && CallIncomingActivity.Reference == null
-                && manager.CurrentSession?.SessionID == sessionId)
+            if (item == null && Open == null && manager.CurrentSession?.SessionID == sessionId)
             {
                 item = manager.CurrentSession;
                 NotificationManager.FromContext(manager.context).Cancel(1331);

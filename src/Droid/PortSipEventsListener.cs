@@ -68,7 +68,7 @@ namespace Tallelio.Droid
             PortSipManager.Instance.CurrentSession = tempSession;
 
 
-            ((CallScreenActivity)CallActivity.Reference ?? CallIncomingActivity.Reference)?.ChangeStatusText();
+            CallScreenActivity.Open?.ChangeStatusText();
 
         }
 

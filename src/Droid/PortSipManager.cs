@@ -529,7 +529,7 @@ namespace Tallelio.Droid
         {
             if (CurrentSession == null || (CurrentSession != null && CurrentSession.SessionID == sessionId))
             {
-                if (((CallScreenActivity)CallActivity.Reference ?? CallIncomingActivity.Reference)?.AddedCallEnded() == true)
+                if (CallScreenActivity.Open?.AddedCallEnded() == true)
                 {
                     return;
                 }
