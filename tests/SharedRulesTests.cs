@@ -1,4 +1,6 @@
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using Tallelio.Shared;
 using Xunit;
 
@@ -29,6 +31,40 @@ namespace Tallelio.Tests
             Assert.True(PABXSettingsValidator.ValidateRamal("1234567890"));
             Assert.False(PABXSettingsValidator.ValidateRamal("12345678901"));
             Assert.False(PABXSettingsValidator.ValidateRamal(" "));
+
+            // the manager refuses what the validator refuses, the NAT pair only when one is given
+            var manager = PABXCommunicationManager.Instance;
+            manager.Setup("127.0.0.1", "", 70000, 0, "2001", "1234");
+            Assert.False(manager.SetupCorrect);
+            manager.Setup("127.0.0.1", "bad host", 51001, 51001, "2001", "1234");
+            Assert.False(manager.SetupCorrect);
+            manager.Setup("127.0.0.1", "", 51001, 0, "2001", "1234");
+            Assert.True(manager.SetupCorrect);
+        }
+
+        [Fact]
+        public void AnotherFrameIsSkippedWholeWhenItsDataArrivesInPieces()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            client.Connect((IPEndPoint)listener.LocalEndpoint);
+            using var pbx = listener.AcceptSocket();
+            listener.Stop();
+
+            // a frame of another group, 8 data bytes: one now, the rest (a sync byte and a login header among them) later
+            pbx.Send(new byte[] { 0x55, 12, 0, 1, 0, 0, 0, 0 });
+            var later = new System.Threading.Thread(() =>
+            {
+                System.Threading.Thread.Sleep(300);
+                pbx.Send(new byte[] { 0x55, 10, 0, 6, 0, 3, 0 });
+                // the login answer: status OK, origin 2, no data
+                pbx.Send(new byte[] { 0x55, 10, 0, 6, 0, 3, 0x80, 1, 0, 2, 0, 0, 0 });
+            });
+            later.Start();
+            PABXCommunicationManager.Instance.ReceberIoctrl(client, RxTxConsts.OO_IOCTR_GET, 3000, out int origem, out int status);
+            later.Join();
+            Assert.Equal((2, RxTxConsts.IOCTR_RESP_OK), (origem, status));
         }
 
         [Fact]

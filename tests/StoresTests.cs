@@ -101,6 +101,19 @@ namespace Tallelio.Tests
         }
 
         [Fact]
+        public void TheLastSavedUserIsTheOneSignedIn()
+        {
+            var users = UserManager.Instance;
+            users.ClearBuffer();
+            users.AddNewUser("2001", "", "", "a", "", "127.0.0.1", "5060", "", "", "", "", "", "", "UDP");
+            users.AddNewUser("2002", "", "", "b", "", "127.0.0.1", "5060", "", "", "", "", "", "", "UDP");
+            users.ClearBuffer();
+            Assert.Equal("2002", users.ItemUser.SIP_user);
+            users.Logout();
+            Assert.False(users.IsConnected());
+        }
+
+        [Fact]
         public void ZipIsExtractedAndEntriesLeavingTheFolderAreRefused()
         {
             string zipPath = Path.Combine(Device.DataDir, "files.zip");

@@ -42,21 +42,21 @@ namespace Tallelio.Shared
                             byte[] tempMateriaTemp = new byte[RxTxConsts.NUM_MAX_DADOS_PACOTE];
                             byte[] paga = null;
                             string nomePaga = PABXCommunicationManager.Instance.Ramal.nomeramal;
-                            int qtdCaractPaga = nomePaga.Length;
+                            int qtdCaractPaga = Math.Min(nomePaga.Length, TAM_MAX_NOME_PAGA);
 
                             paga = new byte[TAM_MAX_NOME_PAGA];
                             paga = Encoding.ASCII.GetBytes(nomePaga);
 
                             byte[] nomeSource = null;
                             string externoSource = source;
-                            int qtdCaractSource = externoSource.Length;
+                            int qtdCaractSource = Math.Min(externoSource.Length, TAM_MAX_NOME_EXTERNO);
 
                             nomeSource = new byte[TAM_MAX_NOME_EXTERNO];
                             nomeSource = Encoding.ASCII.GetBytes(source);
 
                             byte[] nomeDestiny = null;
                             string externoDestiny = destiny;
-                            int qtdCaractDestiny = externoDestiny.Length;
+                            int qtdCaractDestiny = Math.Min(externoDestiny.Length, TAM_MAX_NOME_EXTERNO);
 
                             nomeDestiny = new byte[TAM_MAX_NOME_EXTERNO];
                             nomeDestiny = Encoding.ASCII.GetBytes(destiny);

@@ -130,6 +130,7 @@ namespace Tallelio.Shared
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
+                failure();
             }
         }
     }

@@ -156,15 +156,15 @@ namespace Tallelio.Shared
             if (PABXSettingsValidator.IsValidHostname(ipAddress))
                 SetupCorrect = true;
 
-            if (PABXSettingsValidator.ValidatePort(port.ToString()))
-                SetupCorrect = SetupCorrect && true;
+            if (!PABXSettingsValidator.ValidatePort(port.ToString()))
+                SetupCorrect = false;
             if (!string.IsNullOrEmpty(ipAddressNAT))
             {
-                if (PABXSettingsValidator.IsValidHostname(ipAddressNAT))
-                    SetupCorrect = SetupCorrect && true;
+                if (!PABXSettingsValidator.IsValidHostname(ipAddressNAT))
+                    SetupCorrect = false;
 
-                if (PABXSettingsValidator.ValidatePort(portNAT.ToString()))
-                    SetupCorrect = SetupCorrect && true;
+                if (!PABXSettingsValidator.ValidatePort(portNAT.ToString()))
+                    SetupCorrect = false;
             }
             if (ipAddress != IpAddress || ipAddressNAT != IpAddressNAT || port != Port || portNAT != PortNAT)
             {
@@ -585,6 +585,11 @@ namespace Tallelio.Shared
                                 changeUserNameService = new ChangeUserNameService(() => { success(); }, () => { failure(); }, newUsername);
                                 changeUserNameService.Execute(socket);
                             }
+                            else
+                            {
+                                Message = "Nome do usuário alterado com sucesso.";
+                                success();
+                            }
                         }
                         else
                         {
@@ -818,7 +823,8 @@ namespace Tallelio.Shared
                         return new byte[0];
                     }
                     byte[] Buffer = new byte[TT - parcial];
-                    rx = socketReceiveDontWouldBlock(socket, Buffer, 0, Buffer.Length);
+                    for (int lidos = 0; lidos < Buffer.Length && rx > 0; lidos += rx)
+                        rx = socketReceiveDontWouldBlock(socket, Buffer, lidos, Buffer.Length - lidos);
                 }
 
             }

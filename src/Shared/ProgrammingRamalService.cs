@@ -93,7 +93,7 @@ namespace Tallelio.Shared
 					i++;
 				}
 
-				XmlParser.ParseProgRamalXML(Encoding.ASCII.GetString(utf8));
+				XmlParser.ParseProgRamalXML(Encoding.UTF8.GetString(utf8));
 				PABXCommunicationManager.Instance.recebeuProgramacaoRamal = true;
 			}
 			catch (Exception)

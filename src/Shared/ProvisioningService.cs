@@ -49,7 +49,7 @@ namespace Tallelio.Shared
 								int resp = 0;
 								buffer = PABXCommunicationManager.Instance.ReceberIoctrl(socket, RxTxConsts.IOCTRL_COMANDOS_DISCAVEIS, 5000, out adr, out resp);
 
-								if ((buffer.Length == 0) && (adr == RxTxConsts.AA_ADDR_SERV_DNS) && (resp != RxTxConsts.IOCTR_RESP_OK))
+								if ((buffer.Length == 0) || ((adr == RxTxConsts.AA_ADDR_SERV_DNS) && (resp != RxTxConsts.IOCTR_RESP_OK)))
 								{
 									failure();
 									return;

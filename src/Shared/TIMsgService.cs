@@ -103,7 +103,7 @@ namespace Tallelio.Shared
 				{
 					if (DNSAPP != PABXCommunicationManager.Instance.indiceDNSRamal)
 					{
-						resposta = "Resposta do envio da mensagem não reconhecida";
+						PABXCommunicationManager.Instance.Message = "Resposta do envio da mensagem não reconhecida";
 						failure();
 					}
 					else

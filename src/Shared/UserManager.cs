@@ -37,7 +37,7 @@ namespace Tallelio.Shared
 				try
 				{
 					if (Items.Count > 0)
-						return Items.OrderBy(p => p).Reverse().First();
+						return Items.Last();
 					else
 						return null;
 				}

@@ -14,9 +14,10 @@ namespace Tallelio.Shared
         /* Extraindo o arquivo ZIP */
         public static bool OpenZip(string filePath, string targetPath)
         {
+			ZipStorer zip = null;
 			try
             {
-                ZipStorer zip = ZipStorer.Open(filePath, FileAccess.Read);
+                zip = ZipStorer.Open(filePath, FileAccess.Read);
 
 				/* Read the central directory collection */
 				System.Collections.Generic.List<ZipStorer.ZipFileEntry> dir = zip.ReadCentralDir();
@@ -51,12 +52,14 @@ namespace Tallelio.Shared
             catch (InvalidDataException)
             {
 				Console.WriteLine("Error: Invalid or not supported Zip file.");
+				zip?.Close();
 
 				return false;
 			}
             catch (Exception ex)
             {
 				Console.WriteLine("Error while processing source file.\n" + ex.StackTrace);
+				zip?.Close();
 
 				return false;
 			}
