@@ -146,6 +146,7 @@ namespace Tallelio.Tests
 
         public void Dispose()
         {
+            Android.OS.Build.VERSION.SdkInt = Android.OS.BuildVersionCodes.Q;
             App?.Stop();
             EndProcess();
             Server?.Stop();

@@ -133,6 +133,11 @@ namespace Tallelio.Tests
             Assert.Contains("collapse_toolbar CollapsingToolbarLayout \"Bruno Lima\"", s);
             Assert.Contains("numbers_recyclerview RecyclerView 2 items", s);
             Assert.Contains("\"991234567\"", s);
+            // a number added in the address book is shown on return
+            File.WriteAllText(Path.Combine(Data, "contacts.json"), "[{\"name\":\"Bruno Lima\",\"id\":2,\"numbers\":[\"33221100\",\"991234567\",\"2002\"]}]");
+            Do("home");
+            Do("open");
+            Assert.Contains("numbers_recyclerview RecyclerView 3 items", Screen);
         }
 
         [Fact]
@@ -195,6 +200,7 @@ namespace Tallelio.Tests
         public void Job29_ExtensionPermissionsAreReadAndSent()
         {
             SkipToPbx();
+            Android.OS.Build.VERSION.SdkInt = Android.OS.BuildVersionCodes.Kitkat; // the screens open on API 19 too
             Do("tap products_recyclerview#1");
             See("Chamadas múltiplas");
             // general: do-not-disturb and user name reach the exchange
@@ -266,6 +272,7 @@ namespace Tallelio.Tests
         public void Job30_SmsAndInternalMessageGoThroughThePbx()
         {
             SkipToPbx();
+            Android.OS.Build.VERSION.SdkInt = Android.OS.BuildVersionCodes.Kitkat; // the screen opens on API 19 too
             Do("tap products_recyclerview#2");
             On("MessagePABXActivity");
             Do("tap RbSMS");

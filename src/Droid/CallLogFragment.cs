@@ -70,11 +70,11 @@ namespace Tallelio.Droid
             if (recyclerView != null)
             {
                 var items = CallHistoryManager.Instance.ItemsOrderedByDate;
-                this.tvNoCalls.Visibility = items.Count == 0 ? ViewStates.Visible : ViewStates.Gone;
                 if (ShowOnlyMissing)
                 {
                     items = items.Where(p => p.CallStatus == CallStatus.MISSED).ToList();
                 }
+                this.tvNoCalls.Visibility = items.Count == 0 ? ViewStates.Visible : ViewStates.Gone;
                 this.cbAllCall.Visibility = items.Count == 0 ? ViewStates.Invisible : ViewStates.Visible;
                 this.cbAllCall.Checked = false;
                 recyclerView.SetAdapter(new SimpleStringRecyclerViewAdapter(Activity, items, false, this.tvNoCalls, ShowOnlyMissing));
@@ -224,10 +224,7 @@ namespace Tallelio.Droid
                 viewHolder.Avatar.Visibility = ViewStates.Visible;
                 viewHolder.Status.Visibility = ViewStates.Visible;
 
-                viewHolder.View.Click += delegate
-                {
-                    positionClicked = position;
-                };
+                viewHolder.View.Tag = position;
                 viewHolder.View.Click -= View_Click;
                 viewHolder.View.Click += View_Click;
                 viewHolder.View.SetOnLongClickListener(new LongClickListener(this, values[position]));
@@ -235,6 +232,7 @@ namespace Tallelio.Droid
 
             private void View_Click(object sender, EventArgs e)
             {
+                positionClicked = (int)((View)sender).Tag;
                 if (ToRemove.Count > 0)
                 {
                     if (ToRemove.Contains(values[positionClicked]))
@@ -332,11 +330,11 @@ namespace Tallelio.Droid
 
                 var items = CallHistoryManager.Instance.ItemsOrderedByDate;
                 
-                this.tvNoCalls.Visibility = items.Count == 0 ? ViewStates.Visible : ViewStates.Gone;
                 if (ShowOnlyMissing)
                 {
                     items = items.Where(p => p.CallStatus == CallStatus.MISSED).ToList();
                 }
+                this.tvNoCalls.Visibility = items.Count == 0 ? ViewStates.Visible : ViewStates.Gone;
 
                 values = items;
                 NotifyDataSetChanged();

@@ -61,10 +61,7 @@ namespace Tallelio.Droid
             viewHolder.Cb.Checked = marked[position];
             viewHolder.Cb.Enabled = false;
 
-            viewHolder.View.Click += (a, e) =>
-            {
-                positionClicked = position;
-            };
+            viewHolder.View.Tag = position;
 
             viewHolder.View.Click -= View_Click;
             viewHolder.View.Click += View_Click;
@@ -72,6 +69,7 @@ namespace Tallelio.Droid
 
         void View_Click(object sender, System.EventArgs e)
         {
+            positionClicked = (int)((View)sender).Tag;
             switch (positionClicked)
             {
             }

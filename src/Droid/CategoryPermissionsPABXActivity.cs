@@ -90,9 +90,7 @@ namespace Tallelio.Droid
                 _holder.BoundString = values [position];
                 var h = (ViewHolder)holder;
                 h.TextView.Text = values [position];
-                h.View.Click += delegate {
-                    positionClicked = position;
-                };
+                h.View.Tag = position;
                 h.View.Click -= View_Click;
                 h.View.Click += View_Click;
 
@@ -100,6 +98,7 @@ namespace Tallelio.Droid
 
             void View_Click (object sender, EventArgs e)
             {
+                positionClicked = (int)((View)sender).Tag;
                 View viewOption = _parent.LayoutInflater.Inflate (Resource.Layout.view_category_options, null);
                 AlertDialog.Builder builder = new AlertDialog.Builder(_parent);
 

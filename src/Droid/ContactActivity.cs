@@ -67,10 +67,12 @@ namespace Tallelio.Droid
             base.OnResume();
 
             var cursorJumbo = ContentResolver.Query(ContactsContract.CommonDataKinds.Phone.ContentUri, null, "_id = ?", new string[] { contact.Id.ToString() }, null);
+            string lookup = "";
 
             while (cursorJumbo.MoveToNext())
             {
                 contact.Name = cursorJumbo.GetString(cursorJumbo.GetColumnIndex("display_name"));
+                lookup = cursorJumbo.GetString(cursorJumbo.GetColumnIndex("lookup"));
 
                 collapsingToolbar.SetTitle(contact.Name);
             }
@@ -79,7 +81,7 @@ namespace Tallelio.Droid
 
             List<string> numbers = new List<string>();
 
-            var cursor = ContentResolver.Query(Android.Provider.ContactsContract.CommonDataKinds.Phone.ContentUri, null, "display_name = ?", new string[] { contact.Name }, null);
+            var cursor = ContentResolver.Query(Android.Provider.ContactsContract.CommonDataKinds.Phone.ContentUri, null, "lookup = ?", new string[] { lookup }, null);
             if (cursor.Count == 0)
             {
                 this.Finish();
@@ -95,6 +97,7 @@ namespace Tallelio.Droid
             }
 
             contact.Numbers = numbers.Distinct().ToList();
+            FindViewById<Android.Support.V7.Widget.RecyclerView>(Resource.Id.numbers_recyclerview).SetAdapter(new SimpleStringRecyclerViewAdapter(this, contact.Numbers, false));
 
             cursor.Close();
         }
@@ -167,10 +170,7 @@ namespace Tallelio.Droid
 
                 viewHolder.TextView.Text = values[position];
 
-                viewHolder.View.Click += (a, e) =>
-                {
-                    positionClicked = position;
-                };
+                viewHolder.View.Tag = position;
 
                 viewHolder.View.Click -= View_Click;
                 viewHolder.View.Click += View_Click;
@@ -179,6 +179,7 @@ namespace Tallelio.Droid
 
             void View_Click(object sender, System.EventArgs e)
             {
+                positionClicked = (int)((View)sender).Tag;
                 Intent callIntent = new Intent(_parent, typeof(CallActivity));
                 callIntent.PutExtra("number", values[positionClicked]);
                 _parent.StartActivity(callIntent);

@@ -101,6 +101,7 @@ namespace Tallelio.Droid
                     ICursor cursor = Activity.ContentResolver.Query(uri, projection, null, null, null);
 
                     Contacts.Clear();
+                    List<string> lookupkeys = new List<string>();
 
                     if (cursor.MoveToFirst())
                     {
@@ -114,8 +115,9 @@ namespace Tallelio.Droid
                             var number = cursor.GetString(cursor.GetColumnIndex(projection[3]));
                             var lookupkey = cursor.GetString(cursor.GetColumnIndex(projection[5]));
 
-                            if (!Contacts.Select(cc => cc.Name).Contains(name))
+                            if (!lookupkeys.Contains(lookupkey))
                             {
+                                lookupkeys.Add(lookupkey);
 
                                 ContactShared temp = new ContactShared();
                                 temp.Id = id;
@@ -126,7 +128,7 @@ namespace Tallelio.Droid
                             }
                             else
                             {
-                                var contactToChange = Contacts.Where(c => c.Name == name).ToList()[0];
+                                var contactToChange = Contacts[lookupkeys.IndexOf(lookupkey)];
                                 if (!contactToChange.Numbers.Contains(number))
                                 {
                                     contactToChange.Numbers.Add(number);

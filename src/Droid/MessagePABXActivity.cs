@@ -24,7 +24,7 @@ namespace Tallelio.Droid
 			
 			base.OnCreate(savedInstanceState);
 
-            if (Build.VERSION.SdkInt >= BuildVersionCodes.Kitkat)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
             {
                 Window.AddFlags(WindowManagerFlags.DrawsSystemBarBackgrounds);
                 Window.SetStatusBarColor(Resources.GetColor(Resource.Color.colorPrimaryDark));

@@ -25,7 +25,7 @@ namespace Tallelio.Droid
         {
 			base.OnCreate (savedInstanceState);
 
-			if((int)Android.OS.Build.VERSION.SdkInt >= 19)
+			if(Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
 			{
 				Window.AddFlags(WindowManagerFlags.DrawsSystemBarBackgrounds);
 				Window.SetStatusBarColor(Resources.GetColor(Resource.Color.colorPrimaryDark));
@@ -122,9 +122,7 @@ namespace Tallelio.Droid
                 _holder.BoundString = values [position];
                 var h = (ViewHolder)holder;
                 h.TextView.Text = values [position];
-                h.View.Click += delegate {
-                    positionClicked = position;
-                };
+                h.View.Tag = position;
                 h.View.Click -= View_Click;
                 h.View.Click += View_Click;
 
@@ -132,6 +130,7 @@ namespace Tallelio.Droid
 
             void View_Click (object sender, EventArgs e)
             {
+                positionClicked = (int)((View)sender).Tag;
                 switch (positionClicked)
                 {
                     case 0:

@@ -205,8 +205,8 @@ namespace Tallelio.Droid.Fragments
                 {
                     this.btnRecord.SetColorFilter(Android.Graphics.Color.Red);
                     // Records both directions of audio for the current session to a WAV file, with
-                    // no video. The path and name come from PortSipManager. The return code is
-                    // only logged.
+                    // no video. The path and name come from PortSipManager. A failing return code
+                    // turns the button back off.
                     var recordFilePath = PortSipManager.Instance.GetRecordPath();
                     var recordFileName = PortSipManager.Instance.GetRecordFileName(true, false);
                     var ret = PortSipManager.Instance.engine.startRecord(PortSipManager.Instance.CurrentSession.SessionID, recordFilePath, recordFileName,
@@ -214,6 +214,11 @@ namespace Tallelio.Droid.Fragments
                         PortSIP.RECORD_MODE.RECORD_MODE_BOTH,
                         PortSIP.VIDEOCODEC_TYPE.VIDEO_CODEC_NONE, PortSIP.RECORD_MODE.RECORD_MODE_NONE);
                     System.Console.WriteLine(ret);
+                    if (ret != 0)
+                    {
+                        record = false;
+                        this.btnRecord.SetColorFilter(Color.ParseColor("#bbcad2"));
+                    }
                 }
                 else
                 {

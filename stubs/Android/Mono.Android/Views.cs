@@ -422,6 +422,7 @@ namespace Android.Views
         public Color StatusBarColor { get; private set; }
 
         public void AddFlags(WindowManagerFlags flags) => Flags |= flags;
-        public void SetStatusBarColor(Color color) => StatusBarColor = color;
+        /// <summary>Added in API 21: on an older device (Build.VERSION.SdkInt) the method is missing.</summary>
+        public void SetStatusBarColor(Color color) => StatusBarColor = OS.Build.VERSION.SdkInt >= OS.BuildVersionCodes.Lollipop ? color : throw new Java.Lang.NoSuchMethodError("setStatusBarColor");
     }
 }
