@@ -132,6 +132,7 @@ namespace Tallelio.Tests
         public void Job19_SecondCallRefusedOrWaitingWithItsBeepThenComesForward()
         {
             SignIn();
+            int live = Android.Media.ToneGenerator.Live;
             Sip.Call(Ext("2002"), "2001");
             On("CallIncomingActivity");
             Do("tap btnAnswer");
@@ -145,6 +146,7 @@ namespace Tallelio.Tests
             // given up while it waits: missed, with its caller
             Sip.Hangup(Ext("2003"));
             Until(() => PortSipManager.Instance.Queue.Count == 0);
+            Until(() => Android.Media.ToneGenerator.Live == live);
             var missed = CallHistoryManager.Instance.ItemsMissedOrderedByDate.Single();
             Assert.Equal(("2003", "Carla"), (missed.Number, missed.ContactName));
             Sip.Call(Ext("2003"), "2001");
@@ -172,7 +174,12 @@ namespace Tallelio.Tests
             Keys("5");
             Do("tap btnFullKeypad");
             On("DialerActivity");
+            // the system's key tones off: the keypad's tone generator is let go all the same
+            Android.Provider.Settings.System.Values["dtmf_tone"] = "0";
+            int live = Android.Media.ToneGenerator.Live;
             Do("tap buttonHash");
+            Android.Provider.Settings.System.Values["dtmf_tone"] = "1";
+            Assert.Equal(live, Android.Media.ToneGenerator.Live);
             Do("up");
             On("CallActivity");
             Assert.Equal("5#", Dtmf(2));

@@ -29,13 +29,24 @@ namespace Tallelio.Tests
         [Fact]
         public void Job03_SkipLoginOpensMainScreenUnregistered()
         {
-            Boot();
-            Do("tap tvSkip");
-            On("SettingsPABXActivity");
+            // on an Android 4.4 device (API 19), which has no status bar colour
+            Android.OS.Build.VERSION.SdkInt = Android.OS.BuildVersionCodes.Kitkat;
+            try
+            {
+                Boot();
+                Do("tap tvSkip");
+                On("SettingsPABXActivity");
+            }
+            finally
+            {
+                Android.OS.Build.VERSION.SdkInt = Android.OS.BuildVersionCodes.Q;
+            }
             Do("back");
             On("MainActivity");
             Assert.Contains("Não registrado", Screen);
             Assert.Contains("menu_settings \"Acessar Conta\"", Screen);
+            Do("tab 0");
+            Assert.Contains("tvNumber EditText \"Usuário não configurado\"", Screen);
         }
 
         [Fact]
@@ -351,8 +362,14 @@ namespace Tallelio.Tests
             Boot();
             Do("tap tvSkip");
             See("Devices Bluetooth: FoneCarro");
+            Assert.Contains("BLUETOOTH A2DP connect Carro", App.Output);
             Do("back");
             See("Devices Bluetooth: FoneCarro");
+            // a device without Bluetooth
+            File.WriteAllText(Path.Combine(Data, "bluetooth.json"), "null");
+            Do("home");
+            Do("open");
+            On("MainActivity");
         }
     }
 }

@@ -60,6 +60,10 @@ namespace Tallelio.Tests
 
         static ISharedPreferences Prefs => PreferenceManager.GetDefaultSharedPreferences(Application.Context);
 
+        // The objects whose handlers an object's events call (for a lambda, the object whose method made it).
+        static IEnumerable<object> Handlers(object o) => o.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+            .Select(f => f.GetValue(o)).OfType<Delegate>().SelectMany(d => d.GetInvocationList()).Select(d => d.Target?.GetType().GetField("<>4__this")?.GetValue(d.Target) ?? d.Target);
+
         [Fact]
         public void Job02_04_LoginWithTheAdvancedAccessSettings()
         {
@@ -77,6 +81,9 @@ namespace Tallelio.Tests
             On("LoginLauncherActivity");
             // 2: a bad port is refused, a wrong password fails after the retry on the NAT route, the right one signs in
             Assert.Contains("TOAST Porta inválida.", Login("sip2001", 70000));
+            Do("clear etPort");
+            Do("type etPort 99999999999");
+            Assert.Contains("TOAST Porta inválida.", Do("tap btnReg"));
             Login("errada", Sip.Port);
             See("TOAST Falha no registro", 15000);
             Assert.Null(Prefs.GetString("ip", null));
@@ -156,6 +163,7 @@ namespace Tallelio.Tests
         {
             SignIn();
             var engine = PortSipManager.Instance.engine;
+            Assert.Equal((SRTP_POLICY.SRTP_POLICY_NONE, true, true), (engine.SrtpPolicy, engine.AEC, engine.AGC));
             Do("menu menu_settings");
             // 8: G722 enabled and dragged first; 9: VP9 disabled and H264 dragged first; each saved to the engine
             Do("tap configSettingAudio");
@@ -249,8 +257,18 @@ namespace Tallelio.Tests
             Sip.SetBusy(Pbx.Find("2002"), false);
             See("rvContatosList#1/tvItemCallTime TextView \"Livre\"");
             Assert.Contains("rvContatosList#9/cbBlfSetting CheckBox \"Monitorar\" checked", Screen);
+            // the main screen closed and opened again: the old one and its tabs leave the engine's and the network's events
+            var old = App.Activity;
+            Do("back");
+            Do("open");
+            On("MainActivity");
+            Assert.DoesNotContain(Handlers(PortSipManager.Instance.engineListeners).Concat(Handlers(Plugin.Connectivity.CrossConnectivity.Current)),
+                t => t == old || (t as Android.Support.V4.App.Fragment)?.Activity == old);
+            int start = App.Output.Length;
             Assert.Equal(1, Sip.Provision());
             See("TOAST Agenda da central carregada com sucesso.");
+            App.Pump(1000);
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(App.Output.Substring(start), "TOAST Agenda da central"));
             // 6: logout clears the account, lists and stores and restarts the app; 12: the restart receiver starts the service again
             Do("menu menu_settings");
             Do("tap btnLeave");

@@ -29,6 +29,7 @@ namespace Tallelio.Droid
                 foreach (BluetoothDevice dev in blue)
                 {
                     t += dev.Name;
+                    device = dev;
                 }
             }
 

@@ -5,8 +5,8 @@
  * register at once and starts a 20 s retry timer. TryRegister uses the static
  * PortSipManager.Registering as a guard so at most one registration thread is started. The
  * RegisterSuccess and RegisterFailed handlers attached in OnBind clear that guard and hold or
- * release a partial wake lock. OnDestroy broadcasts an intent, stops the timer and removes the
- * notification.
+ * release a partial wake lock. OnDestroy broadcasts an intent, stops the timer, detaches those
+ * handlers, releases the wake lock and removes the notification.
  */
 using Android.App;
 using Android.Content;
@@ -53,7 +53,8 @@ namespace Tallelio.Droid
         /// Increased on every tick; used only in the log line.
         /// </summary>
         public int counter = 0;
-
+        EventHandler registerSuccess, registerFailed;
+        static readonly object registerLock = new object();
 
         /// <summary>
         /// Returns null, so clients get no binding interface. Its only effect is to attach the
@@ -61,13 +62,13 @@ namespace Tallelio.Droid
         /// </summary>
         public override Android.OS.IBinder OnBind(Intent intent)
         {
-            PortSipManager.Instance.engineListeners.RegisterSuccess += (object sender, EventArgs e) =>
+            PortSipManager.Instance.engineListeners.RegisterSuccess += registerSuccess = (object sender, EventArgs e) =>
             {
                 PortSipManager.Registering = false;
                 keepCpuRun(true);
             };
 
-            PortSipManager.Instance.engineListeners.RegisterFailed += (object sender, EventArgs e) =>
+            PortSipManager.Instance.engineListeners.RegisterFailed += registerFailed = (object sender, EventArgs e) =>
             {
                 PortSipManager.Registering = false;
                 keepCpuRun(false);
@@ -168,6 +169,9 @@ namespace Tallelio.Droid
             SendBroadcast(broadcastIntent);
 
             stoptimertask();
+            PortSipManager.Instance.engineListeners.RegisterSuccess -= registerSuccess;
+            PortSipManager.Instance.engineListeners.RegisterFailed -= registerFailed;
+            keepCpuRun(false);
 
             // API 24 added the flags overload; older versions use the bool form.
             if ((int)Build.VERSION.SdkInt >= 24)
@@ -232,29 +236,32 @@ namespace Tallelio.Droid
         public static void TryRegister()
         {
 
-            if (!PortSipManager.Registering && AuthManagerSingleton.Instance.IsConnected())
+            lock (registerLock)
             {
-                AuthManagerSingleton.Instance.AppContext = Application.Context;
-                
-                if (!PortSipManager.Instance.SIPRegistered)
+                if (!PortSipManager.Registering && AuthManagerSingleton.Instance.IsConnected())
                 {
-                    // Set before the thread starts, so a timer tick during a slow registration
-                    // skips. Only the handlers attached in OnBind set it back to false.
-                    PortSipManager.Registering = true;
-                    Console.WriteLine("Trying to register in back service - CallReceiverService");
-                    // Credentials are read on the calling thread; only RegisterToServer runs on
-                    // the new thread.
-                    string user = AuthManagerSingleton.Instance.GetAuth(AuthManagerSingleton.Instance.ACCOUNT_USERNAME_KEY);
-                    string pass = AuthManagerSingleton.Instance.GetAuth(AuthManagerSingleton.Instance.ACCOUNT_PASSWORD_KEY);
-                    string ip = AuthManagerSingleton.Instance.GetAuth(AuthManagerSingleton.Instance.ACCOUNT_IP_KEY);
-                    string port = AuthManagerSingleton.Instance.GetAuth(AuthManagerSingleton.Instance.ACCOUNT_PORT_KEY);
-                    string ipNat = AuthManagerSingleton.Instance.GetAuth(AuthManagerSingleton.Instance.ACCOUNT_IP_NAT);
-                    string portNat = AuthManagerSingleton.Instance.GetAuth(AuthManagerSingleton.Instance.ACCOUNT_PORT_NAT);
-
-                    new System.Threading.Thread(() =>
+                    AuthManagerSingleton.Instance.AppContext = Application.Context;
+                
+                    if (!PortSipManager.Instance.SIPRegistered)
                     {
-                        PortSipManager.Instance.RegisterToServer(user, pass, ip, port, ipNat, portNat);
-                    }).Start();
+                        // Set before the thread starts, so a timer tick during a slow registration
+                        // skips. Only the handlers attached in OnBind set it back to false.
+                        PortSipManager.Registering = true;
+                        Console.WriteLine("Trying to register in back service - CallReceiverService");
+                        // Credentials are read on the calling thread; only RegisterToServer runs on
+                        // the new thread.
+                        string user = AuthManagerSingleton.Instance.GetAuth(AuthManagerSingleton.Instance.ACCOUNT_USERNAME_KEY);
+                        string pass = AuthManagerSingleton.Instance.GetAuth(AuthManagerSingleton.Instance.ACCOUNT_PASSWORD_KEY);
+                        string ip = AuthManagerSingleton.Instance.GetAuth(AuthManagerSingleton.Instance.ACCOUNT_IP_KEY);
+                        string port = AuthManagerSingleton.Instance.GetAuth(AuthManagerSingleton.Instance.ACCOUNT_PORT_KEY);
+                        string ipNat = AuthManagerSingleton.Instance.GetAuth(AuthManagerSingleton.Instance.ACCOUNT_IP_NAT);
+                        string portNat = AuthManagerSingleton.Instance.GetAuth(AuthManagerSingleton.Instance.ACCOUNT_PORT_NAT);
+
+                        new System.Threading.Thread(() =>
+                        {
+                            PortSipManager.Instance.RegisterToServer(user, pass, ip, port, ipNat, portNat);
+                        }).Start();
+                    }
                 }
             }
         }

@@ -27,6 +27,7 @@ namespace Tallelio.Droid
         ContactsFragment celularFrag;
         ContactsFragment centralFrag;
         ContactsFragment agendaFrag;
+        System.EventHandler registerSuccess, registerFailed, provisioningProfile;
 
         public override void OnViewCreated(View view, Bundle savedInstanceState)
         {
@@ -42,17 +43,27 @@ namespace Tallelio.Droid
 
             viewPagerContacts.PageSelected += ViewPagerContacts_PageSelected;
 
-            PortSipManager.Instance.engineListeners.RegisterSuccess += (sender, e) => {
+            PortSipManager.Instance.engineListeners.RegisterSuccess += registerSuccess = (sender, e) => {
                 LoadFromPABX(celularFrag, centralFrag, agendaFrag, true);
             };
 
-            PortSipManager.Instance.engineListeners.RegisterFailed += (sender, e) => {
+            PortSipManager.Instance.engineListeners.RegisterFailed += registerFailed = (sender, e) => {
                 LoadFromPABX(celularFrag, centralFrag, agendaFrag, true);
             };
 
-            PortSipManager.Instance.engineListeners.ProvisioningProfile += (sender, e) => {
+            PortSipManager.Instance.engineListeners.ProvisioningProfile += provisioningProfile = (sender, e) => {
                 LoadFromPABX(celularFrag, centralFrag, agendaFrag, true);
             };
+        }
+
+        public override void OnDestroyView()
+        {
+            PortSipManager.Instance.engineListeners.RegisterSuccess -= registerSuccess;
+            PortSipManager.Instance.engineListeners.RegisterFailed -= registerFailed;
+            PortSipManager.Instance.engineListeners.ProvisioningProfile -= provisioningProfile;
+            foreach (var item in (viewPagerContacts.Adapter as ContactTabsFragmentAdapter).fragments)
+                FragmentsToReload.Remove(item as ContactsFragment);
+            base.OnDestroyView();
         }
 
         void ViewPagerContacts_PageSelected(object sender, ViewPager.PageSelectedEventArgs e)
@@ -109,7 +120,7 @@ namespace Tallelio.Droid
         {
             PABXCommunicationManager.Instance.GetAgenda(() => {
 
-                Activity.RunOnUiThread(() => {
+                Activity?.RunOnUiThread(() => {
 
                     var oldContacts = new List<ContactShared>(ContactManager.Instance.ContactsPABX);
 

@@ -197,8 +197,7 @@ namespace Tallelio.Droid
             PortSipManager.Instance.engine.sendDtmf(PortSipManager.Instance.CurrentSession.SessionID,
                 DTMFMethod, DTMFTone, 160, true);
 
-            if (local_settings_dtmf_playtones)
-                toneGen.Release();
+            toneGen.Release();
         }
 
         void BtnDelete_LongClick(object sender, View.LongClickEventArgs e)

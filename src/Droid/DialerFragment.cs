@@ -24,6 +24,7 @@ namespace Tallelio.Droid
         TextView tvVoice;
         static string LastNumber = "";
         ISharedPreferences sharedPref;
+        EventHandler registerFailed, registerSuccess, messagesUpdated;
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
@@ -34,12 +35,12 @@ namespace Tallelio.Droid
             {
                 Registered = true;
             }
-            PortSipManager.Instance.engineListeners.RegisterFailed += (sender, e) =>
+            PortSipManager.Instance.engineListeners.RegisterFailed += registerFailed = (sender, e) =>
             {
                 Registered = false;
 
             };
-            PortSipManager.Instance.engineListeners.RegisterSuccess += (sender, e) =>
+            PortSipManager.Instance.engineListeners.RegisterSuccess += registerSuccess = (sender, e) =>
             {
                 Registered = true;
             };
@@ -54,7 +55,7 @@ namespace Tallelio.Droid
             tvVoice = view.FindViewById<TextView>(Resource.Id.tvVoice);
 
             UpdateMessagesBadge();
-            PortSipManager.Instance.engineListeners.MessagesUpdated += (sender, e) =>
+            PortSipManager.Instance.engineListeners.MessagesUpdated += messagesUpdated = (sender, e) =>
             {
                 UpdateMessagesBadge();
             };
@@ -156,6 +157,13 @@ namespace Tallelio.Droid
             };
 
             return view;
+        }
+        public override void OnDestroyView()
+        {
+            PortSipManager.Instance.engineListeners.RegisterFailed -= registerFailed;
+            PortSipManager.Instance.engineListeners.RegisterSuccess -= registerSuccess;
+            PortSipManager.Instance.engineListeners.MessagesUpdated -= messagesUpdated;
+            base.OnDestroyView();
         }
         void UpdateMessagesBadge()
         {
@@ -292,7 +300,6 @@ namespace Tallelio.Droid
                 tvNumber.Focusable = false;
                 tvNumber.FocusableInTouchMode = false;
             }
-            tvNumber.Text = "";
             base.OnResume();
         }
         public void RegisterSuccess()

@@ -80,6 +80,8 @@ namespace Tallelio.Droid
 			}
 			if (dTMFToneEnabled)
 				new Handler().PostDelayed(() => { dtmfGenerator.Release(); }, 170);
+			else
+				dtmfGenerator.Release();
 
 			return newPos;
 		}

@@ -36,7 +36,7 @@ namespace Tallelio.Droid
         {
             base.OnCreate(savedInstanceState);
 
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 19)
+            if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
             {
                 Window.AddFlags(WindowManagerFlags.DrawsSystemBarBackgrounds);
                 Window.SetStatusBarColor(Resources.GetColor(Resource.Color.colorPrimaryDark));
@@ -119,6 +119,15 @@ namespace Tallelio.Droid
 
         }
 
+        protected override void OnDestroy()
+        {
+            if (Reference == this)
+            {
+                Reference = null;
+            }
+            base.OnDestroy();
+        }
+
         void TvSkip_Click(object sender, EventArgs e)
         {
             llLogin.Visibility = ViewStates.Gone;
@@ -181,11 +190,11 @@ namespace Tallelio.Droid
                 & !string.IsNullOrWhiteSpace(etServer.Text) 
                 & !string.IsNullOrWhiteSpace(etPort.Text))
             {
-                if (Java.Lang.Integer.ParseInt(etPort.Text) < 1 
-                    || Java.Lang.Integer.ParseInt(etPort.Text) > 65535
+                if (!int.TryParse(etPort.Text, out int portNumber) || portNumber < 1 
+                    || portNumber > 65535
                     || (!string.IsNullOrWhiteSpace(etPortNAT.Text)
-                    && (Java.Lang.Integer.ParseInt(etPortNAT.Text) < 1
-                    || Java.Lang.Integer.ParseInt(etPortNAT.Text) > 65535)))
+                    && (!int.TryParse(etPortNAT.Text, out int portNatNumber) || portNatNumber < 1
+                    || portNatNumber > 65535)))
                 {
                     Toast.MakeText(this, "Porta inválida.", ToastLength.Short).Show();
                     return;

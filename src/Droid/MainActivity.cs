@@ -45,12 +45,14 @@ namespace Tallelio.Droid
         public bool firstRun = true;
         Intent service;
         public bool flagShowedICTISettings;
+        EventHandler registerFailed, registerSuccess;
+        Plugin.Connectivity.Abstractions.ConnectivityTypeChangedEventHandler connectivityTypeChanged;
 
         protected override void OnCreate(Bundle savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
 
-            if (Build.VERSION.SdkInt >= BuildVersionCodes.Kitkat)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
             {
                 Window.AddFlags(WindowManagerFlags.DrawsSystemBarBackgrounds);
                 Window.SetStatusBarColor(Resources.GetColor(Resource.Color.tallelio_color));
@@ -108,7 +110,7 @@ namespace Tallelio.Droid
             PreferenceManager.GetDefaultSharedPreferences(this).GetBoolean("allowBackground", true);
 
             tvNotRegistered.Text = "Registrando...";
-            PortSipManager.Instance.engineListeners.RegisterFailed += (sender, e) =>
+            PortSipManager.Instance.engineListeners.RegisterFailed += registerFailed = (sender, e) =>
             {
                 if (tvNotRegistered != null)
                 {
@@ -116,7 +118,7 @@ namespace Tallelio.Droid
                     tvNotRegistered.Visibility = ViewStates.Visible;
                 }
             };
-            PortSipManager.Instance.engineListeners.RegisterSuccess += (sender, e) =>
+            PortSipManager.Instance.engineListeners.RegisterSuccess += registerSuccess = (sender, e) =>
             {
                 if (tvNotRegistered != null)
                 {
@@ -124,7 +126,7 @@ namespace Tallelio.Droid
                 }
             };
 
-            CrossConnectivity.Current.ConnectivityTypeChanged +=(sender, args) => {
+            CrossConnectivity.Current.ConnectivityTypeChanged += connectivityTypeChanged = (sender, args) => {
                 if (firstRun) {
                     firstRun = false;
                     return;
@@ -160,6 +162,13 @@ namespace Tallelio.Droid
                     })).Start();
                 }
             };
+        }
+
+        protected override void OnDestroy() {
+            PortSipManager.Instance.engineListeners.RegisterFailed -= registerFailed;
+            PortSipManager.Instance.engineListeners.RegisterSuccess -= registerSuccess;
+            CrossConnectivity.Current.ConnectivityTypeChanged -= connectivityTypeChanged;
+            base.OnDestroy();
         }
 
         public void RegisterSuccess() {
@@ -233,7 +242,7 @@ namespace Tallelio.Droid
             }
 
             btListener btL = new btListener(this);
-            BluetoothAdapter.DefaultAdapter.GetProfileProxy(this, btL, ProfileType.A2dp);
+            BluetoothAdapter.DefaultAdapter?.GetProfileProxy(this, btL, ProfileType.A2dp);
 
             base.OnResume();
             RequestPermissions();

@@ -151,6 +151,7 @@ namespace Tallelio.Droid
                                 ToneGenerator toneGen1 = new ToneGenerator(Android.Media.Stream.VoiceCall, 50);
                                 toneGen1.StartTone(Tone.CdmaAlertCallGuard, 200);
                                 Thread.Sleep(1000);
+                                toneGen1.Release();
                             }
                         }
                     }
@@ -252,6 +253,42 @@ namespace Tallelio.Droid
                 int localPort = PortLocal != null ? int.Parse(PortLocal) : 5060;
                 int localPortNat = PortNat != null ? int.Parse(PortNat) : 5060;
 
+                // Reused below for the result codes of initialize, setLicenseKey and setUser, not
+                // as a port.
+                int localSIPPort = 0;
+
+                // The log folder is the external storage root, or empty when there is none; the
+                // log level itself is set to none.
+                String pathToStoreLogFile = string.Empty;
+                Java.IO.File externalStoragePublicDirectory = Android.OS.Environment.ExternalStorageDirectory;
+                if (externalStoragePublicDirectory != null)
+                {
+                    pathToStoreLogFile = externalStoragePublicDirectory.AbsolutePath;
+                }
+
+                PORTSIP_LOG_LEVEL logLevel = PORTSIP_LOG_LEVEL.PORTSIP_LOG_NONE;
+
+                // Listens on all local addresses at port 5062. Any result other than 0 is treated
+                // as failure and stops the attempt before SRTP, echo, gain, codecs or the account are set.
+                localSIPPort = engine.initialize((TRANSPORT_TYPE)transportType,
+                                "0.0.0.0",
+                                5062,
+                                logLevel,
+                                pathToStoreLogFile,
+                                8,
+                                userAgent,
+                                0, 0,
+                                "", "",
+                                false);
+
+                Console.WriteLine("Init: {0} {1}", PortLocal, localSIPPort);
+
+                if (localSIPPort != 0)
+                {
+                    Console.WriteLine("initializeSDK failure ErrorCode = {0}", localSIPPort);
+                    return;
+                }
+
                 Boolean enableSRTP = settings.GetBoolean("enableSRTP", false);
                 if (enableSRTP == true)
                 {
@@ -283,42 +320,6 @@ namespace Tallelio.Droid
                     engine.enableAGC(false);
                 }
 
-
-                // Reused below for the result codes of initialize, setLicenseKey and setUser, not
-                // as a port.
-                int localSIPPort = 0;
-
-                // The log folder is the external storage root, or empty when there is none; the
-                // log level itself is set to none.
-                String pathToStoreLogFile = string.Empty;
-                Java.IO.File externalStoragePublicDirectory = Android.OS.Environment.ExternalStorageDirectory;
-                if (externalStoragePublicDirectory != null)
-                {
-                    pathToStoreLogFile = externalStoragePublicDirectory.AbsolutePath;
-                }
-
-                PORTSIP_LOG_LEVEL logLevel = PORTSIP_LOG_LEVEL.PORTSIP_LOG_NONE;
-
-                // Listens on all local addresses at port 5062. Any result other than 0 is treated
-                // as failure and stops the attempt before codecs or the account are set.
-                localSIPPort = engine.initialize((TRANSPORT_TYPE)transportType,
-                                "0.0.0.0",
-                                5062,
-                                logLevel,
-                                pathToStoreLogFile,
-                                8,
-                                userAgent,
-                                0, 0,
-                                "", "",
-                                false);
-
-                Console.WriteLine("Init: {0} {1}", PortLocal, localSIPPort);
-
-                if (localSIPPort != 0)
-                {
-                    Console.WriteLine("initializeSDK failure ErrorCode = {0}", localSIPPort);
-                    return;
-                }
 
                 // Codecs are set up again on every attempt, after initialize succeeds.
                 AudioCodecsManager audioManager = AudioCodecsManager.Instance;

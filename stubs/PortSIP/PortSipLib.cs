@@ -427,13 +427,15 @@ namespace PortSip.AndroidSample
 
         public int setSrtpPolicy(SRTP_POLICY srtpPolicy)
         {
+            if (!Initialized)
+                return ECoreNotInitialized;
             SrtpPolicy = srtpPolicy;
             return 0;
         }
 
-        public int enableAEC(bool enable) { AEC = enable; return 0; }
+        public int enableAEC(bool enable) { if (!Initialized) return ECoreNotInitialized; AEC = enable; return 0; }
 
-        public int enableAGC(bool enable) { AGC = enable; return 0; }
+        public int enableAGC(bool enable) { if (!Initialized) return ECoreNotInitialized; AGC = enable; return 0; }
 
         public int enableVAD(bool enable) { VAD = enable; return 0; }
 

@@ -231,6 +231,9 @@ namespace Android.Host
                 Resume(Activity);
             Stop(activity);
             activity.Perform("destroy");
+            if (fragments.TryGetValue(activity, out var attached))
+                foreach (var f in attached)
+                    f.Fragment.OnDestroyView();
             states.Remove(activity);
             fragments.Remove(activity);
             menus.Remove(activity);

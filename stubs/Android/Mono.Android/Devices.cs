@@ -1,6 +1,7 @@
 // Stand-in for Mono.Android's Android.Bluetooth, Android.Telecom and Android.Views.InputMethods,
 // which are not served here. The stand-in device's Bluetooth adapter has the bonded devices named in
-// bluetooth.json in the data folder (["Fone","Carro"]), none without it.
+// bluetooth.json in the data folder (["Fone","Carro"]), none without it; null there is a device
+// without Bluetooth (no adapter). A2DP connections are printed (BLUETOOTH A2DP connect NAME).
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -39,6 +40,7 @@ namespace Android.Bluetooth
         {
             if (device == null)
                 return false;
+            System.Console.WriteLine("BLUETOOTH A2DP connect " + device.Name);
             ConnectedDevices.Add(device);
             return true;
         }
@@ -46,14 +48,17 @@ namespace Android.Bluetooth
 
     public sealed class BluetoothAdapter : Java.Lang.Object
     {
-        public static BluetoothAdapter DefaultAdapter { get; } = new BluetoothAdapter();
+        private static readonly BluetoothAdapter adapter = new BluetoothAdapter();
+
+        public static BluetoothAdapter DefaultAdapter => File.Exists(FileName) && JsonSerializer.Deserialize<string[]>(File.ReadAllText(FileName)) == null ? null : adapter;
+
+        private static string FileName => Path.Combine(Host.Device.DataDir, "bluetooth.json");
 
         public ICollection<BluetoothDevice> BondedDevices
         {
             get
             {
-                string file = Path.Combine(Host.Device.DataDir, "bluetooth.json");
-                return File.Exists(file) ? JsonSerializer.Deserialize<string[]>(File.ReadAllText(file)).Select(n => new BluetoothDevice { Name = n }).ToList() : new List<BluetoothDevice>();
+                return File.Exists(FileName) ? JsonSerializer.Deserialize<string[]>(File.ReadAllText(FileName)).Select(n => new BluetoothDevice { Name = n }).ToList() : new List<BluetoothDevice>();
             }
         }
 

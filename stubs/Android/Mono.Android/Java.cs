@@ -92,6 +92,13 @@ namespace Java.Lang
         }
     }
 
+    public class NoSuchMethodError : Exception
+    {
+        public NoSuchMethodError(string message) : base(message)
+        {
+        }
+    }
+
 }
 
 namespace Java.Lang

@@ -42,10 +42,18 @@ namespace Android.Media
     {
         private bool released;
 
+        /// <summary>Generators made and not released; as on a device, the audio tracks run out at 32.</summary>
+        public static int Live;
+
         public ToneGenerator(Stream streamType, int volume)
         {
             if (volume < 0 || volume > 100)
                 throw new Java.Lang.RuntimeException("Init failed");
+            if (System.Threading.Interlocked.Increment(ref Live) > 32)
+            {
+                System.Threading.Interlocked.Decrement(ref Live);
+                throw new Java.Lang.RuntimeException("Init failed");
+            }
         }
 
         public bool StartTone(Tone toneType, int durationMs)
@@ -56,7 +64,12 @@ namespace Android.Media
             return true;
         }
 
-        public void Release() => released = true;
+        public void Release()
+        {
+            if (!released)
+                System.Threading.Interlocked.Decrement(ref Live);
+            released = true;
+        }
     }
 
     public enum RingtoneType

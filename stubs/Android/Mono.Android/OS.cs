@@ -51,6 +51,7 @@ namespace Android.OS
     public enum BuildVersionCodes
     {
         Kitkat = 19,
+        Lollipop = 21,
         M = 23,
         Q = 29
     }

@@ -422,6 +422,7 @@ namespace Android.Views
         public Color StatusBarColor { get; private set; }
 
         public void AddFlags(WindowManagerFlags flags) => Flags |= flags;
-        public void SetStatusBarColor(Color color) => StatusBarColor = color;
+        /// <summary>From API 21 (Lollipop); an older device has no such method.</summary>
+        public void SetStatusBarColor(Color color) => StatusBarColor = OS.Build.VERSION.SdkInt >= OS.BuildVersionCodes.Lollipop ? color : throw new Java.Lang.NoSuchMethodError("setStatusBarColor");
     }
 }

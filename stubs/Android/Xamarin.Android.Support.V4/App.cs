@@ -32,6 +32,10 @@ namespace Android.Support.V4.App
         {
         }
 
+        public virtual void OnDestroyView()
+        {
+        }
+
         public virtual void OnCreateOptionsMenu(IMenu menu, MenuInflater inflater)
         {
         }
