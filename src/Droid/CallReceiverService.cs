@@ -5,8 +5,8 @@
  * register at once and starts a 20 s retry timer. TryRegister uses the static
  * PortSipManager.Registering as a guard so at most one registration thread is started. The
  * RegisterSuccess and RegisterFailed handlers attached in OnBind clear that guard and hold or
- * release a partial wake lock. OnDestroy broadcasts an intent, stops the timer and removes the
- * notification.
+ * release a partial wake lock. OnDestroy broadcasts an intent, stops the timer, detaches those
+ * handlers, releases the wake lock and removes the notification.
  */
 using Android.App;
 using Android.Content;
@@ -53,7 +53,8 @@ namespace Tallelio.Droid
         /// Increased on every tick; used only in the log line.
         /// </summary>
         public int counter = 0;
-
+        EventHandler registerSuccess, registerFailed;
+        static readonly object registerLock = new object();
 
         /// <summary>
         /// Returns null, so clients get no binding interface. Its only effect is to attach the
@@ -61,13 +62,13 @@ namespace Tallelio.Droid
         /// </summary>
         public override Android.OS.IBinder OnBind(Intent intent)
         {
-            PortSipManager.Instance.engineListeners.RegisterSuccess += (object sender, EventArgs e) =>
+            PortSipManager.Instance.engineListeners.RegisterSuccess += registerSuccess = (object sender, EventArgs e) =>
             {
                 PortSipManager.Registering = false;
                 keepCpuRun(true);
             };
 
-            PortSipManager.Instance.engineListeners.RegisterFailed += (object sender, EventArgs e) =>
+            PortSipManager.Instance.engineListeners.RegisterFailed += registerFailed = (object sender, EventArgs e) =>
             {
                 PortSipManager.Registering = false;
                 keepCpuRun(false);
@@ -168,6 +169,9 @@ namespace Tallelio.Droid
             SendBroadcast(broadcastIntent);
 
             stoptimertask();
+            PortSipManager.Instance.engineListeners.RegisterSuccess -= registerSuccess;
+            PortSipManager.Instance.engineListeners.RegisterFailed -= registerFailed;
+            keepCpuRun(false);
 
             // API 24 added the flags overload; older versions use the bool form.
             if ((int)Build.VERSION.SdkInt >= 24)
@@ -232,6 +236,7 @@ namespace Tallelio.Droid
         public static void TryRegister()
         {
 
+            lock (registerLock)
             if (!PortSipManager.Registering && AuthManagerSingleton.Instance.IsConnected())
             {
                 AuthManagerSingleton.Instance.AppContext = Application.Context;
