@@ -50,17 +50,19 @@ namespace Android.Bluetooth
     {
         private static readonly BluetoothAdapter adapter = new BluetoothAdapter();
 
-        public static BluetoothAdapter DefaultAdapter => File.Exists(FileName) && JsonSerializer.Deserialize<string[]>(File.ReadAllText(FileName)) == null ? null : adapter;
+        public static BluetoothAdapter DefaultAdapter => Names == null ? null : adapter;
 
-        private static string FileName => Path.Combine(Host.Device.DataDir, "bluetooth.json");
-
-        public ICollection<BluetoothDevice> BondedDevices
+        // The names in bluetooth.json: none without the file, null for a device without Bluetooth.
+        private static string[] Names
         {
             get
             {
-                return File.Exists(FileName) ? JsonSerializer.Deserialize<string[]>(File.ReadAllText(FileName)).Select(n => new BluetoothDevice { Name = n }).ToList() : new List<BluetoothDevice>();
+                string file = Path.Combine(Host.Device.DataDir, "bluetooth.json");
+                return File.Exists(file) ? JsonSerializer.Deserialize<string[]>(File.ReadAllText(file)) : new string[0];
             }
         }
+
+        public ICollection<BluetoothDevice> BondedDevices => Names.Select(n => new BluetoothDevice { Name = n }).ToList();
 
         /// <summary>Connects the listener to the profile's proxy later on the UI thread, as the system does.</summary>
         public bool GetProfileProxy(Context context, IBluetoothProfileServiceListener listener, [GeneratedEnum] ProfileType profile)
