@@ -124,8 +124,6 @@ namespace Tallelio.Tests
             Do("network mobile");
             Assert.Contains("TOAST Chamada de vídeo habilitada somente conectado a Wifi.", Do("tap btnVideoCall"));
             Assert.IsType<MainActivity>(App.Activity);
-            // the change of network registers again 5 s later: here, not in the test after this one
-            See("TOAST Registrado com sucesso");
         }
 
         [Fact]

@@ -60,6 +60,8 @@ namespace Tallelio.Tests
                         && f.FieldType != typeof(PABXCommunicationManager))
                         f.SetValue(null, f.FieldType == typeof(bool) ? false : null);
             Tallelio.Droid.ContactTabsFragment.FragmentsToReload.Clear();
+            // the one flag that starts true: a new process skips the connectivity plug-in's first event again
+            Tallelio.Droid.MainActivity.firstRun = true;
         }
 
         // The exchange (sample data, or Pbx as the test changed it) with ICTI and SIP on free ports.
@@ -147,6 +149,7 @@ namespace Tallelio.Tests
         public void Dispose()
         {
             Android.OS.Build.VERSION.SdkInt = Android.OS.BuildVersionCodes.Q;
+            Android.Net.ConnectivityManager.Network = Android.Net.ConnectivityType.Wifi;
             App?.Stop();
             EndProcess();
             Server?.Stop();

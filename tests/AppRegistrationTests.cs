@@ -209,6 +209,13 @@ namespace Tallelio.Tests
             Assert.Equal((false, true), (Prefs.GetBoolean("videoWIFIOnly", true), Prefs.GetBoolean("isDalreRa", false)));
             Assert.All(new[] { "holdCallFlag", "conferenceFlag", "transferFlag", "retentionFlag" }, k => Assert.True(Prefs.GetBoolean(k, false)));
             Assert.False(Prefs.GetBoolean("bipFlag", true));
+            // 5: the main screen opened again in the same process: a change of network registers again there too
+            Do("back");
+            Do("open");
+            On("MainActivity");
+            Do("network mobile");
+            See("TOAST Conexão para Rede de Dados");
+            See("SIP: 2001 registrado em", 15000);
         }
 
         [Fact]

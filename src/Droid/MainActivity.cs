@@ -42,7 +42,7 @@ namespace Tallelio.Droid
         ViewPager viewPager;
         public DialerFragment dialerFragment;
         TextView tvNotRegistered;
-        public bool firstRun = true;
+        public static bool firstRun = true;
         Intent service;
         public bool flagShowedICTISettings;
         EventHandler registerFailed, registerSuccess;

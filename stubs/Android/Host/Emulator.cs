@@ -79,6 +79,7 @@ namespace Android.Host
             LayoutInflater.Inflater = Inflater.Inflate;
             MenuInflater.Reader = Inflater.ReadMenu;
             ContentResolver.Providers[ContactsContract.Authority] = new ContactsProvider();
+            Plugin.Connectivity.CrossConnectivity.Reset();
             emulator.Run("open");
             emulator.waited = emulator.output.Length;
             return emulator;

@@ -33,7 +33,12 @@ namespace Plugin.Connectivity
 {
     public static class CrossConnectivity
     {
-        public static IConnectivity Current { get; } = new ConnectivityImplementation();
+        private static IConnectivity current;
+
+        // One plug-in a process: the host's start of the app makes the next one.
+        public static IConnectivity Current => current ??= new ConnectivityImplementation();
+
+        internal static void Reset() => current = null;
     }
 
     public class ConnectivityImplementation : IConnectivity
