@@ -39,7 +39,6 @@ namespace Tallelio.Shared
             if (socket != null && socket.Connected && PABXCommunicationManager.Instance.bLoginSucesso
                 && PABXCommunicationManager.Instance.bRxIndiceDNS)
             {
-                byte ZZ_TESTE = (byte)RxTxConsts.ZZ_BYTE_SINCRONISMO;
                 byte[] GG = Util.IntToBytes(RxTxConsts.GG_FRM_GRP_IOCTR);
                 byte[] OO = Util.IntToBytes(RxTxConsts.OO_IOCTR_AGENDAS_PABX);
                 byte[] AA = Util.IntToBytes(RxTxConsts.AA_SERV_AGENDA);
@@ -52,7 +51,7 @@ namespace Tallelio.Shared
                 // Frame layout: a sync byte, two length bytes filled in below, then two bytes each
                 // for GG, OO, AA, LP (set to 4) and the DNS index, followed by the zeroed TT, LM,
                 // LL and OC fields.
-                byte[] pacote = new byte[] { ZZ_TESTE,
+                byte[] pacote = new byte[] { RxTxConsts.ZZ_BYTE_SINCRONISMO,
                     0x00, 0x00,
                     GG [0],GG [1],
                     OO [0],OO [1],
@@ -66,7 +65,7 @@ namespace Tallelio.Shared
                 };
                 // The length leaves out the sync byte and the two length bytes themselves. The
                 // frame is 19 bytes long, so 16 is written.
-                byte[] tamanhoPacote = Util.IntToBytes(pacote.Length - 3);
+                byte[] tamanhoPacote = Util.IntToBytes(pacote.Length - RxTxConsts.NUM_DADOS_PACOTE_CABECALHO);
                 pacote[1] = tamanhoPacote[0];
                 pacote[2] = tamanhoPacote[1];
 

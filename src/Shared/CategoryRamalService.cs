@@ -1,8 +1,6 @@
 using System;
-using Android.Content;
 using System.Net.Sockets;
 using System.Text;
-using System.Xml.Schema;
 
 namespace Tallelio.Shared
 {
@@ -38,11 +36,11 @@ namespace Tallelio.Shared
 												     tempOpcao[0], tempOpcao[1], tempAplicacao[0], tempAplicacao[1], 
 												     tempFlag[0], tempFlag[1], tempDNSRem[0], tempDNSRem[1], tempJuntaRem[0], 
 												     tempJuntaRem[1], tempPosIni[0],tempPosIni[1] };
-                            byte[] length = Util.IntToBytes(tx.Length - 3);
+                            byte[] length = Util.IntToBytes(tx.Length - RxTxConsts.NUM_DADOS_PACOTE_CABECALHO);
                             tx[1] = length[0];
                             tx[2] = length[1];
 
-                            byte[] txPacket = null;
+                            byte[] pacoteRx = null;
                             try
                             {
                                 socket.Send(tx);
@@ -50,13 +48,13 @@ namespace Tallelio.Shared
                                 int aplicationResp = 0;
                                 int opResp = 0;
 
-                                txPacket = PABXCommunicationManager.Instance.ReceberIoctrl(socket, RxTxConsts.OO_IOCTR_CATEGORIA_PORTA, 1500, out aplicationResp, out opResp);
+                                pacoteRx = PABXCommunicationManager.Instance.ReceberIoctrl(socket, RxTxConsts.OO_IOCTR_CATEGORIA_PORTA, 1500, out aplicationResp, out opResp);
 
-                                if (txPacket.Length != 0)
+                                if (pacoteRx.Length != 0)
                                 {
                                     int i = 0, j = 4;
-                                    int tamanho = txPacket[2] + txPacket[3] * 256;
-                                    tamanho = Math.Min(tamanho, Math.Max(0, txPacket.Length - j));
+                                    int tamanho = pacoteRx[2] + pacoteRx[3] * 256;
+                                    tamanho = Math.Min(tamanho, Math.Max(0, pacoteRx.Length - j));
                                     byte[] xml = new byte[tamanho];
                                     for (int k = 0; k < xml.Length; k++)
                                     {
@@ -64,7 +62,7 @@ namespace Tallelio.Shared
                                     }
                                     for (; i < (tamanho); i++)
                                     {
-                                        xml[i] = txPacket[j + i];
+                                        xml[i] = pacoteRx[j + i];
                                     }
                                     string msgXml = Encoding.ASCII.GetString(xml);
                                     Console.WriteLine();

@@ -36,7 +36,7 @@ namespace Tallelio.Shared
                                                         tempDNSRem[0], tempDNSRem[1], 0x00, 0x00
                             };
 
-                            byte[] tempMateriaTemp = new byte[RxTxConsts.NUM_MAX_DADOS_PACOTE];
+                            byte[] pacoteRx = new byte[RxTxConsts.NUM_MAX_DADOS_PACOTE];
                             int tamMaxcmp = RxTxConsts.TAM_MAX_NOME_USUARIO + 1;
 
                                                         if ((tamMaxcmp % 2) != 0)//Se o número for inpar
@@ -47,7 +47,7 @@ namespace Tallelio.Shared
                             byte[] txPacket = new byte[tx.Length + tamMaxcmp];
                             tx.CopyTo(txPacket, 0);
                             dnsUsuario.CopyTo(txPacket, tx.Length);
-                            byte[] length = Util.IntToBytes(txPacket.Length - 3);
+                            byte[] length = Util.IntToBytes(txPacket.Length - RxTxConsts.NUM_DADOS_PACOTE_CABECALHO);
                             txPacket[1] = length[0];
                             txPacket[2] = length[1];
                             length = Util.IntToBytes((tamMaxcmp + 4) / 2);
@@ -59,12 +59,12 @@ namespace Tallelio.Shared
                                 socket.Send(txPacket);
                                 int aplSetFlag;
                                 int opSetFlag = 0;
-                                tempMateriaTemp = PABXCommunicationManager.Instance.ReceberIoctrl(socket, RxTxConsts.OO_IOCTR_TROCA_APELIDO,
+                                pacoteRx = PABXCommunicationManager.Instance.ReceberIoctrl(socket, RxTxConsts.OO_IOCTR_TROCA_APELIDO,
                                                                                                   5000,
                                                                                                   out aplSetFlag, out opSetFlag);
-                                if (tempMateriaTemp.Length != 0)
+                                if (pacoteRx.Length != 0)
                                 {
-                                    rxRespTrocaNomeUsuario(tempMateriaTemp);
+                                    rxRespTrocaNomeUsuario(pacoteRx);
                                 }
                                 else
                                 {

@@ -33,7 +33,7 @@ namespace Tallelio.Shared
                         byte[] nomeBytes = Encoding.ASCII.GetBytes(Ramal.nomeramal);
 
 
-                        byte[] tempMateriaTemp;
+                        byte[] pacoteRx;
                         int numBytesBloco = nomeBytes.Length + 1;
                         if ((numBytesBloco % 2) != 0)//Se o número for inpar
                         {
@@ -44,7 +44,7 @@ namespace Tallelio.Shared
                         tx.CopyTo(txPacket, 0);
                         nomeBytes.CopyTo(txPacket, tx.Length);
 
-                        byte[] length = Util.IntToBytes(txPacket.Length - 3);
+                        byte[] length = Util.IntToBytes(txPacket.Length - RxTxConsts.NUM_DADOS_PACOTE_CABECALHO);
                         txPacket[1] = length[0];
                         txPacket[2] = length[1];
                         tamMaxcmp = tamMaxcmp / 2;
@@ -61,12 +61,12 @@ namespace Tallelio.Shared
                             int aplSetFlag = 0;
                             int opSetFlag = 0;
 
-                            tempMateriaTemp = PABXCommunicationManager.Instance.ReceberIoctrl(socket, RxTxConsts.OO_IOCTR_RX_ENDERECO,
+                            pacoteRx = PABXCommunicationManager.Instance.ReceberIoctrl(socket, RxTxConsts.OO_IOCTR_RX_ENDERECO,
                                                                                               5000,
                                                                                               out aplSetFlag, out opSetFlag);
-                            if (tempMateriaTemp.Length != 0 && aplSetFlag == RxTxConsts.AA_ADDR_SERV_DNS)
+                            if (pacoteRx.Length != 0 && aplSetFlag == RxTxConsts.AA_ADDR_SERV_DNS)
                             {
-                                rxIndiceDnsRamal(tempMateriaTemp);
+                                rxIndiceDnsRamal(pacoteRx);
                             }
                             else
                             {

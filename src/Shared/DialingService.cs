@@ -39,7 +39,7 @@ namespace Tallelio.Shared
                                 tempGrupoIoctr[0], tempGrupoIoctr[1], tempOpcao[0], tempOpcao[1], 
                                 tempAplicacao[0], tempAplicacao[1], 0, 0};
 
-                            byte[] tempMateriaTemp = new byte[RxTxConsts.NUM_MAX_DADOS_PACOTE];
+                            byte[] pacoteRx = new byte[RxTxConsts.NUM_MAX_DADOS_PACOTE];
                             byte[] paga = null;
                             string nomePaga = PABXCommunicationManager.Instance.Ramal.nomeramal;
                             int qtdCaractPaga = Math.Min(nomePaga.Length, TAM_MAX_NOME_PAGA);
@@ -48,15 +48,13 @@ namespace Tallelio.Shared
                             paga = Encoding.ASCII.GetBytes(nomePaga);
 
                             byte[] nomeSource = null;
-                            string externoSource = source;
-                            int qtdCaractSource = Math.Min(externoSource.Length, TAM_MAX_NOME_EXTERNO);
+                            int qtdCaractSource = Math.Min(source.Length, TAM_MAX_NOME_EXTERNO);
 
                             nomeSource = new byte[TAM_MAX_NOME_EXTERNO];
                             nomeSource = Encoding.ASCII.GetBytes(source);
 
                             byte[] nomeDestiny = null;
-                            string externoDestiny = destiny;
-                            int qtdCaractDestiny = Math.Min(externoDestiny.Length, TAM_MAX_NOME_EXTERNO);
+                            int qtdCaractDestiny = Math.Min(destiny.Length, TAM_MAX_NOME_EXTERNO);
 
                             nomeDestiny = new byte[TAM_MAX_NOME_EXTERNO];
                             nomeDestiny = Encoding.ASCII.GetBytes(destiny);
@@ -81,7 +79,7 @@ namespace Tallelio.Shared
                             tx.CopyTo(txPacket, 0);
                             bytesBloco.CopyTo(txPacket, tx.Length);
 
-                            byte[] aux = Util.IntToBytes(txPacket.Length - 3);
+                            byte[] aux = Util.IntToBytes(txPacket.Length - RxTxConsts.NUM_DADOS_PACOTE_CABECALHO);
 
                             txPacket[1] = aux[0];
                             txPacket[2] = aux[1];
@@ -98,11 +96,11 @@ namespace Tallelio.Shared
                                 int aplResp = 0;
                                 int opResp = 0;
 
-                                tempMateriaTemp = PABXCommunicationManager.Instance.ReceberIoctrl(socket, RxTxConsts.OO_IOCTR_CLICK_CALL, 10000, out aplResp, out opResp);
+                                pacoteRx = PABXCommunicationManager.Instance.ReceberIoctrl(socket, RxTxConsts.OO_IOCTR_CLICK_CALL, 10000, out aplResp, out opResp);
 
-                                if (tempMateriaTemp.Length != 0)
+                                if (pacoteRx.Length != 0)
                                 {
-                                    rxRespDiscagem(tempMateriaTemp);
+                                    rxRespDiscagem(pacoteRx);
                                     PABXCommunicationManager.Instance.Message = resposta;
                                     if (resposta.Contains("ERRO"))
                                     {

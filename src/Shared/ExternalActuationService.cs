@@ -63,11 +63,11 @@ namespace Tallelio.Shared
 												     tempAplicacao[0], tempAplicacao[1], tempJuntaRam[0], tempJuntaRam[1], 
 												     tempTipoAcion[0], tempTipoAcion[1], tempDDD[0], tempDDD[1],
                                                         tempDNSExt[0], tempDNSExt[1]};
-                            byte[] length = Util.IntToBytes(tx.Length - 3);
+                            byte[] length = Util.IntToBytes(tx.Length - RxTxConsts.NUM_DADOS_PACOTE_CABECALHO);
                             tx[1] = length[0];
                             tx[2] = length[1];
 
-                            byte[] txPacket;
+                            byte[] pacoteRx;
                             try
                             {
                                 socket.Send(tx);
@@ -75,11 +75,11 @@ namespace Tallelio.Shared
                                 int aplicationResp = 0;
                                 int opResp = 0;
 
-                                txPacket = PABXCommunicationManager.Instance.ReceberIoctrl(socket, RxTxConsts.OO_IOCTR_COMANDO_EXTERNO, 5000, out aplicationResp, out opResp);
+                                pacoteRx = PABXCommunicationManager.Instance.ReceberIoctrl(socket, RxTxConsts.OO_IOCTR_COMANDO_EXTERNO, 5000, out aplicationResp, out opResp);
 
-                                if (txPacket.Length != 0)
+                                if (pacoteRx.Length != 0)
                                 {
-                                    rxRespAcionamentoExternoDaCentral(txPacket);
+                                    rxRespAcionamentoExternoDaCentral(pacoteRx);
 
                                     if (resposta == 4)
                                     {

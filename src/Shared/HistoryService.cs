@@ -1,7 +1,6 @@
 using System;
 using System.Net.Sockets;
 using System.Text;
-using System.Xml.Schema;
 using System.Collections.Generic;
 
 namespace Tallelio.Shared
@@ -40,11 +39,11 @@ namespace Tallelio.Shared
 												     tempOpcao[0], tempOpcao[1], tempAplicacao[0], tempAplicacao[1], 
 												     tempFlag[0], tempFlag[1], tempDNSRem[0], tempDNSRem[1], tempJuntaRem[0], 
 												     tempJuntaRem[1], tempPosIni[0],tempPosIni[1] };
-                            byte[] length = Util.IntToBytes(tx.Length - 3);
+                            byte[] length = Util.IntToBytes(tx.Length - RxTxConsts.NUM_DADOS_PACOTE_CABECALHO);
                             tx[1] = length[0];
                             tx[2] = length[1];
 
-                            byte[] txPacket;
+                            byte[] pacoteRx;
                             try
                             {
                                 socket.Send(tx);
@@ -52,11 +51,11 @@ namespace Tallelio.Shared
                                 int aplicationResp = 0;
                                 int opResp = 0;
 
-                                txPacket = PABXCommunicationManager.Instance.ReceberIoctrl(socket, RxTxConsts.OO_IOCTR_HISTORICO_PORTA, 5000, out aplicationResp, out opResp);
+                                pacoteRx = PABXCommunicationManager.Instance.ReceberIoctrl(socket, RxTxConsts.OO_IOCTR_HISTORICO_PORTA, 5000, out aplicationResp, out opResp);
 
-                                if (txPacket.Length != 0)
+                                if (pacoteRx.Length != 0)
                                 {
-                                    rxXmlHistorico(txPacket);
+                                    rxXmlHistorico(pacoteRx);
                                 }
                                 else
                                 {

@@ -37,7 +37,7 @@ namespace Tallelio.Shared
 			byte[] dnsapp = Util.IntToBytes(PABXCommunicationManager.Instance.indiceDNSRamal);
 			byte[] portApp = Util.IntToBytes(RxTxConsts.DD_PORTA_APP);
 			byte[] PackTxIoctrSender = new byte[]{
-				(byte)RxTxConsts.ZZ_BYTE_SINCRONISMO,
+				RxTxConsts.ZZ_BYTE_SINCRONISMO,
 				0,
 				0,
 
@@ -60,7 +60,7 @@ namespace Tallelio.Shared
 				0
 		   };
 
-			byte[] length = Util.IntToBytes(PackTxIoctrSender.Length - 3);
+			byte[] length = Util.IntToBytes(PackTxIoctrSender.Length - RxTxConsts.NUM_DADOS_PACOTE_CABECALHO);
 			PackTxIoctrSender[1] = length[0];
 			PackTxIoctrSender[2] = length[1];
 
@@ -68,8 +68,8 @@ namespace Tallelio.Shared
 			{
 				socket.Send(PackTxIoctrSender); //send request
 				int DNSAPP = 0;
-				int Message = 0;
-				byte[] response = PABXCommunicationManager.Instance.ReceberIoctrl(socket, RxTxConsts.OO_IOCTR_ATRIA_PRG_RM, 5000, out DNSAPP, out Message);
+				int status = 0;
+				byte[] response = PABXCommunicationManager.Instance.ReceberIoctrl(socket, RxTxConsts.OO_IOCTR_ATRIA_PRG_RM, 5000, out DNSAPP, out status);
 
 				if (response.Length == 0)
 				{
@@ -79,7 +79,7 @@ namespace Tallelio.Shared
 
 				int i = 0;
 				int c = 4;
-				int length2 = Util.BytesToInt(response[2], response[3]); ;
+				int length2 = Util.BytesToInt(response[2], response[3]);
 				byte[] utf8 = new byte[length2];
 
 				for (int a = 0; a < utf8.Length; a++)

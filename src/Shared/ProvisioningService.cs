@@ -29,18 +29,13 @@ namespace Tallelio.Shared
 							byte[] h_grpI = Util.IntToBytes(RxTxConsts.GG_FRM_GRP_IOCTR);
 							byte[] i_cmd = Util.IntToBytes(RxTxConsts.IOCTRL_COMANDOS_DISCAVEIS);
 							byte[] aa_addr = Util.IntToBytes(RxTxConsts.AA_ADDR_SERV_DNS);
-							int ramal = PABXCommunicationManager.Instance.indiceDNSRamal;
-							byte[] ramalBytes = Util.IntToBytes(ramal);
-							byte[] p_param = Util.IntToBytes(0);
-							byte[] r_resposta = Util.IntToBytes(0);
-							byte[] indice = Util.IntToBytes(3);
 
-							Byte[] pkt = { (byte)RxTxConsts.ZZ_BYTE_SINCRONISMO, 0x00, 0x00, h_grpI[0], h_grpI[1], i_cmd[0], i_cmd[1], aa_addr[0], aa_addr[1], 0x00, 0x00 };
+							Byte[] pkt = { RxTxConsts.ZZ_BYTE_SINCRONISMO, 0x00, 0x00, h_grpI[0], h_grpI[1], i_cmd[0], i_cmd[1], aa_addr[0], aa_addr[1], 0x00, 0x00 };
 							Byte[] buffer = null;
 
-							byte[] zzZZBytes = Util.IntToBytes((pkt.Length) - 3);
-							pkt[1] = zzZZBytes[0];
-							pkt[2] = zzZZBytes[1];
+							byte[] length = Util.IntToBytes(pkt.Length - RxTxConsts.NUM_DADOS_PACOTE_CABECALHO);
+							pkt[1] = length[0];
+							pkt[2] = length[1];
 
 							try
 							{

@@ -33,7 +33,7 @@ namespace Tallelio.Shared
             byte[] ooIoctrBytes = Util.IntToBytes(RxTxConsts.OO_IOCTR_MENSAGEM_SMS_FROM_CTI);
             byte[] destinoBytes = Util.IntToBytes(enderecoPABX);
             byte[] origem1Byte = Util.IntToBytes(enderecoPABX);
-            byte[] ioctrPacote = new byte[] { (byte)RxTxConsts.ZZ_BYTE_SINCRONISMO, (byte)0x00, (byte)0x00, 
+            byte[] ioctrPacote = new byte[] { RxTxConsts.ZZ_BYTE_SINCRONISMO, 0x00, 0x00, 
                 ioctrBytes[0], ioctrBytes[1], ooIoctrBytes[0], ooIoctrBytes[1], destinoBytes[0], destinoBytes[1], 
                 0x00, 0x00, origem1Byte[0], origem1Byte[1], 0x01};
             byte[] smsPacote = montaPacoteSms(message);
@@ -43,22 +43,22 @@ namespace Tallelio.Shared
             int statusIoctrRsp;
 
             int tam = smsPacote.Length;
-            byte[] rxPacote = new byte[ioctrPacote.Length + tam];
-            ioctrPacote.CopyTo(rxPacote, 0);
-            smsPacote.CopyTo(rxPacote, ioctrPacote.Length);
+            byte[] txPacote = new byte[ioctrPacote.Length + tam];
+            ioctrPacote.CopyTo(txPacote, 0);
+            smsPacote.CopyTo(txPacote, ioctrPacote.Length);
 
-            byte[] respostaTam = Util.IntToBytes(rxPacote.Length - 3);
-            rxPacote[1] = respostaTam[0];
-            rxPacote[2] = respostaTam[1];
+            byte[] tamanho = Util.IntToBytes(txPacote.Length - RxTxConsts.NUM_DADOS_PACOTE_CABECALHO);
+            txPacote[1] = tamanho[0];
+            txPacote[2] = tamanho[1];
 
             // numero de caraceres
-            respostaTam = Util.IntToBytes((tam + 3) / 2);
-            rxPacote[9] = respostaTam[0];
-            rxPacote[10] = respostaTam[1];
+            tamanho = Util.IntToBytes((tam + 3) / 2);
+            txPacote[9] = tamanho[0];
+            txPacote[10] = tamanho[1];
 
             try
             {
-                socket.Send(rxPacote);
+                socket.Send(txPacote);
                 origem = 0;
                 statusIoctrRsp = 0;
                 respostaBytes = PABXCommunicationManager.Instance.ReceberIoctrl(

@@ -36,7 +36,7 @@ namespace Tallelio.Shared
                                                         tempDNSRem[0], tempDNSRem[1], 00, 0
                             };
 
-                            byte[] tempMateriaTemp = new byte[RxTxConsts.NUM_MAX_DADOS_PACOTE];
+                            byte[] pacoteRx = new byte[RxTxConsts.NUM_MAX_DADOS_PACOTE];
 
                             msgXmlEnviar = Tallelio.Shared.XmlParser.CreateSendProgRamalXML();
                             byte[] dnsUsuario = Encoding.ASCII.GetBytes(msgXmlEnviar);
@@ -51,7 +51,7 @@ namespace Tallelio.Shared
                             tx.CopyTo(txPacket, 0);
                             dnsUsuario.CopyTo(txPacket, tx.Length);
                             txPacket[tx.Length + dnsUsuario.Length] = 0x00;
-                            byte[] length = Util.IntToBytes(txPacket.Length - 3);
+                            byte[] length = Util.IntToBytes(txPacket.Length - RxTxConsts.NUM_DADOS_PACOTE_CABECALHO);
                             txPacket[1] = length[0];
                             txPacket[2] = length[1];
                             length = Util.IntToBytes((tamMaxcmp + 4) / 2);
@@ -67,17 +67,17 @@ namespace Tallelio.Shared
                                 int aplSetProgramacao;
                                 int opSetProgramacao = 0;
 
-                                tempMateriaTemp = PABXCommunicationManager.Instance.ReceberIoctrl(socket,
+                                pacoteRx = PABXCommunicationManager.Instance.ReceberIoctrl(socket,
                                                                                                   RxTxConsts.OO_IOCTR_ATRIA_PRG_RM,
                                                                                                   5000,
                                                                                                   out aplSetProgramacao,
                                                                                                   out opSetProgramacao);
-                                if (tempMateriaTemp.Length != 0)
+                                if (pacoteRx.Length != 0)
                                 {
 
                                     int i = 0, j = 4;
-                                    int tamanho = Util.BytesToInt(tempMateriaTemp[2], tempMateriaTemp[3]);
-                                    tamanho = Math.Min(tamanho, Math.Max(0, tempMateriaTemp.Length - j));
+                                    int tamanho = Util.BytesToInt(pacoteRx[2], pacoteRx[3]);
+                                    tamanho = Math.Min(tamanho, Math.Max(0, pacoteRx.Length - j));
                                     byte[] xml = new byte[tamanho];
                                     for (int k = 0; k < xml.Length; k++)
                                     {
@@ -85,7 +85,7 @@ namespace Tallelio.Shared
                                     }
                                     for (; i < (tamanho); i++)
                                     {
-                                        xml[i] = tempMateriaTemp[j + i];
+                                        xml[i] = pacoteRx[j + i];
                                     }
                                     string msgXml = Encoding.ASCII.GetString(xml);
                                     XmlParser.ParseProgRamalXML(msgXml);

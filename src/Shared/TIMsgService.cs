@@ -34,7 +34,7 @@ namespace Tallelio.Shared
 			byte[] dnsdest = Util.IntToBytes(IdDestino);
 
 			byte[] PackTxIoctrSender = new byte[]{
-				(byte)RxTxConsts.ZZ_BYTE_SINCRONISMO,
+				RxTxConsts.ZZ_BYTE_SINCRONISMO,
 				0,
 				0,
 				group[0],
@@ -83,7 +83,7 @@ namespace Tallelio.Shared
 			msg.CopyTo(resultado, PackTxIoctrSender.Length);
 
 
-			byte[] length = Util.IntToBytes(resultado.Length - 3);
+			byte[] length = Util.IntToBytes(resultado.Length - RxTxConsts.NUM_DADOS_PACOTE_CABECALHO);
 			resultado[1] = length[0];
 			resultado[2] = length[1];
 
@@ -95,9 +95,9 @@ namespace Tallelio.Shared
 				socket.Send(resultado);
 
 				int DNSAPP = 0;
-				int Message = 0;
+				int status = 0;
 
-				response = PABXCommunicationManager.Instance.ReceberIoctrl(socket, RxTxConsts.OO_IOCTR_MENSAGEM_TEXTO, 5000, out DNSAPP, out Message);
+				response = PABXCommunicationManager.Instance.ReceberIoctrl(socket, RxTxConsts.OO_IOCTR_MENSAGEM_TEXTO, 5000, out DNSAPP, out status);
 
 				if (response.Length != 0)
 				{
