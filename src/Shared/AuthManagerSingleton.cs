@@ -1,7 +1,6 @@
 using System;
 using Android.Content;
 using System.Collections.Generic;
-using System.Timers;
 using Xamarin.Auth;
 
 namespace Tallelio.Shared

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Tallelio.Shared;
 namespace Tallelio.Shared
 {
     public class ContactSharedManager

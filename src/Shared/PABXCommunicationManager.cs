@@ -20,7 +20,7 @@ namespace Tallelio.Shared
 
         private static Semaphore PabxAccess;
 
-        private DNSRamalService dNSRamalService = null;
+        private DNSRamalService dnsRamalService = null;
         private HistoryService historyService = null;
         private LoginService loginService = null;
         private AgendaService agendaService = null;
@@ -276,8 +276,8 @@ namespace Tallelio.Shared
         {
             if (!bRxIndiceDNS)
             {
-                dNSRamalService = new DNSRamalService(Ramal);
-                dNSRamalService.Execute(socket);
+                dnsRamalService = new DNSRamalService(Ramal);
+                dnsRamalService.Execute(socket);
             }
         }
 
@@ -668,8 +668,8 @@ namespace Tallelio.Shared
                         CheckEmptyFields();
                         if (Ramal.ValidatePassword(Password))
                         {
-                            SendProgrammingRamalService progRamalService = new SendProgrammingRamalService(() => { success(); }, () => { failure(); });
-                            progRamalService.Execute(socket);
+                            SendProgrammingRamalService sendProgRamalService = new SendProgrammingRamalService(() => { success(); }, () => { failure(); });
+                            sendProgRamalService.Execute(socket);
                         }
                         else
                         {

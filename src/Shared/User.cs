@@ -68,38 +68,38 @@ namespace Tallelio.Shared
         public void ParseDict(IDictionary<String, object> dict)
 		{
 			if (dict.ContainsKey("SIP_user"))
-				SIP_user = vaidation(Convert.ToString(dict["SIP_user"]));
+				SIP_user = EmptyIfNull(Convert.ToString(dict["SIP_user"]));
 			if (dict.ContainsKey("SIP_IP"))
-				SIP_IP = vaidation(Convert.ToString(dict["SIP_IP"]));
+				SIP_IP = EmptyIfNull(Convert.ToString(dict["SIP_IP"]));
 			if (dict.ContainsKey("SIP_IP_NAT"))
-				SIP_IP_NAT = vaidation(Convert.ToString(dict["SIP_IP_NAT"]));
+				SIP_IP_NAT = EmptyIfNull(Convert.ToString(dict["SIP_IP_NAT"]));
 			if (dict.ContainsKey("SIP_pass"))
-				password = vaidation(Convert.ToString(dict["SIP_pass"]));
+				password = EmptyIfNull(Convert.ToString(dict["SIP_pass"]));
 			if (dict.ContainsKey("SIP_port"))
-				SIP_port = vaidation(Convert.ToString(dict["SIP_port"]));
+				SIP_port = EmptyIfNull(Convert.ToString(dict["SIP_port"]));
 			if (dict.ContainsKey("SIP_port_NAT"))
-				SIP_port_NAT = vaidation(Convert.ToString(dict["SIP_port_NAT"]));
+				SIP_port_NAT = EmptyIfNull(Convert.ToString(dict["SIP_port_NAT"]));
 			if (dict.ContainsKey("SIP_protocol"))
-				SIP_protocol = vaidation(Convert.ToString(dict["SIP_protocol"]));
+				SIP_protocol = EmptyIfNull(Convert.ToString(dict["SIP_protocol"]));
 			if (dict.ContainsKey("RTP_protocol"))
-				RTP_protocol = vaidation(Convert.ToString(dict["RTP_protocol"]));
+				RTP_protocol = EmptyIfNull(Convert.ToString(dict["RTP_protocol"]));
 			if (dict.ContainsKey("RTP_codec"))
-				RTP_codec = vaidation(Convert.ToString(dict["RTP_codec"]));
+				RTP_codec = EmptyIfNull(Convert.ToString(dict["RTP_codec"]));
 			if (dict.ContainsKey("DTMF"))
-				DTMF = vaidation(Convert.ToString(dict["DTMF"]));
+				DTMF = EmptyIfNull(Convert.ToString(dict["DTMF"]));
 
 			if (dict.ContainsKey("ICTI_IP"))
-				ICTI_IP = vaidation(Convert.ToString(dict["ICTI_IP"]));
+				ICTI_IP = EmptyIfNull(Convert.ToString(dict["ICTI_IP"]));
 			if (dict.ContainsKey("ICTI_port"))
-				ICTI_port = vaidation(Convert.ToString(dict["ICTI_port"]));
+				ICTI_port = EmptyIfNull(Convert.ToString(dict["ICTI_port"]));
 			if (dict.ContainsKey("ICTI_IP_NAT"))
-				ICTI_IP_NAT = vaidation(Convert.ToString(dict["ICTI_IP_NAT"]));
+				ICTI_IP_NAT = EmptyIfNull(Convert.ToString(dict["ICTI_IP_NAT"]));
 			if (dict.ContainsKey("ICTI_port_NAT"))
-				ICTI_port_NAT = vaidation(Convert.ToString(dict["ICTI_port_NAT"]));
+				ICTI_port_NAT = EmptyIfNull(Convert.ToString(dict["ICTI_port_NAT"]));
 			if (dict.ContainsKey("ICTI_number"))
-				ICTI_number = vaidation(Convert.ToString(dict["ICTI_number"]));
+				ICTI_number = EmptyIfNull(Convert.ToString(dict["ICTI_number"]));
 			if (dict.ContainsKey("ICTI_pass"))
-				ICTI_pass = vaidation(Convert.ToString(dict["ICTI_pass"]));
+				ICTI_pass = EmptyIfNull(Convert.ToString(dict["ICTI_pass"]));
 
 			authName = "";
 			displayName = "";
@@ -115,7 +115,7 @@ namespace Tallelio.Shared
 			cbCheckCallWaiting = false;
             comandConference = DefaultCommands.CONFERENCE;
             comandRetention = "4";
-			srtpPolicy = (RTP_protocol != null && RTP_protocol.ToLower().Equals("srtp")) ? true : false;
+			srtpPolicy = (RTP_protocol != null && RTP_protocol.ToLower().Equals("srtp"));
 			enableAEC = true;
 			enableAGC = true;
 			recordAll = false;
@@ -133,7 +133,7 @@ namespace Tallelio.Shared
             mwiSubscribeId = "0";
         }
 
-		public string vaidation(String valItem)
+		public string EmptyIfNull(String valItem)
 		{
 			return valItem != null ? valItem : "";
 		}

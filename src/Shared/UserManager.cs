@@ -110,7 +110,7 @@ namespace Tallelio.Shared
 			Save(item);
 		}
 
-		public void SavaAccountUser(
+		public void SaveAccountUser(
 			string tfUsername, string authName, string displayName, string password, string UserDomain,
 			string ip, string port, string ip_Nat, string port_nat, string stunServer, string stunPort,
 			string OutboundServer, string OutboundPort, string typetransport, string rtp_protocol, string rtp_codec, string dtmf,
@@ -185,11 +185,9 @@ namespace Tallelio.Shared
 			Save(item);
 		}
 
-        public void SaveUser(User _user)
+        public void SaveUser(User user)
         {
-            User item = new User();
-            item = _user;
-            Save(item);
+            Save(user);
 		}
 
 		public bool IsConnected()

@@ -1,4 +1,3 @@
-using PortSip;
 using PortSip.AndroidSample;
 using PortSIP;
 

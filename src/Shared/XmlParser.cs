@@ -95,9 +95,9 @@ namespace Tallelio.Shared
 			
 			using var sr = new StringReader(xmlString);
 			XmlSerializer serializer = new XmlSerializer(typeof(Ramal));
-			var xml = (Ramal)serializer.Deserialize(new StringReader(xmlString));
-			xml.email = xml.email.Replace('#', '@');
-			PABXCommunicationManager.Instance.Ramal = xml;
+			var ramal = (Ramal)serializer.Deserialize(sr);
+			ramal.email = ramal.email.Replace('#', '@');
+			PABXCommunicationManager.Instance.Ramal = ramal;
 		}
 
 		public static void ParseCategoryRamalXML(string xmlString)
@@ -109,8 +109,8 @@ namespace Tallelio.Shared
 			
 			using var sr = new StringReader(xmlString);
 			XmlSerializer serializer = new XmlSerializer(typeof(CategoryRamal));
-			var xml = (CategoryRamal)serializer.Deserialize(sr);
-			PABXCommunicationManager.Instance.CategoryRamal = xml;
+			var categoryRamal = (CategoryRamal)serializer.Deserialize(sr);
+			PABXCommunicationManager.Instance.CategoryRamal = categoryRamal;
 		}
 
 		public static Dictionary<string, string> ParseProvisioningXML(string xmlString)
@@ -128,8 +128,8 @@ namespace Tallelio.Shared
 
 			foreach (XmlNode node in doc.GetElementsByTagName("cmds").Item(0).ChildNodes)
 			{
-				XmlElement chave = (XmlElement)(node)["tpsel"];
-				XmlElement valor = (XmlElement)(node)["valor"];
+				XmlElement chave = node["tpsel"];
+				XmlElement valor = node["valor"];
 
 				Console.WriteLine("Capturado: " + chave.InnerText + "/" + valor.InnerText);
 
@@ -141,12 +141,12 @@ namespace Tallelio.Shared
 
 		public static string CreateSendProgRamalXML()
 		{
-			XmlSerializerNamespaces NSfactor = new XmlSerializerNamespaces();
-			NSfactor.Add("", "");
+			XmlSerializerNamespaces namespaces = new XmlSerializerNamespaces();
+			namespaces.Add("", "");
 
 			XmlSerializer serializer = new XmlSerializer(typeof(Ramal));
 			using var sw = new StringWriter();
-			serializer.Serialize(sw, PABXCommunicationManager.Instance.Ramal, NSfactor);
+			serializer.Serialize(sw, PABXCommunicationManager.Instance.Ramal, namespaces);
 			return sw.ToString();
 		}
 	}

@@ -20,7 +20,7 @@ namespace Tallelio.Shared
                 zip = ZipStorer.Open(filePath, FileAccess.Read);
 
 				/* Read the central directory collection */
-				System.Collections.Generic.List<ZipStorer.ZipFileEntry> dir = zip.ReadCentralDir();
+				List<ZipStorer.ZipFileEntry> dir = zip.ReadCentralDir();
 
 				foreach (ZipStorer.ZipFileEntry entry in dir)
 				{
