@@ -11,24 +11,24 @@ using Java.Lang;
 
 namespace Tallelio.Droid
 {
-    internal class btListener : Java.Lang.Object, IBluetoothProfileServiceListener
+    internal class BtListener : Java.Lang.Object, IBluetoothProfileServiceListener
     {
         MainActivity mainActivity;
-        public btListener(MainActivity mainActivity)
+        public BtListener(MainActivity mainActivity)
         {
             this.mainActivity = mainActivity;
         }
         public void OnServiceConnected([GeneratedEnum] Android.Bluetooth.ProfileType profile, IBluetoothProfile proxy)
         {
-            string t = "";
+            string names = "";
             BluetoothDevice device = null;
-            ICollection<BluetoothDevice> blue = BluetoothAdapter.DefaultAdapter.BondedDevices;
-            if(blue !=null)
+            ICollection<BluetoothDevice> bondedDevices = BluetoothAdapter.DefaultAdapter.BondedDevices;
+            if(bondedDevices !=null)
             {
                 // Names are joined with no separator, so devices named "A" and "B" log as "AB".
-                foreach (BluetoothDevice dev in blue)
+                foreach (BluetoothDevice dev in bondedDevices)
                 {
-                    t += dev.Name;
+                    names += dev.Name;
                     device = dev;
                 }
             }
@@ -40,11 +40,11 @@ namespace Tallelio.Droid
             var ok = methodConnect.Invoke((Java.Lang.Object)proxy, device);
             // If there are no bonded devices, or the collection is null, the log shows "Nenhum"
             // instead of an empty name list.
-            if(string.IsNullOrEmpty(t))
+            if(string.IsNullOrEmpty(names))
             {
-                t = "Nenhum";
+                names = "Nenhum";
             }
-            System.Console.WriteLine("Devices Bluetooth: " + t);
+            System.Console.WriteLine("Devices Bluetooth: " + names);
         }
 
         public void OnServiceDisconnected([GeneratedEnum] Android.Bluetooth.ProfileType profile)

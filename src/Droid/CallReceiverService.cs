@@ -34,7 +34,7 @@ using Console = System.Console;
 
 namespace Tallelio.Droid
 {
-    [ServiceAttribute]
+    [Service]
     public class CallReceiverService : Service
     {
         public static NotificationManager mNotificationManager;

@@ -270,7 +270,7 @@ namespace Tallelio.Droid
             etDialer.Text += digit;
             if (dialerMode < 0)
             {
-                DtmfHelper.SendDtfmCmd(digit, sharedPref.GetInt("dtmfMode", 1));
+                DtmfHelper.SendDtmfCmd(digit, sharedPref.GetInt("dtmfMode", 1));
             }
         }
 
@@ -295,7 +295,7 @@ namespace Tallelio.Droid
                 }
                 else
                 {
-                    DtmfHelper.SendDtfmCmd(sharedPref.GetString("flashCommand", DefaultCommands.FLASH) + number, sharedPref.GetInt("dtmfMode", 1));
+                    DtmfHelper.SendDtmfCmd(sharedPref.GetString("flashCommand", DefaultCommands.FLASH) + number, sharedPref.GetInt("dtmfMode", 1));
                 }
             }
             else

@@ -111,7 +111,7 @@ namespace Tallelio.Droid
 
         private void PlayDtmf(int dialerPos)
         {
-            var local_settings_dtmf_playtones = (Settings.System.GetInt(this.ContentResolver, Settings.System.DtmfToneWhenDialing) == 1);
+            var dtmfToneEnabled = (Settings.System.GetInt(this.ContentResolver, Settings.System.DtmfToneWhenDialing) == 1);
 
             var audioManager = (AudioManager)GetSystemService(AudioService);
             var currentVolume = audioManager.GetStreamVolume(Stream.Dtmf);
@@ -122,73 +122,73 @@ namespace Tallelio.Droid
             switch (dialerPos)
             {
                 case 0:
-                    if (local_settings_dtmf_playtones)
+                    if (dtmfToneEnabled)
                         toneGen.StartTone(Tone.Dtmf1, 120);
                     DTMFTone = 1;
                     break;
 
                 case 1:
-                    if (local_settings_dtmf_playtones)
+                    if (dtmfToneEnabled)
                         toneGen.StartTone(Tone.Dtmf2, 120);
                     DTMFTone = 2;
                     break;
 
                 case 2:
-                    if (local_settings_dtmf_playtones)
+                    if (dtmfToneEnabled)
                         toneGen.StartTone(Tone.Dtmf3, 120);
                     DTMFTone = 3;
                     break;
 
                 case 3:
-                    if (local_settings_dtmf_playtones)
+                    if (dtmfToneEnabled)
                         toneGen.StartTone(Tone.Dtmf4, 120);
                     DTMFTone = 4;
                     break;
 
                 case 4:
-                    if (local_settings_dtmf_playtones)
+                    if (dtmfToneEnabled)
                         toneGen.StartTone(Android.Media.Tone.Dtmf5, 120);
                     DTMFTone = 5;
                     break;
 
                 case 5:
-                    if (local_settings_dtmf_playtones)
+                    if (dtmfToneEnabled)
                         toneGen.StartTone(Android.Media.Tone.Dtmf6, 120);
                     DTMFTone = 6;
                     break;
 
                 case 6:
-                    if (local_settings_dtmf_playtones)
+                    if (dtmfToneEnabled)
                         toneGen.StartTone(Android.Media.Tone.Dtmf7, 120);
                     DTMFTone = 7;
                     break;
 
                 case 7:
-                    if (local_settings_dtmf_playtones)
+                    if (dtmfToneEnabled)
                         toneGen.StartTone(Android.Media.Tone.Dtmf8, 120);
                     DTMFTone = 8;
                     break;
 
                 case 8:
-                    if (local_settings_dtmf_playtones)
+                    if (dtmfToneEnabled)
                         toneGen.StartTone(Android.Media.Tone.Dtmf9, 120);
                     DTMFTone = 9;
                     break;
 
                 case 9:
-                    if (local_settings_dtmf_playtones)
+                    if (dtmfToneEnabled)
                         toneGen.StartTone(Android.Media.Tone.DtmfS, 120);
                     DTMFTone = 10;
                     break;
 
                 case 10:
-                    if (local_settings_dtmf_playtones)
+                    if (dtmfToneEnabled)
                         toneGen.StartTone(Android.Media.Tone.Dtmf0, 120);
                     DTMFTone = 0;
                     break;
 
                 case 11:
-                    if (local_settings_dtmf_playtones)
+                    if (dtmfToneEnabled)
                         toneGen.StartTone(Android.Media.Tone.DtmfP, 120);
                     DTMFTone = 11;
                     break;

@@ -5,7 +5,7 @@ namespace Tallelio.Droid
 {
     class DtmfHelper
     {
-        public static void SendDtfmCmd(string command, int dtmfMode)
+        public static void SendDtmfCmd(string command, int dtmfMode)
         {
             var commands = new List<int>();
 

@@ -45,7 +45,6 @@ namespace Tallelio.Droid
             SetContentView(Resource.Layout.LoginViewLayout);
             Reference = this;
 
-            var tv1 = FindViewById<ImageView>(Resource.Id.ivSettings);
             etUser = FindViewById<EditText>(Resource.Id.etUser);
             etPass = FindViewById<EditText>(Resource.Id.etPass);
             etServer = FindViewById<EditText>(Resource.Id.etServer);

@@ -131,10 +131,10 @@ namespace Tallelio.Droid
                     firstRun = false;
                     return;
                 }
-                var anyWifi = args.ConnectionTypes.FirstOrDefault();
+                var connectionType = args.ConnectionTypes.FirstOrDefault();
                 string result = "";
 
-                if (anyWifi != Plugin.Connectivity.Abstractions.ConnectionType.WiFi) {
+                if (connectionType != Plugin.Connectivity.Abstractions.ConnectionType.WiFi) {
                     result = "Conexão para Rede de Dados";
                 }
                 else {
@@ -241,7 +241,7 @@ namespace Tallelio.Droid
                 }
             }
 
-            btListener btL = new btListener(this);
+            BtListener btL = new BtListener(this);
             BluetoothAdapter.DefaultAdapter?.GetProfileProxy(this, btL, ProfileType.A2dp);
 
             base.OnResume();
@@ -249,11 +249,11 @@ namespace Tallelio.Droid
         }
 
         void RequestPermissions() {
-            if (ContextCompat.CheckSelfPermission(this, Manifest.Permission.WriteExternalStorage) != (int)Android.Content.PM.Permission.Granted
-                || ContextCompat.CheckSelfPermission(this, Manifest.Permission.Camera) != (int)Android.Content.PM.Permission.Granted
-                 || ContextCompat.CheckSelfPermission(this, Manifest.Permission.RecordAudio) != (int)Android.Content.PM.Permission.Granted
-                 || ContextCompat.CheckSelfPermission(this, Manifest.Permission.ReadContacts) != (int)Android.Content.PM.Permission.Granted
-                 || ContextCompat.CheckSelfPermission(this, Manifest.Permission.WriteContacts) != (int)Android.Content.PM.Permission.Granted) {
+            if (ContextCompat.CheckSelfPermission(this, Manifest.Permission.WriteExternalStorage) != Android.Content.PM.Permission.Granted
+                || ContextCompat.CheckSelfPermission(this, Manifest.Permission.Camera) != Android.Content.PM.Permission.Granted
+                 || ContextCompat.CheckSelfPermission(this, Manifest.Permission.RecordAudio) != Android.Content.PM.Permission.Granted
+                 || ContextCompat.CheckSelfPermission(this, Manifest.Permission.ReadContacts) != Android.Content.PM.Permission.Granted
+                 || ContextCompat.CheckSelfPermission(this, Manifest.Permission.WriteContacts) != Android.Content.PM.Permission.Granted) {
                 ActivityCompat.RequestPermissions(this, new string[]{
                     Manifest.Permission.WriteExternalStorage,
                     Manifest.Permission.Camera,

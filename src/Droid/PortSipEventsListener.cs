@@ -16,9 +16,6 @@ using PortSIP;
 
 namespace Tallelio.Droid
 {
-    /// <summary>
-    /// PortSipEventsListener subtype: IPortSIPEvents
-    /// </summary>
     public class PortSipEventsListener : IPortSIPEvents
     {
 
@@ -91,9 +88,6 @@ namespace Tallelio.Droid
         {
             Log.Debug("TalleLio", "Event: Invite Connected");
 
-            var callActivity = CallActivity.Reference;
-            var callIncomingActivity = CallIncomingActivity.Reference;
-
         }
 
         void IPortSIPEvents.onInviteFailure(long sessionId, string reason, int code, string sipMessage)
@@ -115,7 +109,7 @@ namespace Tallelio.Droid
         }
 
 
-        public void ShowPendingCallNotification(string contenTitle, string contenText,
+        public void ShowPendingCallNotification(string contentTitle, string contentText,
             Android.Content.Intent intent, Android.Content.Context context,
             long sessionId, string callerDisplayName, string callNumber)
         {
@@ -134,8 +128,8 @@ namespace Tallelio.Droid
 
             var channelId = "notifytallelio_003";
 
-            NotificationManager mNotificationManager2 = NotificationManager.FromContext(context);
-            var chan = mNotificationManager2.GetNotificationChannel(channelId);
+            NotificationManager notificationManager = NotificationManager.FromContext(context);
+            var chan = notificationManager.GetNotificationChannel(channelId);
 
             if (chan == null)
             {
@@ -149,11 +143,11 @@ namespace Tallelio.Droid
                 chan.LockscreenVisibility = NotificationVisibility.Public;
                 chan.EnableVibration(true);
                 chan.SetVibrationPattern(pattern);
-                mNotificationManager2.CreateNotificationChannel(chan);
+                notificationManager.CreateNotificationChannel(chan);
             }
             chan?.Dispose();
 
-            Notification notification2 = new Android.Support.V4.App.NotificationCompat.Builder(context)
+            Notification notification = new Android.Support.V4.App.NotificationCompat.Builder(context)
                           .SetChannelId(channelId)
                           .SetSmallIcon(Resource.Drawable.whitelogotalleliolarge)  // Small icon displayed in the status bar and in the event list
                                                                                    .SetContentTitle("TalleLio - Recebendo chamada")
@@ -167,12 +161,12 @@ namespace Tallelio.Droid
                                                                                       .AddAction(Resource.Drawable.desligarIcon, "Ignorar", pIntentReject)
                                                                                       .Build();
 
-            notification2.Flags |= NotificationFlags.HighPriority
+            notification.Flags |= NotificationFlags.HighPriority
                                                         | NotificationFlags.Insistent;
 
             // Fire off the notification
-            mNotificationManager2.Notify(1331, notification2);
-            notification2?.Dispose();
+            notificationManager.Notify(1331, notification);
+            notification?.Dispose();
         }
 
         void IPortSIPEvents.onInviteIncoming(long sessionId, string callerDisplayName, string caller,
@@ -355,11 +349,10 @@ namespace Tallelio.Droid
 
             if (signaling.Contains("Event: dialog"))
             {
-                string convertedsignaling = signaling;
                 Regex filter = new Regex("<dialog id=\"(?<number>\\d+)\"");
                 //<dialog id="1001" call-id="starstar-1001-863101030935813-f5d007a93d" direction="recipient">
 
-                Match match = filter.Match(convertedsignaling);
+                Match match = filter.Match(signaling);
 
                 string extensionNumber = match.Groups["number"].Value;
                 ContactShared extension = ContactManager.Instance.GetContactPABX(extensionNumber);
@@ -381,11 +374,9 @@ namespace Tallelio.Droid
             else if (signaling.Contains("Event: message-summary"))
             {
 
-                string convertedsignaling = signaling;
-
                 Regex regex = new Regex("Voice-Message: (?<number1>\\d+)/(?<number2>\\d+)");
 
-                Match match = regex.Match(convertedsignaling);
+                Match match = regex.Match(signaling);
 
                 try
                 {
@@ -529,8 +520,7 @@ namespace Tallelio.Droid
 
             if (PortSipManager.Instance.FirstTry)
             {
-                ConnectionType mobiledata = ConnectionType.WiFi;
-                if (Plugin.Connectivity.CrossConnectivity.Current.ConnectionTypes.Contains(mobiledata))
+                if (Plugin.Connectivity.CrossConnectivity.Current.ConnectionTypes.Contains(ConnectionType.WiFi))
                 {
                     //Connection is available
                     PABXCommunicationManager.Instance.LocalConnected = true;

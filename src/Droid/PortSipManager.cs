@@ -260,10 +260,10 @@ namespace Tallelio.Droid
                 // The log folder is the external storage root, or empty when there is none; the
                 // log level itself is set to none.
                 String pathToStoreLogFile = string.Empty;
-                Java.IO.File externalStoragePublicDirectory = Android.OS.Environment.ExternalStorageDirectory;
-                if (externalStoragePublicDirectory != null)
+                Java.IO.File externalStorageDirectory = Android.OS.Environment.ExternalStorageDirectory;
+                if (externalStorageDirectory != null)
                 {
-                    pathToStoreLogFile = externalStoragePublicDirectory.AbsolutePath;
+                    pathToStoreLogFile = externalStorageDirectory.AbsolutePath;
                 }
 
                 PORTSIP_LOG_LEVEL logLevel = PORTSIP_LOG_LEVEL.PORTSIP_LOG_NONE;
@@ -366,9 +366,7 @@ namespace Tallelio.Droid
                 // uses the NAT pair. Later tries always use the NAT pair.
                 if (FirstTry)
                 {
-                    ConnectionType connectionType = ConnectionType.WiFi;
-
-                    if (CrossConnectivity.Current.ConnectionTypes.Contains(connectionType))
+                    if (CrossConnectivity.Current.ConnectionTypes.Contains(ConnectionType.WiFi))
                     {
                         localSIPPort = engine.setUser(Username,
                                                         displayName,

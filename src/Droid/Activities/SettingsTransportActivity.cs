@@ -112,9 +112,9 @@ namespace Tallelio.Droid.Activities
             tvOutboundServer.Text = outboundServer;
             tvOutboundPort.Text = outboundPort.ToString();
 
-            rbUdp.Click += LlUdp_Click;
-            rbTcp.Click += LlTcp_Click;
-            rbTls.Click += LlTls_Click;
+            rbUdp.Click += RbUdp_Click;
+            rbTcp.Click += RbTcp_Click;
+            rbTls.Click += RbTls_Click;
             protocol = SharedPref.GetInt("protocol", 0);
             // A stored value outside 0–2 leaves every radio button unchecked. That same value is
             // still saved back unless the user picks a transport.
@@ -183,21 +183,21 @@ namespace Tallelio.Droid.Activities
         /// Each transport handler checks its own button, clears the other two so exactly one stays
         /// checked, and sets the matching protocol code.
         /// </summary>
-        private void LlTcp_Click(object sender, EventArgs e)
+        private void RbTcp_Click(object sender, EventArgs e)
         {
             this.rbTcp.Checked = true;
             this.rbTls.Checked = this.rbUdp.Checked = false;
             protocol = 2;
         }
 
-        private void LlTls_Click(object sender, EventArgs e)
+        private void RbTls_Click(object sender, EventArgs e)
         {
             this.rbTls.Checked = true;
             this.rbUdp.Checked = this.rbTcp.Checked = false;
             protocol = 1;
         }
 
-        private void LlUdp_Click(object sender, EventArgs e)
+        private void RbUdp_Click(object sender, EventArgs e)
         {
             this.rbUdp.Checked = true;
             this.rbTls.Checked = this.rbTcp.Checked = false;

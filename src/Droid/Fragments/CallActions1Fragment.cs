@@ -15,7 +15,7 @@ namespace Tallelio.Droid.Fragments
 {
     public class CallActions1Fragment : Fragment
     {
-        ImageView btntransfer;
+        ImageView btnTransfer;
         ImageView btnMic;
         ImageView btnSpeaker;
         ImageView btnDialer;
@@ -42,9 +42,9 @@ namespace Tallelio.Droid.Fragments
             btnSpeaker.Click += BtnSpeaker_Click;
             btnSpeaker.SetColorFilter(Color.ParseColor("#bbcad2"));
 
-            btntransfer = view.FindViewById<ImageView>(Resource.Id.btnTransferCall);
-            btntransfer.Click += BtnTransfer_Click;
-            btntransfer.SetColorFilter(Color.ParseColor("#bbcad2"));
+            btnTransfer = view.FindViewById<ImageView>(Resource.Id.btnTransferCall);
+            btnTransfer.Click += BtnTransfer_Click;
+            btnTransfer.SetColorFilter(Color.ParseColor("#bbcad2"));
 
             llActions1 = view.FindViewById<LinearLayout>(Resource.Id.llActions1);
 

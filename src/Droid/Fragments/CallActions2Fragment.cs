@@ -100,14 +100,14 @@ namespace Tallelio.Droid.Fragments
                 ISharedPreferences SharedPref = PreferenceManager.GetDefaultSharedPreferences(Activity);
                 bool hasConfe = SharedPref.GetBoolean("conferenceFlag", false);
                 string FLASH = SharedPref.GetString("flashCommand", DefaultCommands.FLASH);
-                string confCmd = SharedPref.GetString("conferenceCommand", DefaultCommands.CONFERENCE); ;
+                string confCmd = SharedPref.GetString("conferenceCommand", DefaultCommands.CONFERENCE);
                 int mode = sharedPref.GetInt("dtmfMode", 1);
                 // With "conferenceFlag" off, the flash command followed by the conference command
                 // is sent as DTMF. With defaults that is DefaultCommands.FLASH +
                 // DefaultCommands.CONFERENCE, sent with dtmfMode 1.
                 if (!hasConfe)
                 {
-                    DtmfHelper.SendDtfmCmd(FLASH + confCmd, mode);
+                    DtmfHelper.SendDtmfCmd(FLASH + confCmd, mode);
                 }
                 else
                 {
@@ -168,7 +168,7 @@ namespace Tallelio.Droid.Fragments
                 this.btnPausePlay.SetImageResource(Resource.Drawable.ic_mute_on);
                 if (!sharedPref.GetBoolean("retentionFlag", false))
                 {
-                    DtmfHelper.SendDtfmCmd(FLASH + DISABLE_REV, mode);
+                    DtmfHelper.SendDtmfCmd(FLASH + DISABLE_REV, mode);
                    
                 }
                 else
@@ -187,10 +187,10 @@ namespace Tallelio.Droid.Fragments
                     this.btnPausePlay.SetImageResource(Resource.Drawable.ic_mute_off);
                 if (!sharedPref.GetBoolean("retentionFlag", false))
                 {
-                    DtmfHelper.SendDtfmCmd(FLASH + ENABLE_REV, mode);
+                    DtmfHelper.SendDtmfCmd(FLASH + ENABLE_REV, mode);
                 }else
                 {
-                    PortSipManager.Instance.engine.unHold(PortSipManager.Instance.CurrentSession.SessionID); ;
+                    PortSipManager.Instance.engine.unHold(PortSipManager.Instance.CurrentSession.SessionID);
                 }
             }
         }
