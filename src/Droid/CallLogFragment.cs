@@ -195,7 +195,7 @@ namespace Tallelio.Droid
                 }
                 viewHolder.BoundString = values[position].ContactName;
                 viewHolder.TextView.Text = values[position].ContactName;
-                viewHolder.tvDate.Text = values[position].Date.ToString("dd/MM/yy HH:mm"); ;
+                viewHolder.tvDate.Text = values[position].Date.ToString("dd/MM/yy HH:mm");
 
                 viewHolder.Avatar.SetImageResource(Resource.Drawable.ic_empty);
 

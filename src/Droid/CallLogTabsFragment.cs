@@ -47,9 +47,9 @@ namespace Tallelio.Droid
 
         void ViewPager_PageSelected(object sender, ViewPager.PageSelectedEventArgs e)
         {
-            var adapter = (viewPagerCallLog.Adapter as CallLogTabsFragmentAdapter).fragments[e.Position] as CallLogFragment;
+            var fragment = (viewPagerCallLog.Adapter as CallLogTabsFragmentAdapter).fragments[e.Position] as CallLogFragment;
 
-            adapter.UpdateList();
+            fragment.UpdateList();
         }
     }
 

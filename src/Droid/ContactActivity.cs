@@ -66,18 +66,18 @@ namespace Tallelio.Droid
         {
             base.OnResume();
 
-            var cursorJumbo = ContentResolver.Query(ContactsContract.CommonDataKinds.Phone.ContentUri, null, "_id = ?", new string[] { contact.Id.ToString() }, null);
+            var contactCursor = ContentResolver.Query(ContactsContract.CommonDataKinds.Phone.ContentUri, null, "_id = ?", new string[] { contact.Id.ToString() }, null);
             string lookup = "";
 
-            while (cursorJumbo.MoveToNext())
+            while (contactCursor.MoveToNext())
             {
-                contact.Name = cursorJumbo.GetString(cursorJumbo.GetColumnIndex("display_name"));
-                lookup = cursorJumbo.GetString(cursorJumbo.GetColumnIndex("lookup"));
+                contact.Name = contactCursor.GetString(contactCursor.GetColumnIndex("display_name"));
+                lookup = contactCursor.GetString(contactCursor.GetColumnIndex("lookup"));
 
                 collapsingToolbar.SetTitle(contact.Name);
             }
 
-            cursorJumbo.Close();
+            contactCursor.Close();
 
             List<string> numbers = new List<string>();
 

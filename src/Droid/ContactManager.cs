@@ -78,9 +78,8 @@ namespace Tallelio.Droid
 
         public List<ContactShared> LoadContacts(Context Activity)
         {
-            Android.Net.Uri contacts = ContactsContract.CommonDataKinds.Phone.ContentUri;
+            Android.Net.Uri uri = ContactsContract.CommonDataKinds.Phone.ContentUri;
 
-            var uri = contacts; // Contacts
             var projection = new[] { ContactsContract.Data.InterfaceConsts.Id,
                     ContactsContract.Contacts.InterfaceConsts.DisplayName,
                     ContactsContract.Data.InterfaceConsts.PhotoUri,

@@ -79,8 +79,8 @@ namespace Tallelio.Droid
                     break;
                 case 3:
                     {
-                        var adapter = (viewPagerContacts.Adapter as ContactTabsFragmentAdapter).fragments[e.Position] as ContactsFragment;
-                        adapter.ReloadList();
+                        var fragment = (viewPagerContacts.Adapter as ContactTabsFragmentAdapter).fragments[e.Position] as ContactsFragment;
+                        fragment.ReloadList();
                     }
                     break;
             }

@@ -155,10 +155,10 @@ namespace Tallelio.Droid
 
             base.OnCreateOptionsMenu(menu, inflater);
 
-            var SearchView = MenuItemCompat.GetActionView(menu.FindItem(Resource.Id.action_search)).JavaCast<SearchView>();
-            SearchView.QueryHint = "Buscar contato...";
-            SearchView.QueryTextChange += Sv_QueryTextChange;
-            SearchView.QueryTextSubmit += Sv_QueryTextSubmit;
+            var searchView = MenuItemCompat.GetActionView(menu.FindItem(Resource.Id.action_search)).JavaCast<SearchView>();
+            searchView.QueryHint = "Buscar contato...";
+            searchView.QueryTextChange += Sv_QueryTextChange;
+            searchView.QueryTextSubmit += Sv_QueryTextSubmit;
         }
 
         public override bool OnOptionsItemSelected(IMenuItem item)
@@ -309,8 +309,8 @@ namespace Tallelio.Droid
                     if (frag.TabPosition == 2) //Contato interno na guia ramais pode ser monitorado
                     {
                         vHolder.cbBlfSetting.Tag = position;
-                        vHolder.cbBlfSetting.Click -= ChecboxBlfSetting_Click;
-                        vHolder.cbBlfSetting.Click += ChecboxBlfSetting_Click;
+                        vHolder.cbBlfSetting.Click -= CheckboxBlfSetting_Click;
+                        vHolder.cbBlfSetting.Click += CheckboxBlfSetting_Click;
                     }
                     else
                     {
@@ -344,10 +344,10 @@ namespace Tallelio.Droid
                 vHolder.View.LongClick += View_LongClick;
             }
 
-            private void ChecboxBlfSetting_Click(object sender, EventArgs e)
+            private void CheckboxBlfSetting_Click(object sender, EventArgs e)
             {
                 var cbPressed = (CheckBox)sender;
-                int positionClicked = (int)((View)cbPressed).Tag;
+                int positionClicked = (int)cbPressed.Tag;
 
                 var alert = new AlertDialog.Builder(_parent);
                 if (cbPressed.Checked && MonitorBlfManager.Instance.Items.Count >= 10)

@@ -43,8 +43,8 @@ namespace Tallelio.Droid
             tvMsgNovas = FindViewById<TextView>(Resource.Id.tvMsgNovas);
 			etEmailVoz = FindViewById<EditText>(Resource.Id.EtEmailVoz);
 
-			cbPermiteCorreioVoz.Checked = ramal.correioporemail == XmlConsts.XML_SIM ? true : false;
-			cbPermiteDesviosCorreio.Checked = ramal.acessocorreio == XmlConsts.XML_SIM ? true : false;
+			cbPermiteCorreioVoz.Checked = ramal.correioporemail == XmlConsts.XML_SIM;
+			cbPermiteDesviosCorreio.Checked = ramal.acessocorreio == XmlConsts.XML_SIM;
 
             tvMsgOuvidas.Text = ramal.mensagensouvidas.ToString();
             tvMsgNovas.Text = ramal.mensagensnovas.ToString();

@@ -37,8 +37,6 @@ namespace Tallelio.Droid
 
 			SupportActionBar.SetDisplayHomeAsUpEnabled(true);
 
-			Ramal ramal = PABXCommunicationManager.Instance.Ramal;
-
 			rbTI = FindViewById<RadioButton>(Resource.Id.RbTI);
 			rbTI.Click += RbTI_Click;
 

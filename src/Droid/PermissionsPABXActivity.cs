@@ -117,14 +117,13 @@ namespace Tallelio.Droid
 
             public override void OnBindViewHolder (RecyclerView.ViewHolder holder, int position)
             {
-                var _holder = holder as ViewHolder;
+                var viewHolder = holder as ViewHolder;
 
-                _holder.BoundString = values [position];
-                var h = (ViewHolder)holder;
-                h.TextView.Text = values [position];
-                h.View.Tag = position;
-                h.View.Click -= View_Click;
-                h.View.Click += View_Click;
+                viewHolder.BoundString = values [position];
+                viewHolder.TextView.Text = values [position];
+                viewHolder.View.Tag = position;
+                viewHolder.View.Click -= View_Click;
+                viewHolder.View.Click += View_Click;
 
             }
 

@@ -113,17 +113,17 @@ namespace Tallelio.Droid
         {
             if (PABXSettingsValidator.IsValidHostname(etIp.Text))
             {
-                if (PABXSettingsValidator.ValidatePort(etPorta.Text.ToString()))
+                if (PABXSettingsValidator.ValidatePort(etPorta.Text))
                 {
-                    if (PABXSettingsValidator.ValidatePassword(etPass.Text.ToString()))
+                    if (PABXSettingsValidator.ValidatePassword(etPass.Text))
                     {
-                        if (PABXSettingsValidator.ValidateRamal(etRamal.Text.ToString()))
+                        if (PABXSettingsValidator.ValidateRamal(etRamal.Text))
                         {
                             if (!string.IsNullOrEmpty(etIpNat.Text))
                             {
                                 if (PABXSettingsValidator.IsValidHostname(etIpNat.Text))
                                 {
-                                    if (PABXSettingsValidator.ValidatePort(etPortaNat.Text.ToString()))
+                                    if (PABXSettingsValidator.ValidatePort(etPortaNat.Text))
                                     {
                                         PABXCommunicationManager.Instance.SaveSettings(etIp.Text, etIpNat.Text, int.Parse(etPorta.Text), int.Parse(etPortaNat.Text), etRamal.Text, etPass.Text);
                                         Toast.MakeText(this, "Configurações salvas com sucesso", ToastLength.Long).Show();
