@@ -35,6 +35,8 @@ namespace Pabx
         const string ConsoleSdp = "v=0\r\no=- 1 1 IN IP4 127.0.0.1\r\ns=-\r\nc=IN IP4 127.0.0.1\r\nt=0 0\r\nm=audio 4000 RTP/AVP 0 8 18 101\r\na=sendrecv\r\n";
 
         readonly Dictionary<string, Leg> legs = new Dictionary<string, Leg>();
+        // The Call-IDs of the ended legs: an INVITE resent after its call ended is not a new call.
+        readonly HashSet<string> ended = new HashSet<string>();
 
         Leg LegOf(SipMessage m) => legs.GetValueOrDefault(m["Call-ID"] ?? "");
 
@@ -188,6 +190,7 @@ namespace Pabx
         {
             if (!legs.Remove(l.CallId))
                 return;
+            ended.Add(l.CallId);
             l.Ext.Calls.Add(new Call { Date = l.Start.ToString("dd/MM/yyyy HH:mm"), Kind = l.Caller ? "Efetuada" : l.Answered != null ? "Recebida" : "Perdida",
                 Number = l.Other, Seconds = l.Answered == null ? 0 : (int)(DateTime.Now - l.Answered.Value).TotalSeconds });
             SetBusy(l.Ext, legs.Values.Any(x => x.Ext == l.Ext));

@@ -74,7 +74,8 @@ namespace Pabx
             switch (m.Method)
             {
                 case "INVITE":
-                    NewCall(m, from);
+                    if (!ended.Contains(m["Call-ID"] ?? ""))
+                        NewCall(m, from);
                     break;
                 case "REGISTER":
                     Register(m, from);
