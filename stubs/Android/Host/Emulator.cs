@@ -76,6 +76,7 @@ namespace Android.Host
             Current = emulator;
             Shell.System = emulator;
             MainThread.Thread = Thread.CurrentThread;
+            MainThread.Clear();
             LayoutInflater.Inflater = Inflater.Inflate;
             MenuInflater.Reader = Inflater.ReadMenu;
             ContentResolver.Providers[ContactsContract.Authority] = new ContactsProvider();
@@ -114,7 +115,7 @@ namespace Android.Host
             DateTime end = DateTime.UtcNow.AddMilliseconds(ms);
             while (true)
             {
-                if (Guard(() => MainThread.RunNext(TimeSpan.Zero)) || Guard(Layout))
+                if (Guard(() => MainThread.RunNext(TimeSpan.Zero)) | Guard(Layout))
                     continue;
                 TimeSpan left = end - DateTime.UtcNow;
                 if (left <= TimeSpan.Zero)

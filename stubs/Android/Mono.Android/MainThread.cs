@@ -25,6 +25,13 @@ namespace Android.Host
             }
         }
 
+        /// <summary>Drops every queued action: a device that boots starts with an empty UI queue.</summary>
+        public static void Clear()
+        {
+            lock (queue)
+                queue.Clear();
+        }
+
         /// <summary>Runs the first action that is due, waiting up to <paramref name="wait"/> for one; false if none ran.</summary>
         public static bool RunNext(TimeSpan wait)
         {
